@@ -1,0 +1,238 @@
+namespace PldConfigurator.ViewModels
+{
+    using System.Windows.Media;
+    using GalaSoft.MvvmLight;
+    using OxyPlot;
+    using PldConfigurator.Core.Abstract;
+
+    public partial class PiGraphDataViewModel
+        : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
+    {
+// COLORS
+// COLORS
+// COLORS
+// COLORS
+// COLORS
+// COLORS
+// COLORS
+        #region display color
+
+        public Color PI_I_Out_SerieColor
+        {
+            // Color is a struct, so this getter returns a copy; changing a channel on the result
+            // leaves the stored colour unchanged, and only assigning a whole Color through the
+            // setter is seen and announced.
+            get { return MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF; }
+            set
+            {
+                // Color compares by value, so assigning the colour already held raises no
+                // PropertyChanged and bindings are not refreshed for a non-change.
+                if (MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF != value  )
+                {
+                    MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF = value;
+                    // The lambda form takes the property name from the expression, so renaming the
+                    // property keeps the notification in step; a plain string would drift
+                    // silently.
+                    RaisePropertyChanged(() => PI_I_Out_SerieColor);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The nine colour properties share one rule: the field is written before the event is
+        /// raised, so handlers reading the property already see the new colour.
+        /// </summary>
+        public Color PI_POS_Ref_SerieColor
+        {
+            get { return LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG; }
+            set
+            {
+                if (LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG != value )
+                {
+                    LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = value;
+                    RaisePropertyChanged(() => PI_POS_Ref_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_POS_Fbk_SerieColor
+        {
+            get { return NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL; }
+            set
+            {
+                if ( NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL !=    value )
+                {
+                    NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = value;
+                    RaisePropertyChanged(() => PI_POS_Fbk_SerieColor);
+                }
+            }
+        }
+        
+        
+        /// <summary>
+        /// The position plot has a reference, feedback and output colour; speed and torque follow
+        /// the same triple, while the current plot exposes only an output colour here.
+        /// </summary>
+        public Color PI_POS_Out_SerieColor
+        {
+            get { return LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE; }
+            set
+            {
+                if ( LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE !=   value  )
+                {
+                    LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = value;
+                    RaisePropertyChanged(() => PI_POS_Out_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_SPEED_Ref_SerieColor
+        {
+            get { return GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO; }
+            set
+            {
+                if (GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO   != value)
+                {
+                    GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = value;
+                    RaisePropertyChanged(() => PI_SPEED_Ref_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_SPEED_Fbk_SerieColor
+        {
+            get { return AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD; }
+            set
+            {
+                if (    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD != value )
+                {
+                    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = value;
+                    RaisePropertyChanged(() => PI_SPEED_Fbk_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_SPEED_Out_SerieColor
+        {
+            get { return GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM; }
+            set
+            {
+                if (    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM    != value)
+                {
+                    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = value;
+                    RaisePropertyChanged(() => PI_SPEED_Out_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_M_Ref_SerieColor
+        {
+            get { return OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC; }
+            set
+            {
+                if (    OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC    != value)
+                {
+                    OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC = value;
+                    RaisePropertyChanged(() => PI_M_Ref_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_M_Fbk_SerieColor
+        {
+            get { return GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP; }
+            set
+            {
+                if (  GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP  != value)
+                {
+                    GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP = value;
+                    RaisePropertyChanged(() => PI_M_Fbk_SerieColor);
+                }
+            }
+        }
+
+        public Color PI_M_Out_SerieColor
+        {
+            get { return KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA; }
+            set
+            {
+                if (  KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA  != value)
+                {
+                    KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA = value;
+                    RaisePropertyChanged(() => PI_M_Out_SerieColor);
+                }
+            }
+        }
+
+        #endregion display color
+
+// OXYPLOT
+// OXYPLOT
+// OXYPLOT
+// OXYPLOT
+// OXYPLOT
+// OXYPLOT
+// OXYPLOT
+
+        #region oxy plot
+
+        public PlotModel OxyPlotPI_Pos_Model
+        {
+            // The four plot models raise no change notification, so a view binds to whatever
+            // instance it reads first; replacing a model later through the private setter is not
+            // seen by existing bindings.
+            get
+            {
+                return IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF;
+            }
+            // Only this class can swap the model; outside code can change series and axes on the
+            // returned PlotModel but cannot replace it.
+            private set
+            {
+                IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF = value;
+            }
+        }
+
+        public PlotModel OxyPlotPI_S_Model
+        {
+            get
+            {
+                return KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE;
+            }
+            private set
+            {
+                KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE = value;
+            }
+        }
+
+        public PlotModel OxyPlotPI_M_Model
+        {
+            get
+            {
+                return OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC;
+            }
+            private set
+            {
+                OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC = value;
+            }
+        }
+
+        /// <summary>
+        /// The current plot model has no matching reference or feedback colour properties in this
+        /// part, only PI_I_Out_SerieColor.
+        /// </summary>
+        public PlotModel OxyPlotPI_I_Model
+        {
+            get
+            {
+                return GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP;
+            }
+            private set
+            {
+                GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP = value;
+            }
+        }
+
+        #endregion oxy plot
+    }
+}

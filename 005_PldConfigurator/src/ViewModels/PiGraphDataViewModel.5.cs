@@ -1,0 +1,249 @@
+using System.Linq;
+using System.Timers;
+using GalaSoft.MvvmLight;
+using PldConfigurator.Core.Abstract;
+using PldConfigurator.Shared.Enums;
+using OxyPlot;
+using OxyPlot.Series;
+
+namespace PldConfigurator.ViewModels
+{
+    public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
+    {
+        /// <summary>
+        /// Timer Elapsed handler. Only charts whose flag is set are redrawn. InvalidatePlot(true)
+        /// makes OxyPlot re-read the series data, not just repaint.
+        /// </summary>
+        private void UpdateCurrentDataGraph(object sender, ElapsedEventArgs e)
+        {
+            if (NEBPOGLPJOLCFJGACCJAOEFKLBDNDHBCLPNN)
+            {
+                GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.InvalidatePlot(true);
+            }
+            if (LCFBFPACBENAJBOPAGBFINHCKMFMJOBJCKMA)
+            {
+                IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.InvalidatePlot(true);
+            }
+            if (GCEABGHAENCKEJOBIBLJNOEGJDCFLHEENDFL)
+            {
+                KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.InvalidatePlot(true);
+            }
+            if (MHKLLEENEOCMGFNMIEOEGAFLIGOPIDKHLDAB)
+            {
+                OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.InvalidatePlot(true);
+            }
+        }
+
+        private void LinePlotOneAddPoint()
+        {
+            // The series index fixes which reading this chart shows. The plot model must hold at
+            // least three series in this order.
+            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[0];
+            // AbsoluteMaximum on the axis is read below, so a series with no X axis assigned yet
+            // is skipped for this tick.
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            // Read before the count so the value stored is the same whether the point is appended
+            // or written over the last slot.
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.RadialPosition);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            // When the series already holds the maximum number of points, no new X is computed and
+            // the shift path runs directly.
+            if (pointCount < GetMaxPointCount())
+            {
+                // X advances by the current HalfAmplitude reading, so the point spacing follows
+                // that value each tick. For example, a last X of 4 and a HalfAmplitude of 0.5 give
+                // 4.5. The first point of an empty series starts at 0.
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                // The comparison is strict, so a point whose X equals AbsoluteMaximum is never
+                // added. It falls through to the shift path instead.
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            // Reached when the point limit is hit or the next X would not fall below the axis
+            // maximum. From then on the chart scrolls instead of growing.
+            xValue = ShiftPoints(lineSeries.Points);
+            // Overwrite the last slot rather than adding, so the point count stays the same once
+            // the window is full. The X used is whatever ShiftPoints returns.
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        private void LinePlotTwoAddPoint()
+        {
+            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[1];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Counterweight);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        private void LinePlotThreeAddPoint()
+        {
+            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[2];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.UpFlow);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        private void LinePlotFourAddPoint()
+        {
+            // The series index selects a series on the second plot model, so that model needs at
+            // least three series as well.
+            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[0];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.A033);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        private void LinePlotFiveAddPoint()
+        {
+            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[1];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Pressure);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        private void LinePlotSixAddPoint()
+        {
+            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[2];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Temperature);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+
+        /// <summary>
+        /// Same add-or-shift steps as the numbered line plots, applied to the single series of the
+        /// third plot model.
+        /// </summary>
+        private void UpdateDipsonutPressureDataGraph()
+        {
+            var lineSeries = (LineSeries)KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[0];
+            if (lineSeries.XAxis == null)
+            {
+                return;
+            }
+
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.DipsonutPressure);
+            int pointCount = GetPointCount(lineSeries.Points);
+            double xValue;
+            if (pointCount < GetMaxPointCount())
+            {
+                xValue = lineSeries.Points.Any()
+                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    : 0d;
+                if (xValue < lineSeries.XAxis.AbsoluteMaximum)
+                {
+                    lineSeries.Points.Add(new DataPoint(xValue, yValue));
+                    return;
+                }
+            }
+
+            xValue = ShiftPoints(lineSeries.Points);
+            lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
+        }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using ZennoRix.Devices;
+using PldConfigurator.Core.Common;
+using PldConfigurator.Shared.Enums;
+using PldConfigurator.Shared.Models;
+
+namespace PldConfigurator.Core.Interfaces
+{
+	/// <summary>
+	/// Reports devices appearing and disappearing and brackets each scan with start and finish
+	/// events.
+	/// </summary>
+	internal interface IDeviceWatcher
+	{
+		event EventHandler<TEventArgs<DevDescr>> DeviceAttached;
+
+		event EventHandler<TEventArgs<DevDescr>> DeviceDetached;
+
+		event EventHandler ScanStarted;
+
+		event EventHandler ScanFinished;
+
+		bool IsScanning { get; }
+
+		void SetDevice(DevDescr p0);
+
+		void SetFamily(DevFamily p0);
+
+		/// <summary>
+		/// The optional flag defaults to false; its meaning is left to the implementation.
+		/// </summary>
+		void Scan(bool p0 = false);
+	}
+}
+
+namespace PldConfigurator.Core.Interfaces
+{
+	/// <summary>
+	/// Carries raw bytes to and from one device; replies arrive through BufferReceived and
+	/// completion through OperationFinished.
+	/// </summary>
+	internal interface IDeviceConnection
+	{
+		event EventHandler<TEventArgs<byte[]>> BufferReceived;
+
+		event EventHandler<TEventArgs<byte[]>> OperationFinished;
+
+		ConnectResult Connect(DevDescr p0);
+
+		void Disconnect(DevDescr p0);
+
+		void Send(byte[] p0);
+
+		void Send(string p0);
+
+		/// <summary>
+		/// The protocol set here is the one used to build commands and interpret data for this
+		/// connection.
+		/// </summary>
+		void SetProtocol(IDeviceProtocol p0);
+
+		void Stop();
+	}
+}
+
+namespace PldConfigurator.Core.Interfaces
+{
+	/// <summary>
+	/// Turns PLDCommands into byte or text commands and parses replies; parse failures and
+	/// unrecognised messages are raised as events instead of thrown.
+	/// </summary>
+	internal interface IDeviceProtocol
+	{
+		event EventHandler<TEventArgs<object>> DataReceiveError;
+
+		event EventHandler<TEventArgs<object>> UnknownMessageReceived;
+
+		DeviceDataFormat DataFormat { get; set; }
+
+		byte[] BuildCommand(PLDCommands p0);
+
+		byte[] BuildCommand(PLDCommands p0, byte p1);
+
+		byte[] BuildCommand(PLDCommands p0, int p1);
+
+		byte[] BuildCommand(PLDCommands p0, int p1, int p2);
+
+		byte[] BuildCommand(PLDCommands p0, int p1, double p2, byte p3);
+
+		byte[] BuildCommand(PLDCommands p0, int p1, string p2);
+
+		string BuildCommandText(PLDCommands p0);
+
+		string BuildCommandText(PLDCommands p0, byte p1);
+
+		string BuildCommandText(PLDCommands p0, int p1);
+
+		string BuildCommandText(PLDCommands p0, int p1, int p2);
+
+		string BuildCommandText(PLDCommands p0, int p1, double p2);
+
+		string BuildCommandText(PLDCommands p0, int p1, string p2);
+
+		/// <summary>
+		/// The format is passed per call and may differ from the DataFormat property.
+		/// </summary>
+		void ParseData(byte[] p0, DeviceDataFormat p1);
+	}
+}
+
+namespace PldConfigurator.Core.Interfaces
+{
+	/// <summary>
+	/// Higher-level control of one device: connect, run actions, push settings and request
+	/// parameters or status, with results delivered through events.
+	/// </summary>
+	internal interface IDeviceDriver
+	{
+		event EventHandler<TEventArgs<DriverData>> OnDeviceParamsReceived;
+
+		event EventHandler<TEventArgs<DriverData>> OnDevicePostRequestNeeded;
+
+		event EventHandler<TEventArgs<DeviceState>> OnDeviceStatus;
+
+		/// <summary>
+		/// Kept separate from OnDeviceStatus so the first status after connecting can be handled
+		/// apart from later updates.
+		/// </summary>
+		event EventHandler<TEventArgs<DeviceState>> OnDeviceStatusInit;
+
+		event EventHandler<TEventArgs<object>> OnDriverError;
+
+		ConnectResult Connect();
+
+		void Disconnect();
+
+		void Execute(ControlAction p0);
+
+		void ApplySettings(object p0);
+
+		void RequestParams();
+
+		void RequestStatus();
+	}
+}

@@ -1,0 +1,117 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+
+namespace PldConfigurator.Core.Properties;
+
+[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+[DebuggerNonUserCode]
+internal class Resources
+{
+    private static object _resourceManager;
+
+    private static object _resourceCulture;
+
+    internal Resources()
+    {
+    }
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static System.Resources.ResourceManager ResourceManager
+    {
+        get
+        {
+            if (_resourceManager == null)
+            {
+                _resourceManager = new System.Resources.ResourceManager("PldConfigurator.Core.Properties.Resources", typeof(Resources).Assembly);
+            }
+            return (System.Resources.ResourceManager)_resourceManager;
+        }
+    }
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static CultureInfo Culture
+    {
+        get
+        {
+            return (CultureInfo)_resourceCulture;
+        }
+        set
+        {
+            _resourceCulture = value;
+        }
+    }
+
+    internal static byte[] RamFlasherBinary
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("RamFlasherBinary", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] RamEnabler
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("RamEnabler", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] NorFlasherBinary
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("NorFlasherBinary", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] _70Eflasher
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("70Eflasher", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] UpdaterProg
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("UpdaterProg", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] UpdaterTimer
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("UpdaterTimer", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] UpdateBootinfoProg
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("UpdateBootinfoProg", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] UpdateBootinfoTimer
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("UpdateBootinfoTimer", (CultureInfo)_resourceCulture);
+        }
+    }
+
+    internal static byte[] BootMaster
+    {
+        get
+        {
+            return (byte[])ResourceManager.GetObject("BootMaster", (CultureInfo)_resourceCulture);
+        }
+    }
+}
