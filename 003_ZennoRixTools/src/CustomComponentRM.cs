@@ -11,6 +11,14 @@ namespace ZennoRix.Tools
         Assembly callAssRef, exeAssRef;
         Type GetByNameType;
 
+        public CustomComponentRM(Type a_type, Assembly a_callingAssembly, Assembly a_exeAssembly) : base(a_type)
+        {
+            GetByNameType = a_type;
+            callAssRef = a_callingAssembly;
+            exeAssRef = a_exeAssembly;
+            SetExeRM();
+        }
+
         private void SetExeRM()
         {
             try

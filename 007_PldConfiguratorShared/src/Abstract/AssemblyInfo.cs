@@ -69,9 +69,6 @@ namespace PldConfigurator.Shared.Enums
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Documents;
     using System.CodeDom.Compiler;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
@@ -97,14 +94,20 @@ namespace PldConfigurator.Shared.Enums
 		CMD_LOAD_MOTOR_PROFILE,             // ProfileID + Val[VarCount]
 		CMD_GET_VERSION,                        // empty
 		CMD_GET_SERIAL,                         // empty
-		CMD_BOOTLOADER                          // empty
+		CMD_BOOTLOADER,                         // empty
+
+		// Names the view models use for the commands above: a memory bank is a motor profile slot,
+		// and the impulse is a plain variable write (set, then restore the old value).
+		CMD_SAVE_MOTOR_PROFILE_TO_MEMORY_BANK = CMD_SAVE_MOTOR_PROFILE,
+		CMD_LOAD_MOTOR_PROFILE_FROM_MEMORY_BANK = CMD_LOAD_MOTOR_PROFILE,
+		CMD_IMPULSE = CMD_SET_VAR
 	}
 
 	/// <summary>
 	///     List of the Pld device data types.
 	/// </summary>
 	[Flags]
-	public enum PLDGraphDataType : ushort
+	public enum PLDGraphDataType : int
 	{
 		PI_I_Ref	= 0x0001,
 		PI_I_Fbk	= 0x0002,
@@ -122,6 +125,19 @@ namespace PldConfigurator.Shared.Enums
 		DATA_POSITION_X = 0x2000,
 		DATA_POSITION_V = 0x4000,
 		PI_ALL_AXES		= 0x0FFF,
+
+		// Stream-data names the parser decodes: one per PI bit of the same 16-bit mask
+		// (T = reference, plain = feedback, *_VQ = output).
+		DATA_CURRENT_T = PI_I_Ref, DATA_CURRENT = PI_I_Fbk, DATA_POSITION_X_VQ = PI_I_Out,
+		DATA_POSITION_C = PI_POS_Ref, DATA_DISTANCE = PI_POS_Fbk, DATA_POSITION_T_VQ = PI_POS_Out,
+		DATA_TORQUE_T = PI_M_Ref, DATA_TORQUE = PI_M_Fbk, DATA_POSITION_T_X_VQ = PI_M_Out,
+		DATA_VELOCITY_T = PI_SPEED_Ref, DATA_VELOCITY = PI_SPEED_Fbk, DATA_POSITION_X_V_VQ = PI_SPEED_Out,
+
+		// Chart keys the device never streams (above the 16-bit wire mask): they always read 0.
+		PI_OUTPUT = 1 << 16, PI_SETPOINT = 1 << 17, PI_ERROR = 1 << 18, PI_PROPORTIONAL = 1 << 19,
+		PI_INTEGRAL = 1 << 20, TIMING_RESOLUTION = 1 << 21, PLOT_DISCRETE_TIME_IN_US = 1 << 22,
+		HalfAmplitude = 1 << 23, RadialPosition = 1 << 24, Counterweight = 1 << 25, UpFlow = 1 << 26,
+		A033 = 1 << 27, Pressure = 1 << 28, Temperature = 1 << 29, DipsonutPressure = 1 << 30,
     }
 	/// <summary>
 	///     List of errors returned by the Pld device.
@@ -144,7 +160,11 @@ namespace PldConfigurator.Shared.Enums
 
 		Service90 = 90,
 		Service91, Service92,
-		UnknownError
+		UnknownError,
+
+		FatalError = 100, UIClbrError, IClbrError, VelClbrError, AdcError, UcLenError, LimitsError,
+		WrongMotorCommutation, ConfigMismatchError, OverloadError, IntegralChanged, BootUpdateReq,
+		PowerError, VoltageLowError, TemperatureHigh, ErrorSetupChanged
 	}
 
 	/// <summary>
@@ -161,7 +181,11 @@ namespace PldConfigurator.Shared.Enums
 		DoNothing		=	0x00,
 		ConnectToDevice,
 		DisconnectFromDevice,
-		ReprogramDevice
+		ReprogramDevice,
+
+		Connect = ConnectToDevice,
+		Disconnect = DisconnectFromDevice,
+		FlashDevice = ReprogramDevice
 	}
 	/// <summary>
 	///     Possible data transfer formats.
@@ -170,11 +194,14 @@ namespace PldConfigurator.Shared.Enums
 	{
 		Unknown = 0x00,
 		Text, Binary,
+		Hex0X = Binary,     // raw binary frames handed on by the port interface
 	}
 	public enum PLDPIControllerProfiles : byte
 	{
 		None = 0x00,
-		Low, Medium, Hard
+		Low, Medium, Hard,
+		Manual = None,          // the profile without a preset
+		NONE_CUSTOM_SET = 0xFF
 	}
 
 	[Flags]
@@ -184,7 +211,10 @@ namespace PldConfigurator.Shared.Enums
 		VariableNames	= 0x01,
 		MotorProfileNames = 0x02,
 		VariableValues	= 0x04,
-		GraphData		= 0x08
+		GraphData		= 0x08,
+		// Names the protocol parser sets for the same updates
+		DriverVariables	= VariableValues,
+		DriverVariableNames = VariableNames
 	}
 	public enum DriverVariableType : byte
 	{
@@ -192,5 +222,11 @@ namespace PldConfigurator.Shared.Enums
 		x	= 0x01,
 		v	= 0x02,
 		r	= 0x03,
+		// Names the protocol parser uses; x/v/r stay as the text protocol prints them
+		CurrentInteger	= x,
+		CurrentVariable	= v,
+		MotorProfile	= r,
+		Lambda			= 0x04,
+		PiController	= 0x05,
 	}
 }
