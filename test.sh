@@ -19,4 +19,7 @@ done
 dotnet build PldConfigurator.sln -nologo -v q
 [ -e stubs/ptyserial/ptyserial.so ] && export LD_PRELOAD="$PWD/stubs/ptyserial/ptyserial.so"
 export ZENNORIX_STUBS="$PWD/stubs"
+# Mono serves each serial port's async reads from a pool worker (Windows uses completion ports) and
+# starts with one worker per core: more workers keep the drive polling timers from starving.
+export MONO_THREADS_PER_CPU=8
 xvfb-run -a unshare -n sh -c 'ip link set lo up && dotnet test tests/Tests.csproj --no-build -nologo'

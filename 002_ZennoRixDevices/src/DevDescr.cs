@@ -189,8 +189,8 @@ namespace ZennoRix.Devices {
     [MethodImpl(MethodImplOptions.NoInlining)]
     private DevTypes FillDeviceType(string o) {
       // Order matters because every test is a substring match. "PLCMLPT2" is tested before
-      // "PLCMLPT-", and "PLCM-E1b" before "PLCM-E1", so the longer names are not caught by the
-      // shorter ones.
+      // "PLCMLPT-", "PLCM-E1b" before "PLCM-E1", "PLDS880 L4" before "PLDS880" and "PLDB2080S"
+      // before "PLDB2080", so the longer names are not caught by the shorter ones.
       if (o.IndexOf("PLCM-4x") >= 0) {
         return DevTypes.PLCM4x;
       }
@@ -254,6 +254,9 @@ namespace ZennoRix.Devices {
       else if (o.IndexOf("PLD880G2") >= 0) {
         return DevTypes.PLD880_G2;
       }
+      else if (o.IndexOf("PLDS880 L4") >= 0) {
+        return DevTypes.PLDS880_L4;
+      }
       else if (o.IndexOf("PLDS880") >= 0) {
         return DevTypes.PLDS880;
       }
@@ -275,20 +278,17 @@ namespace ZennoRix.Devices {
       else if (o.IndexOf("PLC001") >= 0) {
         return DevTypes.PLC001;
       }
-      else if (o.IndexOf("PLDS880 L4") >= 0) {
-        return DevTypes.PLDS880_L4;
-      }
       else if (o.IndexOf("PX1") >= 0) {
         return DevTypes.PX1;
       }
       else if (o.IndexOf("PLD1090S") >= 0) {
         return DevTypes.PLD1090S;
       }
-      else if (o.IndexOf("PLDB2080") >= 0) {
-        return DevTypes.PLDB2080;
-      }
       else if (o.IndexOf("PLDB2080S") >= 0) {
         return DevTypes.PLDB2080S;
+      }
+      else if (o.IndexOf("PLDB2080") >= 0) {
+        return DevTypes.PLDB2080;
       }
       else return DevTypes.Unknown;
     }
@@ -374,7 +374,7 @@ namespace ZennoRix.Devices {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string ToString() {
-      var o = FullDescription.Substring("USB: ".Length + 1);
+      var o = FullDescription.Replace("STANDARD; ", "");
       return BLMode ? "BL-" + o : o;
     }
     /// <summary>

@@ -238,8 +238,8 @@ namespace ZennoRix.Devices
                 {
                 if ( !String.IsNullOrEmpty ( rdbuf ) )
                     {
-                    // Распределим ответ по строкам. Разделителем является Environment.NewLine.
-                    responseLines = rdbuf.Split ( new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries );
+                    // Распределим ответ по строкам. Разделителем является "\r\n" или "\n".
+                    responseLines = rdbuf.Split ( new String[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries );
                     }
                 else retVal |= DiscoveryStatus.NoResponseToVid;
                 }

@@ -8,8 +8,8 @@ namespace ZennoRix.Devices
 {
 	public partial class DiscoveryUART
 	{
-		private static readonly byte[] InfoRequestCommands;
-		private static readonly byte[] FramePreamble;
+		internal static readonly byte[] InfoRequestCommands;
+		public static readonly byte[] FramePreamble;
 		private static readonly CRCTool CrcTool;
 		private static readonly int PreambleSize;
 		private static readonly int LengthFieldSize;
@@ -18,8 +18,8 @@ namespace ZennoRix.Devices
 		private static readonly int ValueFieldSize;
 		private static readonly int CrcFieldSize;
 		private static readonly int PreambleOffset;
-		private static readonly int LengthOffset;
-		private static readonly int CommandOffset;
+		internal static readonly int LengthOffset;
+		internal static readonly int CommandOffset;
 		private static readonly int ParameterOffset;
 		private static readonly int ValueOffset;
 
@@ -531,7 +531,9 @@ namespace ZennoRix.Devices
 				buffer[count] = (char)port.ReadChar();
 				count++;
 				port.ReadTimeout = 20;
-				count += port.Read(buffer, count, buffer.Length - count);
+				// Only what is buffered is asked for: Mono's Read(char[]) throws TimeoutException,
+				// losing the chars, when fewer than count arrive.
+				count += port.Read(buffer, count, Math.Min(port.BytesToRead, buffer.Length - count));
 			}
 			catch (TimeoutException)
 			{

@@ -29,14 +29,14 @@ namespace ZennoRix.Devices
 				Watcher.EventArrived += (o, s) => RaisePortsChanged(EventType.ConfigurationChanged); // no need to differentiate between add and remove because we are polling the serial port list anyway.
 				Watcher.Start();
 			}
-			catch (ManagementException)
+			catch (Exception)
 			{
 			}
 		}
 
 		public static void CleanUp()
 		{
-			Watcher.Stop();
+			Watcher?.Stop();
 		}
 
 		private static bool IsAvailableBootloaderDevice(object o)
@@ -124,9 +124,9 @@ namespace ZennoRix.Devices
 
 				for (var i = 0; i < serialPorts.Length; i++)
 				{
-					// A name is kept only if it contains a nested parenthesised group, and only
-					// the inner group is kept.
-					Match aMatch = Regex.Match(serialPorts[i], @"(?<=\()\(.*\)(?=\))");
+					// A caption such as "USB Serial Device (COM3)" gives the name in its closing
+					// parentheses; a plain name ("COM3", "/dev/ttyUSB0") is kept whole.
+					Match aMatch = Regex.Match(serialPorts[i], @"(?<=\()[^()]+(?=\)$)|^[^()]+$");
 					if (!aMatch.Success)
 					{
 						continue;

@@ -71,7 +71,7 @@ namespace ZennoRix.Tools
 
                 if (a_currDT >= CurrCheckDT)
                 {
-                    if (MessageBox.Show(UFormObj.GetRM.GetString("UpdFormTitle", System.Threading.Thread.CurrentThread.CurrentCulture), UFormObj.GetRM.GetString("UpdFormMessage", System.Threading.Thread.CurrentThread.CurrentCulture), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
+                    if (MessageBox.Show(UFormObj.GetRM.GetString("UpdFormMessage", System.Threading.Thread.CurrentThread.CurrentCulture), UFormObj.GetRM.GetString("UpdFormTitle", System.Threading.Thread.CurrentThread.CurrentCulture), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                     {
                         ShowUpdForm();
                     }

@@ -32,6 +32,9 @@ namespace PldConfigurator
     {
       // Must run on the UI thread before any view model uses DispatcherHelper to marshal calls.
       DispatcherHelper.Initialize();
+      // Application resources are built on first use: fetching the locator runs its static
+      // constructor (SimpleIoc registrations, ServiceLocator provider) before the core starts.
+      FindResource("Locator");
       PldExceptionHandler.LogMessage("Started on thread ", PldExceptionHandler.Level.Info, "");
       PldExceptionHandler.LogMessage("Main initialize --> " + Assembly.GetExecutingAssembly().GetName().Version, PldExceptionHandler.Level.Info, "");
       PldExceptionHandler.LogMessage("Starting core...", PldExceptionHandler.Level.Info, "");

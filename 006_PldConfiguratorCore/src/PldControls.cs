@@ -26,6 +26,8 @@ public sealed class PldControls
 
     public PLDGraphDataType[] GetGraphDataKeys => _graphDataValues.Keys.ToArray();
 
+    public Config.AppSettings AppSettings { get; } = new Config.AppSettings();
+
     public PldControls()
     {
         _driverVariableData = new Dictionary<DriverVariableKey, DriverVariableData>();
@@ -63,6 +65,9 @@ public sealed class PldControls
         _driverVariableDataLocker.EnterWriteLock();
         if (_driverVariableData.TryGetValue(k, out d))
         {
+            // A reply without a name (values, set echo) keeps the name of the names reply.
+            if (string.IsNullOrEmpty(v.OriginalName) && !string.IsNullOrEmpty(d.OriginalName))
+                v = new DriverVariableData(d.OriginalName, v.IsReadonly, v.Value, v.MinValue, v.MaxValue, v.QSize) { StrValue = string.IsNullOrEmpty(v.StrValue) ? d.StrValue : v.StrValue };
             _driverVariableData[key] = v;
         }
         else

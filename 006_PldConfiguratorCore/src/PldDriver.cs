@@ -5,7 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Timers;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using ZennoRix.Devices;
 using PldConfigurator.Shared;
 using PldConfigurator.Shared.Abstract;
@@ -104,7 +104,7 @@ namespace PldConfigurator.Core
 
         public Device GetDeviceDescription()
         {
-            return (Device) _deviceDescription;
+            return DeviceMapper.ToDevice(_deviceDescription);
         }
 
         public ConnectionResult Connect()

@@ -1,33 +1,35 @@
 namespace PldConfigurator.Core
 {
 	using System;
-	internal partial class ScramblingContext
+	namespace ComPort.Parsing
 	{
-		public object DataBuffer;
-		public object HeaderBuffer;
-		public int Counter;
-		public bool Flag;
-		public ScramblingContext.BIDCFELFGHAIDIEHLOKGJALJJEGDINIAAKHJ Mode;
-		public object Stream;
-		public object State;
+	internal partial class ReadState
+	{
+		public enum ParseStage { WaitingForSync, ReadingFrame }
+		public object Buffer;
+		public object SyncCarry;
+		public int FrameLength;
+		public bool HeaderReceived;
+		public ReadState.ParseStage Stage;
+		public object FrameStream;
+		public object Port;
 		[global::System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public ScramblingContext()
+		public ReadState()
 		{
 			// InitializeRuntime runs before any field is assigned, so the runtime setup is in
 			// place before the buffers and stream exist.
 			InitializeRuntime();
 			// The data buffer is fixed at 116 bytes and the header buffer at 4 bytes.
-			DataBuffer = new byte[116];
-			HeaderBuffer = new byte[4];
-			Stream = new System.IO.MemoryStream();
-			// Called last so it sees the fully allocated buffers and stream.
-			AENHFKOMDOELCJJKFJCDPBLMPIFDPLMEIOHL(this);
+			Buffer = new byte[116];
+			SyncCarry = new byte[4];
+			FrameStream = new System.IO.MemoryStream();
 		}
 		[global::System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void InitializeRuntime()
 		{
-			GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.NAEEBLEEAPDEIKJBGNAOLFGGGDMNJPMLPHLM();
+			PldConfigurator.Core.Runtime.Bootstrap.Initialize();
 		}
+	}
 	}
     /// <summary>
     /// Converts in both directions between library UART descriptors and the configurator's Device

@@ -5,8 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
+using System.Runtime.InteropServices;
 using LibUsbDotNet.Main;
 
 namespace LibUsbDotNet.Main
@@ -35,7 +34,7 @@ namespace LibUsbDotNet.Main
         public int Pid { get; internal set; }
         public string SerialNumber { get; internal set; }
         internal string Path;
-        public UsbDevice Device => new UsbDevice(Path);
+        public UsbDevice Device => new UsbDevice(Path) { Info = new LibUsbDotNet.Info.UsbDeviceInfo { SerialString = SerialNumber } };
     }
 
     public class UsbRegDeviceList : List<UsbRegistry>
@@ -46,6 +45,14 @@ namespace LibUsbDotNet.Main
             list.AddRange(base.FindAll(finder.Check));
             return list;
         }
+    }
+}
+
+namespace LibUsbDotNet.Info
+{
+    public class UsbDeviceInfo
+    {
+        public string SerialString { get; internal set; }
     }
 }
 
@@ -60,11 +67,13 @@ namespace LibUsbDotNet
 
     public class UsbDevice : IUsbDevice
     {
-        internal FileStream Stream;
+        internal int Fd = -1;
 
         internal UsbDevice(string path)
         {
-            Stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, false);
+            Fd = open(path, 2 | 0x100); // O_RDWR | O_NOCTTY
+            if (Fd < 0)
+                throw new IOException("cannot open " + path);
         }
 
         public static UsbRegDeviceList AllDevices
@@ -91,12 +100,15 @@ namespace LibUsbDotNet
             return found.Count == 0 ? null : found[0].Device;
         }
 
-        public bool IsOpen => Stream != null;
+        public LibUsbDotNet.Info.UsbDeviceInfo Info { get; internal set; }
+
+        public bool IsOpen => Fd >= 0;
 
         public bool Close()
         {
-            Stream?.Dispose();
-            Stream = null;
+            if (Fd >= 0)
+                close(Fd);
+            Fd = -1;
             return true;
         }
 
@@ -106,28 +118,37 @@ namespace LibUsbDotNet
 
         public UsbEndpointReader OpenEndpointReader(ReadEndpointID id) { return new UsbEndpointReader(this); }
         public UsbEndpointWriter OpenEndpointWriter(WriteEndpointID id) { return new UsbEndpointWriter(this); }
+
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct PollFd { public int fd; public short events; public short revents; }
+        [DllImport("libc")] internal static extern int open(string path, int flags);
+        [DllImport("libc")] internal static extern int close(int fd);
+        [DllImport("libc")] internal static extern int poll(ref PollFd fds, IntPtr nfds, int timeout);
+        [DllImport("libc")] internal static extern IntPtr read(int fd, byte[] buf, IntPtr count);
+        [DllImport("libc")] internal static extern IntPtr write(int fd, byte[] buf, IntPtr count);
     }
 
     public class UsbEndpointReader
     {
         private readonly UsbDevice dev;
-        private Task<int> pending;
-        private byte[] pendingBuf = new byte[4096];
         internal UsbEndpointReader(UsbDevice d) { dev = d; }
 
         // One read of whatever the device has sent, waiting at most timeout ms (negative: forever).
         public ErrorCode Read(byte[] buffer, int timeout, out int transferLength)
         {
             transferLength = 0;
-            if (pending == null)
-                pending = dev.Stream.ReadAsync(pendingBuf, 0, Math.Min(buffer.Length, pendingBuf.Length));
-            if (!pending.Wait(timeout < 0 ? Timeout.Infinite : timeout))
+            var pfd = new UsbDevice.PollFd { fd = dev.Fd, events = 1 };
+            // poll gives -1 (EINTR) when Mono's GC stops the thread: wait again for the time left.
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            int ready;
+            while ((ready = UsbDevice.poll(ref pfd, (IntPtr)1, timeout < 0 ? -1 : Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds))) < 0
+                && (timeout < 0 || DateTime.Now < end))
+            {
+            }
+            if (ready <= 0)
                 return ErrorCode.IoTimedOut;
-            int n = pending.IsFaulted ? 0 : pending.Result;
-            pending = null;
-            Array.Copy(pendingBuf, buffer, n);
-            transferLength = n;
-            return n > 0 ? ErrorCode.None : ErrorCode.IoCancelled;
+            transferLength = Math.Max(0, (int)UsbDevice.read(dev.Fd, buffer, (IntPtr)buffer.Length));
+            return transferLength > 0 ? ErrorCode.None : ErrorCode.IoCancelled;
         }
 
         // Drops what the device has sent so far.
@@ -135,7 +156,7 @@ namespace LibUsbDotNet
         {
             int n;
             byte[] buf = new byte[4096];
-            while (Read(buf, 10, out n) == ErrorCode.None) { }
+            while (Read(buf, 0, out n) == ErrorCode.None) { }
             return ErrorCode.None;
         }
     }
@@ -147,10 +168,8 @@ namespace LibUsbDotNet
 
         public ErrorCode Write(byte[] buffer, int timeout, out int transferLength)
         {
-            dev.Stream.Write(buffer, 0, buffer.Length);
-            dev.Stream.Flush();
-            transferLength = buffer.Length;
-            return ErrorCode.None;
+            transferLength = (int)UsbDevice.write(dev.Fd, buffer, (IntPtr)buffer.Length);
+            return transferLength == buffer.Length ? ErrorCode.None : ErrorCode.IoCancelled;
         }
     }
 }

@@ -100,11 +100,11 @@ namespace DeviceFlashing
 			uint num2 = data[7];
 			if (num6 != (GetSerial(devd) & 0xFFFFFF) || devTypes != GetDeviceType(devd))
 			{
-				return FlashStatus.WrongDevice;
+				return FlashStatus.FlashStatus.WrongDevice;
 			}
 			if (oPosReq != num)
 			{
-				return FlashStatus.WrongBlock;
+				return FlashStatus.FlashStatus.WrongBlock;
 			}
 			if (fromFirmwareState != FlashPhase.Ok)
 			{

@@ -46,7 +46,7 @@ namespace DeviceFlashing2
             FlashStatus.FlashStatus err = FlashStatus.FlashStatus.NONE;
             try
             {
-                this.channel.DAxZP3FUrj();
+                this.channel.Open();
 
                 err = SendWriteCommand();
                 if (err != FlashStatus.FlashStatus.NONE)
@@ -95,7 +95,7 @@ namespace DeviceFlashing2
         /// </summary>
         private void ProgramCallback(IAsyncResult ar)
         {
-            this.channel.hJXZmlEOkj();
+            this.channel.Close();
         }
         #endregion
 
@@ -219,7 +219,7 @@ namespace DeviceFlashing2
             do
             {
                 SendCnt--;
-                this.channel.wSfZT3vCgv(data);
+                this.channel.Send(data);
 
                 try
                 {
@@ -237,7 +237,7 @@ namespace DeviceFlashing2
 
                         try
                         {
-                            ans = this.channel.KClZMCgrqQ(WaitMS);
+                            ans = this.channel.Receive(WaitMS);
                         }
                         catch (NoDataException)
                         {
@@ -280,6 +280,7 @@ namespace DeviceFlashing2
                 {
                     if (SendCnt <= 0)
                         throw;
+                    result = FlashStatus.FlashStatus.WRONG_DATA;
                 }
             } while (result != FlashStatus.FlashStatus.NONE && SendCnt > 0);
 

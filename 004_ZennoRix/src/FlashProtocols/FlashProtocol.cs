@@ -30,12 +30,12 @@ namespace FlashProtocols
 			return this.BuildCommand(BlockType.Init);
 		}
 
-		public byte[] GetEraseCommand(DevDescr o)
+		public byte[] BuildWriteFrame(DevDescr o)
 		{
 			return this.BuildCommand(BlockType.Erase);
 		}
 
-		public byte[] GetStatusCommand(DevDescr o)
+		public byte[] BuildStatusFrame(DevDescr o)
 		{
 			return this.BuildCommand(BlockType.Status);
 		}
@@ -44,7 +44,7 @@ namespace FlashProtocols
 		/// Layout: word 2 at 0, offset v at 4, CRC at 8, then w bytes of u from offset v; e.g.
 		/// w=256 gives 268 bytes.
 		/// </summary>
-		public byte[] BuildPacket(DevDescr o, byte[] u, uint v, int w, bool x)
+		public byte[] BuildPayloadFrame(DevDescr o, byte[] u, uint v, int w, bool x)
 		{
 			byte[] array = new byte[12 + w];
 			Convertor.UInt32ToArray(2u, array, 0);
@@ -94,7 +94,7 @@ namespace FlashProtocols
 			case BlockType.Init:
 				return null;
 			// Bytes 12..15 give the offset for the next write.
-			case BlockType.Write:
+			case BlockType.Data:
 				return new ResultWrite
 				{
 					next_offset = Convertor.ToUInt32(v, 12)

@@ -268,12 +268,50 @@ namespace FtdiDriver {
         }
 
         [System.Runtime.CompilerServices.MethodImpl(MethodImplOptions.NoInlining)]
-        public byte[] ReadBlock(int blockSize) {
-            return null;
+        public unsafe byte[] ReadBlock(int blockSize) {
+            if (handle.Value == null) {
+                throw new EFTDIException("Порт не открыт");
+            }
+            byte[] block = new byte[blockSize];
+            uint bRead;
+            fixed (byte* buff = block) {
+                if (FT_Read(handle.Value, buff, (uint) blockSize, &bRead) != 0) {
+                    throw new EFTDIException("Невозможно прочитать символ");
+                }
+            }
+            // FT_Read waits for the whole block until the read timeout; a short block gives null.
+            return bRead == blockSize ? block : null;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(MethodImplOptions.NoInlining)]
-        public void WriteBlock(byte[] str) {
+        public unsafe void WriteBlock(byte[] str) {
+            if (!IsOpen()) {
+                throw new EFTDIException("Порт не открыт");
+            }
+            uint written;
+            fixed (byte* buff = str) {
+                if (FT_Write(handle.Value, buff, (uint) str.Length, &written) != 0 || written != str.Length) {
+                    throw new EFTDIException("Невозможно отправить команду");
+                }
+            }
+        }
+
+        // As a ChannelBase (FtdiFlasher) a reply is one v3 bootloader answer of ReplySize bytes.
+        internal const int ReplySize = 12;
+
+        bool ChannelBase.Open() { return TryOpen(); }
+
+        void ChannelBase.Close() { CloseDevice(); }
+
+        void ChannelBase.Send(byte[] frame) { WriteBlock(frame); }
+
+        byte[] ChannelBase.Receive(int timeoutMs) {
+            ApplyTimeouts(timeoutMs);
+            byte[] reply = ReadBlock(ReplySize);
+            if (reply == null) {
+                throw new NoDataException();
+            }
+            return reply;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(MethodImplOptions.NoInlining)]

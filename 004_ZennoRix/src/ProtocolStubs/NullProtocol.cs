@@ -12,17 +12,17 @@ namespace ProtocolStubs
 			return null;
 		}
 
-		public byte[] GetEraseCommand(DevDescr o)
+		public byte[] BuildWriteFrame(DevDescr o)
 		{
 			return null;
 		}
 
-		public byte[] GetStatusCommand(DevDescr o)
+		public byte[] BuildStatusFrame(DevDescr o)
 		{
 			return null;
 		}
 
-		public byte[] BuildPacket(DevDescr o, byte[] u, uint v, int w, bool x)
+		public byte[] BuildPayloadFrame(DevDescr o, byte[] u, uint v, int w, bool x)
 		{
 			return null;
 		}

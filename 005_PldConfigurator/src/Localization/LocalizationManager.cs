@@ -44,6 +44,39 @@ namespace PldConfigurator.Localization
             this.CurrentDictionary = this.CreateDefaultDictionary();
         }
 
+        /// <summary>
+        /// Merges the language dictionaries of the given culture into the application resources
+        /// (the default culture's when one fails), then gathers them into CurrentDictionary. Runs
+        /// once at start-up, before anything reads CurrentDictionary.
+        /// </summary>
+        public void InitializeLocalization(CultureInfo culture)
+        {
+            foreach (String language in Languages)
+            {
+                try
+                {
+                    Application.Current.Resources.MergedDictionaries.Add(
+                        new ResourceDictionary { Source = new Uri(String.Format(language, culture.TwoLetterISOLanguageName)) });
+                }
+                catch (Exception)
+                {
+                    Console.WriteLine(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(10448));
+                    try
+                    {
+                        Application.Current.Resources.MergedDictionaries.Add(
+                            new ResourceDictionary { Source = new Uri(String.Format(language, DefaultCulture.TwoLetterISOLanguageName)) });
+                    }
+                    catch (Exception)
+                    {
+                        // The addresses are built from hidden strings; without them the program
+                        // runs on with the texts it has.
+                    }
+                }
+            }
+            this.CurrentCulture = culture;
+            this.CurrentDictionary = this.CreateDefaultDictionary();
+        }
+
         internal void ChangeLanguage(CultureInfo culture)
         {
             // Choosing the current culture again does nothing, so no dictionaries are reloaded.

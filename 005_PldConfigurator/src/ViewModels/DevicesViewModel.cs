@@ -328,14 +328,14 @@ namespace PldConfigurator.ViewModels
 			if (device == null) return;
 			if (!_availableDevicesCollection.Contains(device)) return;
 
-			// If a connected device is lost, it is marked disconnected and a request is raised
-			// with the Connect type rather than Disconnect.
+			// If a connected device is lost, it is marked disconnected and a Disconnect request is
+			// raised.
 			if (device.IsConnected)
 			{
 				device.IsConnected = false;
 
 				PldExceptionHandler.LogMessage("Отказ связи с устройством", PldExceptionHandler.Level.Debug, LogSource);
-				var deviceState = new DeviceState(device, UiActionRequestType.Connect, StateUpdatedEventHandler);
+				var deviceState = new DeviceState(device, UiActionRequestType.Disconnect, StateUpdatedEventHandler);
 				ExtensionMethods.Raise(UiActionRequest, this, new TEventArgs<DeviceState>(deviceState));
 			}
 

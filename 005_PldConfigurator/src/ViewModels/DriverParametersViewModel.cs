@@ -21,7 +21,6 @@ using PldConfigurator.Core.Abstract;
 using PldConfigurator.Core.Config;
 using PldConfigurator.Core.Constants;
 using PldConfigurator.Core.Core;
-using PldConfigurator.Core.Extensions;
 using PldConfigurator.Localization;
 using PldConfigurator.Shared.Constants;
 using PldConfigurator.Shared.Enums;
@@ -35,6 +34,24 @@ namespace PldConfigurator.ViewModels
     public class DriverParametersViewModel : ViewModelBase, IControlActionEventPublisher, IControlUpdatedEventSubscriber
     {
         public event EventHandler<TEventArgs<ControlAction>> ControlActionDone;
+
+        public DriverParametersViewModel()
+        {
+            ControlsUpdatedEventHandler = OnControlsUpdated;
+            _importParametersCommand = new RelayCommand(importParameters);
+            _exportParametersCommand = new RelayCommand(exportParameters);
+            // The first call builds the variable dictionary and its three views.
+            OnOnlineStateChanged();
+            InitMemoryBanks();
+        }
+
+        /// <summary>
+        /// Drops the variables of a device that went away (OnOnlineStateChanged on a built list).
+        /// </summary>
+        internal void ReloadCommand()
+        {
+            OnOnlineStateChanged();
+        }
 
         public EventHandler<TEventArgs<HashSet<DriverVariableKey>>> ControlsUpdatedEventHandler { get; private set; }
 
@@ -122,6 +139,14 @@ namespace PldConfigurator.ViewModels
             {
                 _isDriverOnline = value;
                 RaisePropertyChanged(() => IsDriverOnline);
+                // A new connection starts from an empty variable list.
+                if (value)
+                {
+                    OnOnlineStateChanged();
+                }
+                // These commands do not requery on their own.
+                ((RelayCommand<object>)SaveToMemoryBankCommand).RaiseCanExecuteChanged();
+                ((RelayCommand<object>)LoadFromMemoryBankCommand).RaiseCanExecuteChanged();
             }
         }
 

@@ -28,7 +28,7 @@ namespace PldConfigurator.ViewModels
         /// <summary>
         /// Element that had the focus when the main window got deactivated.
         /// </summary>
-        private System.Windows.Input.IInputElement lastFocusedElement;
+        private System.Windows.IInputElement lastFocusedElement;
 
         /// <summary>
         /// view model reference of device page.

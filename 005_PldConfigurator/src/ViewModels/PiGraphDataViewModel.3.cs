@@ -9,13 +9,11 @@ using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Ioc;
 using PldConfigurator.Core.Abstract;
 using PldConfigurator.Localization;
-using PldConfigurator.Shared.Architecture;
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Extensions;
 using PldConfigurator.Shared.Logging;
 using PldConfigurator.Shared.Models;
 using PldConfigurator.Core;
-using Devices;
 using GalaSoft.MvvmLight.Messaging;
 
 using OxyPlot;
@@ -207,23 +205,15 @@ namespace PldConfigurator.ViewModels
         /// <param name="graphDataType"></param>
         private void ResetAllAxis(PLDGraphDataType graphDataType)
         {
-            // This shows a dialog first, so the reset happens only after the dialog call returns.
-            string.Format("Reset all axes: {0}", graphDataType.ToString("G")).ShowDialog(
-                            PldExceptionHandler.Level.Info,
-                            "Ok");
-
             // HasFlag with a combined mask is true only when every listed flag is set. For
             // example, PI_I_Ref | PI_I_Fbk alone does not match this test.
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Ref | PLDGraphDataType.PI_I_Fbk | PLDGraphDataType.PI_I_Out))
             {
                 OxyPlotPI_I_Model.ResetAllAxes();
-                if (NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
-                {
-                    return;
-                }
-                // Passing false redraws with the new axis ranges without re-reading the series
-                // data.
-                OxyPlotPI_I_Model.InvalidatePlot(false);
+                // While the timer runs it redraws; otherwise passing false redraws with the new
+                // axis ranges without re-reading the series data.
+                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                    OxyPlotPI_I_Model.InvalidatePlot(false);
             }
 
             // The M, speed and position checks leave out the Ref flag, so only Fbk and Out must
@@ -231,31 +221,22 @@ namespace PldConfigurator.ViewModels
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk | PLDGraphDataType.PI_M_Out))
             {
                 OxyPlotPI_M_Model.ResetAllAxes();
-                if (NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
-                {
-                    return;
-                }
-                OxyPlotPI_M_Model.InvalidatePlot(false);
+                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                    OxyPlotPI_M_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk | PLDGraphDataType.PI_SPEED_Out))
             {
                 OxyPlotPI_S_Model.ResetAllAxes();
-                if (NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
-                {
-                    return;
-                }
-                OxyPlotPI_S_Model.InvalidatePlot(false);
+                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                    OxyPlotPI_S_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk | PLDGraphDataType.PI_POS_Out))
             {
                 OxyPlotPI_Pos_Model.ResetAllAxes();
-                if (NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
-                {
-                    return;
-                }
-                OxyPlotPI_Pos_Model.InvalidatePlot(false);
+                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                    OxyPlotPI_Pos_Model.InvalidatePlot(false);
             }
         }
         #endregion

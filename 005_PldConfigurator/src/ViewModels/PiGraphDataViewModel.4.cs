@@ -4,9 +4,7 @@ using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight;
 using OxyPlot;
 using PldConfigurator.Core.Abstract;
-using PldConfigurator.Core.Logic;
 using PldConfigurator.Shared.Common;
-using Devices;
 using System.Windows;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -180,7 +178,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -190,7 +187,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -200,7 +196,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });
@@ -373,7 +368,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -383,7 +377,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -393,7 +386,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
                 ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });

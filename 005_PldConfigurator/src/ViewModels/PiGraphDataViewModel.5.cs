@@ -48,18 +48,18 @@ namespace PldConfigurator.ViewModels
 
             // Read before the count so the value stored is the same whether the point is appended
             // or written over the last slot.
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.RadialPosition);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             // When the series already holds the maximum number of points, no new X is computed and
             // the shift path runs directly.
             if (pointCount < GetMaxPointCount())
             {
-                // X advances by the current HalfAmplitude reading, so the point spacing follows
-                // that value each tick. For example, a last X of 4 and a HalfAmplitude of 0.5 give
+                // X advances by PlotTimeBase, one step per sample. For example, a last X of 4 and a
+                // step of 0.5 give
                 // 4.5. The first point of an empty series starts at 0.
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 // The comparison is strict, so a point whose X equals AbsoluteMaximum is never
                 // added. It falls through to the shift path instead.
@@ -86,13 +86,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Counterweight);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {
@@ -113,13 +113,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.UpFlow);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {
@@ -142,13 +142,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.A033);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {
@@ -169,13 +169,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Pressure);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {
@@ -196,13 +196,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.Temperature);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {
@@ -227,13 +227,13 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.DipsonutPressure);
+            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
             {
                 xValue = lineSeries.Points.Any()
-                    ? lineSeries.Points[pointCount - 1].X + BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.HalfAmplitude)
+                    ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;
                 if (xValue < lineSeries.XAxis.AbsoluteMaximum)
                 {

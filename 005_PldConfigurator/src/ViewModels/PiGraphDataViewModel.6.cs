@@ -31,7 +31,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_OUTPUT);
+            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Fbk);
             int count = series.Points.Count;
             double x;
 
@@ -39,10 +39,10 @@ namespace PldConfigurator.ViewModels
             // straight to the last-point rewrite.
             if (count < ih())
             {
-                // The first point sits at x = 0. Each later point is one TIMING_RESOLUTION after
+                // The first point sits at x = 0. Each later point is one PlotTimeBase after
                 // the last, e.g. last X 2.5 with resolution 0.1 gives 2.6.
                 x = series.Points.Any()
-                        ? series.Points[count - 1].X + this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.TIMING_RESOLUTION)
+                        ? series.Points[count - 1].X + PlotTimeBase
                         : 0d;
 
                 // The comparison is strict, so a point that would land exactly on AbsoluteMaximum
@@ -73,14 +73,14 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SETPOINT);
+            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Out);
             int count = series.Points.Count;
             double x;
 
             if (count < ih())
             {
                 x = series.Points.Any()
-                        ? series.Points[count - 1].X + this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.TIMING_RESOLUTION)
+                        ? series.Points[count - 1].X + PlotTimeBase
                         : 0d;
 
                 if (x < series.XAxis.AbsoluteMaximum)
@@ -104,14 +104,14 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_ERROR);
+            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Ref);
             int count = series.Points.Count;
             double x;
 
             if (count < ih())
             {
                 x = series.Points.Any()
-                        ? series.Points[count - 1].X + this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.TIMING_RESOLUTION)
+                        ? series.Points[count - 1].X + PlotTimeBase
                         : 0d;
 
                 if (x < series.XAxis.AbsoluteMaximum)
@@ -135,14 +135,14 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_PROPORTIONAL);
+            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Fbk);
             int count = series.Points.Count;
             double x;
 
             if (count < ih())
             {
                 x = series.Points.Any()
-                        ? series.Points[count - 1].X + this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.TIMING_RESOLUTION)
+                        ? series.Points[count - 1].X + PlotTimeBase
                         : 0d;
 
                 if (x < series.XAxis.AbsoluteMaximum)
@@ -166,14 +166,14 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_INTEGRAL);
+            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Out);
             int count = series.Points.Count;
             double x;
 
             if (count < ih())
             {
                 x = series.Points.Any()
-                        ? series.Points[count - 1].X + this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.TIMING_RESOLUTION)
+                        ? series.Points[count - 1].X + PlotTimeBase
                         : 0d;
 
                 if (x < series.XAxis.AbsoluteMaximum)

@@ -6,11 +6,8 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 
-using PldConfigurator.Core.ProgMem;
-using PldConfigurator.Shared.PropertyBinding;
 using PldConfigurator.Core.Abstract;
 
-using PldConfigurator.Core.ProgflowHandling;
 
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Helpers;
@@ -127,7 +124,7 @@ namespace PldConfigurator.ViewModels
             if (timeBase <= 0d)
                 return;
 
-            double discreteTime = RemoteDeviceConnection.GetGraphDataValue(PLDGraphDataType.PLOT_DISCRETE_TIME_IN_US);
+            double discreteTime = PlotTimeBase;
             // The limit is the sample period times the maximum axis value. It falls back to that
             // maximum whenever the product is zero or less, or larger than the maximum. So with a
             // period of 0.5 and a maximum of 1000 the limit becomes 500, while with a period of 2
@@ -137,7 +134,7 @@ namespace PldConfigurator.ViewModels
             if (newmax <= 0d || newmax > GetMaximumAxisValue())
                 newmax = GetMaximumAxisValue();
 
-            PldExceptionHandler.Handle(string.Format("Current max position higher than {0} DAC! ({1} > {0})", discreteTime, GetMaximumAxisValue(), newmax), PldExceptionHandler.Level.Debug, "");
+            PldExceptionHandler.Handle(string.Format("Current max position higher than {0} DAC! ({1} > {2})", discreteTime, GetMaximumAxisValue(), newmax), PldExceptionHandler.Level.Debug, "");
 
             // Each chart is changed under its own SyncRoot, one chart at a time. An axis is found
             // by its key, and a chart without that key is left as it is.
@@ -215,7 +212,7 @@ namespace PldConfigurator.ViewModels
             // This needs at least two points, or the index is out of range. The value returned is
             // the X of the next-to-last point plus one sample period. For example, with an X of
             // 900 and a period of 100, it returns 1000.
-            return listdp[listdp.Count - 2].X + RemoteDeviceConnection.GetGraphDataValue(PLDGraphDataType.PLOT_DISCRETE_TIME_IN_US);
+            return listdp[listdp.Count - 2].X + PlotTimeBase;
         }
 
         /// <summary>

@@ -154,6 +154,7 @@ namespace PldConfigurator.ViewModels
                 else if (pidriverVar_GraphEnable == null && actualData.OriginalName.Equals("VAR_DRV_INT_GRAPH_ENABLE"))
                 {
                     pidriverVar_GraphEnable = key;
+                    RaisePropertyChanged("BtnGraphDataEnableIsEnabled");
                 }
                 else if (pidriverVar_MoveStart == null && actualData.OriginalName.Equals("VAR_DRV_INT_MOVE_START"))
                 {
@@ -278,6 +279,8 @@ namespace PldConfigurator.ViewModels
                 RaisePropertyChanged(() => DriverInError);
                 RaisePropertyChanged(() => BtnMoveStartIsEnabled);
                 RaisePropertyChanged(() => BtnResetErrorIsEnabled);
+                RaisePropertyChanged(() => BtnGraphDataEnableIsEnabled);
+                RaisePropertyChanged(() => BtnSetImpulseIsEnabled);
                 // On entering the error state, graph output is switched off one second later on a
                 // background task, so the setter returns at once. The command is sent with
                 // whatever pidriverVar_GraphEnable holds at that moment, even if it is still null.
@@ -793,6 +796,46 @@ namespace PldConfigurator.ViewModels
             pidriverVar_MoveStart = null;
             pidriverVar_GraphData = null;
             pidriverVar_ResetError = null;
+            pidriverVar_ImpulseIn = null;
+        }
+
+        /// <summary>
+        /// Puts the PI tab back to its state before any connection (called on a disconnect).
+        /// </summary>
+        internal void ClearStates()
+        {
+            Reset();
+            impulseTimer.Stop();
+            BtnEnableDriverIsChecked = false;
+            DriverInError = false;
+            ErrDescrString = driverErrorCodes[PLDErrorCodes.NoError];
+            BtnGraphDataEnableIsChecked = false;
+            BtnSetImpulseIsChecked = false;
+            GraphData = 0;
+            RaisePropertyChanged(() => BtnMoveStartIsEnabled);
+            RaisePropertyChanged(() => BtnResetErrorIsEnabled);
+            RaisePropertyChanged(() => BtnGraphDataEnableIsEnabled);
+            RaisePropertyChanged(() => BtnSetImpulseIsEnabled);
+        }
+
+        /// <summary>
+        /// Drops the PI variables of the last device: new empty lists and views.
+        /// </summary>
+        internal void ReloadPiBlockCommand()
+        {
+            PldControlsOnUpdatedEvent();
+        }
+
+        /// <summary>
+        /// Re-reads the PI parameter and status lists through their filters.
+        /// </summary>
+        internal void RefreshParameters()
+        {
+            UtilityMethods.RunInDispatcherThread(() =>
+                {
+                    PIParametersView.Refresh();
+                    PIDriverStatusFlagsView.Refresh();
+                }, null);
         }
         #endregion from PId
         #endregion //Command actions

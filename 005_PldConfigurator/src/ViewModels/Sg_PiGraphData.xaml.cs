@@ -14,14 +14,9 @@ using OxyPlot.Wpf;
 using PldConfigurator.Shared.Logging;
 using PldConfigurator.Shared;
 using PldConfigurator.Core.Abstract;
-using PldConfigurator.Shared.ProductConfig;
 using PldConfigurator.ViewModels;
-using PldConfigurator.ViewModels.Abstract;
 
-using Galdevex.ProcessLib;
-using Galdevex.ProcessLib.Configurator;
 
-using Devices.MM.ProcessLib;
 
 using OxyPlot.Axes;
 
@@ -90,7 +85,7 @@ namespace PldConfigurator.ViewModels
             {
                 // A failed cast is logged and not rethrown, so the chart is always built, using
                 // whatever colours were converted before the failure.
-                AppContext.PldExceptionHandler.HandleException(e, PldExceptionHandler.Level.Error, "Exception while adding overlay resource dictionary to control");
+                PldExceptionHandler.LogException(e, PldExceptionHandler.Level.Error, "Exception while adding overlay resource dictionary to control");
             }
 
             // The legend is hidden, so series titles appear only where OxyPlot shows them on its
@@ -169,7 +164,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_3MilestonePoints"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_3MilestonePoints"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = foregroundColor
             };
@@ -179,7 +173,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_3SensitivityLine"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_3SensitivityLine"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pointsColour
             };
@@ -189,7 +182,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_5MilestonePoints"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_5MilestonePoints"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = sensitivityColour
             };
@@ -259,7 +251,7 @@ namespace PldConfigurator.ViewModels
             }
             catch (Exception e)
             {
-                AppContext.PldExceptionHandler.HandleException(e, PldExceptionHandler.Level.Error, "Exception while adding overlay resource dictionary to control");
+                PldExceptionHandler.LogException(e, PldExceptionHandler.Level.Error, "Exception while adding overlay resource dictionary to control");
             }
 
             var model = new OxyPlot.PlotModel
@@ -333,7 +325,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondPoints"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondPoints"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = foregroundColor
             };
@@ -343,7 +334,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondSensitivityLine"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondSensitivityLine"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = pointsColour
             };
@@ -353,7 +343,6 @@ namespace PldConfigurator.ViewModels
                 StrokeThickness = 2,
                 Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondMilestonePoints"] as string,
                 ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondMilestonePoints"] as string,
-                Smooth = false,
                 CanTrackerInterpolatePoints = false,
                 Color = sensitivityColour
             };

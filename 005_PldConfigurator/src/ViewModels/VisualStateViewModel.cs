@@ -13,6 +13,12 @@ namespace PldConfigurator.ViewModels
     /// </summary>
     public class VisualStateViewModel : ViewModelBase
     {
+        public VisualStateViewModel()
+        {
+            // Before any view binds, so FontSize and MarginSize start from the constants.
+            AlterPropertyValues();
+        }
+
         private ICommand _handleBackgroundMouseDownCommand;
 
         public ICommand HandleBackgroundMouseDownCommand

@@ -1,5 +1,4 @@
 using PldConfigurator.Shared.Models;
-using PldConfigurator.Shared.Models.Devices;
 using PldConfigurator.Shared.Enums;
 using System;
 using System.Collections.Generic;

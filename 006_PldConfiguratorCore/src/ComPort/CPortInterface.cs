@@ -567,7 +567,8 @@ namespace PldConfigurator.Core.ComPort
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static int EndRead(object d, object o)
         {
-            return ((Stream) d).EndRead((IAsyncResult) o);
+            // A read that times out ends with 0 bytes, as on Windows; Mono's serial stream throws.
+            try { return ((Stream) d).EndRead((IAsyncResult) o); } catch (TimeoutException) { return 0; }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,7 +6,7 @@ namespace PldConfigurator.Core.Constants
     using PldConfigurator.Shared.Enums;
     using PldConfigurator.Shared.Models;
 
-    public static class PldConstants
+    public static partial class PldConstants
     {
         /// <summary>
         /// Every access builds a new dictionary, so a caller may edit the result without changing

@@ -147,7 +147,7 @@ namespace PldConfigurator.Core.Core
                 _connectedDevices = new List<Device>();
                 _lostDevices = new List<Device>();
 
-                _controls = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<PldControls>();
+                _controls = CommonServiceLocator.ServiceLocator.Current.GetInstance<PldControls>();
 
                 // The handlers are exposed as properties only after Start, so before that
                 // ControlActionEventHandler and UiRequestEventHandler are null and registering a
@@ -522,6 +522,11 @@ namespace PldConfigurator.Core.Core
         private PldMainCore()
         {
         }
+
+        /// <summary>
+        /// The driver configuration the view models read; never null.
+        /// </summary>
+        public Config.DriverConfig DriverConfig { get; } = new Config.DriverConfig();
         
         private bool _started;
 

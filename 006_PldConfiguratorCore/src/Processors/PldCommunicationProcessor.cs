@@ -15,7 +15,7 @@ using ZennoRix.Tools;
 
 namespace PldConfigurator.Core.Processors
 {
-    class PldCommunicationProcessor : LoggedModel
+    partial class PldCommunicationProcessor : LoggedModel
     {
         private static readonly byte[] CommandPackageHeader = PldConstants.GetCommandPackageHeader;
         private static readonly int PositionOfPackageLength = PldPackageContentConstants.PositionOfPackageLength;
@@ -102,6 +102,8 @@ namespace PldConfigurator.Core.Processors
                 { PLDCommands.CMD_GET_ALL_VAR_VALUES, PldConstants.CommandGetAllVarValues },
                 { PLDCommands.CMD_GET_ALL_VAR_INT_VALUES, PldConstants.CommandGetAllVarIntValues },
                 { PLDCommands.CMD_STREAM_DATA, PldConstants.CommandStreamData },
+                { PLDCommands.CMD_GET_VAR_INT_NAME, PldConstants.CommandGetVarIntName },
+                { PLDCommands.CMD_BOOTLOADER, PldConstants.CommandBootloader },
             };
         }
 
@@ -203,11 +205,9 @@ namespace PldConfigurator.Core.Processors
             cmd.Add((byte)command);
             cmd.Add((byte)param1);
 
-            // Converts the value to fixed point by multiplying by 2^param3 and truncating toward
-            // zero. For example, 2.5 with param3 = 8 gives 640. The cast goes through float, so
-            // only about 24 bits of precision survive. A negative value is converted into an
-            // unsigned number, and how that behaves depends on the runtime.
-            value = (uint)((float)(param2 * Math.Pow(2, param3)));
+            // Converts the value to fixed point by multiplying by 2^param3 and rounding. For
+            // example, 2.5 with param3 = 8 gives 640. A negative value keeps its two's complement.
+            value = unchecked((uint)(int)Math.Round(param2 * Math.Pow(2, param3)));
 
             param2Bytes = new byte[4];
             // The 32-bit value is sent big-endian, most significant byte first.
@@ -581,9 +581,9 @@ namespace PldConfigurator.Core.Processors
             var d = new DriverData(UpdatedData.DriverVariables);
 
             byte id = package[PositionOfData];
-            // Integer variables arrive as an unsigned 16-bit big-endian value. Bytes 0xFF 0xFF
-            // give 65535, not -1.
-            ushort value = (ushort)(package[PositionOfData + 1] << 8 | package[PositionOfData + 2]);
+            // Integer variables arrive as a signed 16-bit big-endian value, as in the poll. Bytes
+            // 0xFF 0xFF give -1.
+            short value = (short)(package[PositionOfData + 1] << 8 | package[PositionOfData + 2]);
 
             if (id == 14)
             {
@@ -631,8 +631,8 @@ namespace PldConfigurator.Core.Processors
             var d = new DriverData(UpdatedData.DriverVariables);
 
             byte id = package[PositionOfData];
-            // Same unsigned 16-bit layout as the GET_VAR_INT reply.
-            ushort value = (ushort)(package[PositionOfData + 1] << 8 | package[PositionOfData + 2]);
+            // Same signed 16-bit layout as the GET_VAR_INT reply.
+            short value = (short)(package[PositionOfData + 1] << 8 | package[PositionOfData + 2]);
 
             d.DriverVariables.Add(
                 new DriverVariableKey(DriverVariableType.CurrentInteger, id),
@@ -883,8 +883,8 @@ namespace PldConfigurator.Core.Processors
             // numbers, then a read-only flag. As with the other list, ids are implied by position.
             while (index < package.Length - CommandOverhead)
             {
-                // The cast to short keeps the sign, so 0xFF 0xFE gives -2. This differs from the
-                // single GET_VAR_INT reply, which is read unsigned.
+                // The cast to short keeps the sign, so 0xFF 0xFE gives -2, as in the single
+                // GET_VAR_INT reply.
                 minValue = (short)(package[index] << 8 | package[index + 1]);
                 index += 2;
                 maxValue = (short)(package[index] << 8 | package[index + 1]);

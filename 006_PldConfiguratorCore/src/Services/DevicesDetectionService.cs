@@ -147,9 +147,9 @@ namespace PldConfigurator.Core.Services {
 						return;
 					}
 
-					// Handlers are raised asynchronously and are not awaited, so they may still
-					// run after the round ends and after DiscoveryCycleCompleted.
-					this.DeviceDetected.RaiseAsync(this, new TEventArgs<DevDescr>(dev), null, null);
+					// Handlers run synchronously on the probing thread, so every report of a round
+					// arrives before its DiscoveryCycleCompleted.
+					this.DeviceDetected.Raise(this, new TEventArgs<DevDescr>(dev));
 
 				});
 

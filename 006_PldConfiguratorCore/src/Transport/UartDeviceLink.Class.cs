@@ -14,7 +14,7 @@ namespace PldConfigurator.Core.Transport
   /// Serial link that frames replies as a 4-byte header followed by a body that ends at a
   /// terminator; complete frames go to the session set by StartReceiving.
   /// </summary>
-  internal class UartDeviceLink : Links.IDeviceLink
+  internal partial class UartDeviceLink : Links.IDeviceLink
   {
     private static readonly byte[] Terminator;
     private static readonly byte[] LongTerminator;
@@ -214,7 +214,8 @@ namespace PldConfigurator.Core.Transport
           {
             int count = 0;
             int offset = 0;
-            count = serialPort.BaseStream.EndRead(d);
+            // A read that times out ends with 0 bytes, as on Windows; Mono's serial stream throws.
+            try { count = serialPort.BaseStream.EndRead(d); } catch (TimeoutException) { count = 0; }
             while (count > 0)
             {
               if (state.CurrentStage == Receiving.ReceiveState.Stage.Header)
@@ -327,7 +328,7 @@ namespace PldConfigurator.Core.Transport
                     // same session object.
                     lock (receiver)
                     {
-                      this.session.HandleData(frame, DeviceDataFormat.Binary);
+                      this.session.HandleData(frame, DeviceDataFormat.Text);
                     }
                   }
                   // Reset for the next frame; leftover bytes in this read are parsed as a new

@@ -61,6 +61,17 @@ namespace PldConfigurator.Shared.Annotations
     IS_NULL = 2,
     IS_NOT_NULL = 3,
   }
+
+  /// <summary>
+  /// Marks a method that raises PropertyChanged for the property named by its argument.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method)]
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+  {
+    public NotifyPropertyChangedInvocatorAttribute() { }
+    public NotifyPropertyChangedInvocatorAttribute(string parameterName) { ParameterName = parameterName; }
+    public string ParameterName { get; private set; }
+  }
 }
 namespace PldConfigurator.Shared.Enums
 {
@@ -107,7 +118,7 @@ namespace PldConfigurator.Shared.Enums
 	///     List of the Pld device data types.
 	/// </summary>
 	[Flags]
-	public enum PLDGraphDataType : int
+	public enum PLDGraphDataType : ushort
 	{
 		PI_I_Ref	= 0x0001,
 		PI_I_Fbk	= 0x0002,
@@ -132,12 +143,6 @@ namespace PldConfigurator.Shared.Enums
 		DATA_POSITION_C = PI_POS_Ref, DATA_DISTANCE = PI_POS_Fbk, DATA_POSITION_T_VQ = PI_POS_Out,
 		DATA_TORQUE_T = PI_M_Ref, DATA_TORQUE = PI_M_Fbk, DATA_POSITION_T_X_VQ = PI_M_Out,
 		DATA_VELOCITY_T = PI_SPEED_Ref, DATA_VELOCITY = PI_SPEED_Fbk, DATA_POSITION_X_V_VQ = PI_SPEED_Out,
-
-		// Chart keys the device never streams (above the 16-bit wire mask): they always read 0.
-		PI_OUTPUT = 1 << 16, PI_SETPOINT = 1 << 17, PI_ERROR = 1 << 18, PI_PROPORTIONAL = 1 << 19,
-		PI_INTEGRAL = 1 << 20, TIMING_RESOLUTION = 1 << 21, PLOT_DISCRETE_TIME_IN_US = 1 << 22,
-		HalfAmplitude = 1 << 23, RadialPosition = 1 << 24, Counterweight = 1 << 25, UpFlow = 1 << 26,
-		A033 = 1 << 27, Pressure = 1 << 28, Temperature = 1 << 29, DipsonutPressure = 1 << 30,
     }
 	/// <summary>
 	///     List of errors returned by the Pld device.

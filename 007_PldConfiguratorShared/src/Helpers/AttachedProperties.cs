@@ -14,9 +14,9 @@ namespace PldConfigurator.Shared.Helpers
             DependencyProperty.RegisterAttached("DefaultFocusedElement", typeof(object), typeof(AttachedProperties),
                 new FrameworkPropertyMetadata(null, DefaultFocusedElementChanged));
 
-        public static bool GetDefaultFocusedElement(DependencyObject obj)
+        public static object GetDefaultFocusedElement(DependencyObject obj)
         {
-            return (bool)obj.GetValue(DefaultFocusedElementProperty);
+            return obj.GetValue(DefaultFocusedElementProperty);
         }
 
         public static void SetDefaultFocusedElement(DependencyObject obj, object value)
@@ -44,9 +44,9 @@ namespace PldConfigurator.Shared.Helpers
                 new FrameworkPropertyMetadata(null, FocusedElementOnEnterChanged));
 
 
-        public static bool GetFocusedElementOnEnter(DependencyObject obj)
+        public static object GetFocusedElementOnEnter(DependencyObject obj)
         {
-            return (bool)obj.GetValue(FocusedElementOnEnterProperty);
+            return obj.GetValue(FocusedElementOnEnterProperty);
         }
 
         public static void SetFocusedElementOnEnter(DependencyObject obj, object value)

@@ -18,7 +18,7 @@ namespace PldConfigurator.Shared.Helpers
         private readonly ReaderWriterLockSlim _lockObject = new ReaderWriterLockSlim();
 
         // HashSet such that majority of the time Add and Contains methods actually result in O(1)
-        private readonly HashSet<T> _hashSet;
+        private readonly HashSet<T> _hashSet = new HashSet<T>();
 
         #endregion
 

@@ -59,7 +59,7 @@ namespace PldConfigurator.Shared.Logging
                 config.AddTarget("asyncFile", asyncWrapper);
                 // Only events at Debug or above from any logger reach the file, so Level.Trace
                 // messages are dropped.
-                LoggingRule rule = new LoggingRule("*", _logLevel, fileTarget);
+                LoggingRule rule = new LoggingRule("*", _logLevel, asyncWrapper);
                 config.LoggingRules.Add(rule);
                 // This replaces any configuration already set on LogManager for the whole process.
                 LogManager.Configuration = config;
@@ -124,6 +124,16 @@ namespace PldConfigurator.Shared.Logging
             }
             _logger.Log(logLevel, message);
         }
+
+        /// <summary>
+        /// Same as LogException.
+        /// </summary>
+        public static void New(Exception ex, Level level, string label = "") => LogException(ex, level, label);
+
+        /// <summary>
+        /// Same as LogMessage.
+        /// </summary>
+        public static void Handle(string message, Level level, string label = "") => LogMessage(message, level, label);
         #endregion
         #region Private Common Methods
         /// <summary>

@@ -207,7 +207,7 @@ namespace PldConfigurator.Shared.Models
             // The result depends on both connectionType and isBinaryProto, but only the
             // ConnectionType setter raises DisplayConnectionType. A change to IsBinaryProto alone
             // leaves bound views of this text stale.
-            get { return String.Concat(connectionType, (isBinaryProto ? "Binary" : "Ascii"), " ", ConnectionPortName); }
+            get { return String.Concat(connectionType, " ", (isBinaryProto ? "Binary" : "Ascii"), " ", ConnectionPortName); }
         }
 
         public bool IsBootloaderMode

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Helpers;
-using PldConfigurator.Shared.Protocol;
 
 namespace PldConfigurator.Shared.Models
 {

@@ -3,8 +3,9 @@ using ZennoRix.Communication;
 
 namespace ZennoRix.Flashers {
 	/// <summary>
-	/// Exception type with no members of its own.
+	/// Exception type whose only member is the message constructor.
 	/// </summary>
 	public class EFTDIException : Exception {
+		public EFTDIException(string message) : base(message) { }
 	}
 } // namespace ZennoRix.Flashers

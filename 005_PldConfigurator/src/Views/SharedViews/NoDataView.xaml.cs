@@ -12,37 +12,17 @@ namespace PldConfigurator.Views.SharedViews {
     /// Interaction logic for NoDataView.xaml
     /// </summary>
     public partial class NoDataView : UserControl, IComponentConnector {
-        internal Grid NoDataViewBackground;
-        private bool _contentLoaded;
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NoDataView() {
             PrepareComponent(this);
             InitializeComponent();
         }
-        
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [DebuggerNonUserCode()]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            Uri resourceLocater = new Uri("/PldConfigurator;component/views/sharedviews/nodataview.xaml", System.UriKind.Relative);
-            LoadComponentFrom(this, resourceLocater);
-        }
-        
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [DebuggerNonUserCode()]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        void IComponentConnector.Connect(int connectionId, object target) {
-            if (connectionId == 1) {
-                NoDataViewBackground = ((Grid)(target));
-                return;
-            }
-            _contentLoaded = true;
+
+        /// <summary>
+        /// Obfuscator hook with no behaviour.
+        /// </summary>
+        internal static void PrepareComponent(object component) {
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
