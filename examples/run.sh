@@ -19,7 +19,7 @@ export LD_PRELOAD="$PWD/stubs/ptyserial/ptyserial.so"
 out=$(mktemp)
 mono stubs/PldDevice/bin/Debug/PldDevice.exe PLD545_G4 A1B2C3 3.0.1 Bootloader >"$out" &
 drive=$!
-trap 'kill $drive; rm -f "$out"' EXIT
+trap 'kill $drive; rm -f "$(cat "$out")" "$out"' EXIT
 for _ in $(seq 50); do [ -s "$out" ] && break; sleep 0.2; done
 echo "Stand-in drive on $(cat "$out")"
 xvfb-run -a mono examples/bin/Debug/FlashExample.exe "$@"
