@@ -24,9 +24,10 @@ public class FlashTests
     }
 
     // Flashes through FlasherFactory and returns every completion raised (a second one would show too).
-    static List<Tuple<bool, string>> Flash(StandInDevice dev, byte[] image, FlasherProgress progress = null)
+    static List<Tuple<bool, string>> Flash(StandInDevice dev, byte[] image, FlasherProgress progress = null, Action found = null)
     {
         IFlasher flasher = new FlasherFactory().CreateFlasher(Uart(dev));
+        found?.Invoke();
         var completions = new List<Tuple<bool, string>>();
         var finished = new ManualResetEventSlim();
         flasher.OnCompeleted += (d, ok, error) => { lock (completions) completions.Add(Tuple.Create(ok, error)); finished.Set(); };
@@ -61,6 +62,13 @@ public class FlashTests
             var completions = Flash(dev, new byte[100], (total, l) => dev.Mode = StandInDevice.DeviceMode.Drive);
             Assert.False(Assert.Single(completions).Item1);
         }
+    }
+
+    [Fact]
+    public void Program_DeviceSilentFromTheWriteCommand_EndsInOneFailure()
+    {
+        using (var dev = Bootloader())
+            Assert.False(Assert.Single(Flash(dev, new byte[100], found: () => dev.Mode = StandInDevice.DeviceMode.Drive)).Item1);
     }
 
     [Fact]

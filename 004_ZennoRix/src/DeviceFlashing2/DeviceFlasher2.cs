@@ -51,8 +51,6 @@ namespace DeviceFlashing2
                 err = SendWriteCommand();
                 if (err != FlashStatus.FlashStatus.NONE)
                 {
-                    // Message and status come from SendWriteCommand, so a failure there can reach
-                    // OnCompeleted twice.
                     FlasherCompleted_Delegat(err, "Transport failed");
                     return false;
                 }
@@ -130,10 +128,9 @@ namespace DeviceFlashing2
                 {
                     err = SendFrame(this.link.BuildWriteFrame(this.device), ref offset);
                 }
-                catch (Exception ex2)
+                catch (Exception)
                 {
                     err = FlashStatus.FlashStatus.EXCEPTION;
-                    FlasherCompleted_Delegat(err, ex2.Message);
                     return err;
                 }
             }
