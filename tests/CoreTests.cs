@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Resources;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
@@ -74,19 +72,14 @@ public class CoreTests : IDisposable
         return condition();
     }
 
-    [DllImport("libc")] static extern int readlink(string path, byte[] buf, IntPtr size);
-
     // Connecting restarts discovery, whose probes would share the connected port (a serial port is
     // not exclusive here as on Windows): the jobs after discovery use the pty by its own name, which
     // discovery does not list, and stop discovery again.
     static string PortOf(StandInDevice dev)
     {
-        var name = new byte[256];
-        int n = readlink(dev.PortName, name, (IntPtr)name.Length);
-        if (n <= 0)
-            return dev.PortName;
-        File.Delete(dev.PortName);
-        return Encoding.ASCII.GetString(name, 0, n);
+        if (dev.PortName != dev.PtyName)
+            File.Delete(dev.PortName);
+        return dev.PtyName;
     }
 
     static Device DeviceOf(StandInDevice dev, bool binary, string port) =>

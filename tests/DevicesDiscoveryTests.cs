@@ -1,4 +1,3 @@
-using System.Linq;
 using PldDevice;
 using Xunit;
 using ZennoRix.Devices;

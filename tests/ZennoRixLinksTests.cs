@@ -22,10 +22,9 @@ public class ZennoRixLinksTests
 
     static ZennoRixLinksTests()
     {
-        // Mono looks for FTD2XX.dll beside each assembly that imports it, wherever the runner copied them.
-        foreach (Type user in new[] { typeof(CommFTDI), typeof(FlasherFactory) })
-            File.Copy(Path.Combine(Environment.GetEnvironmentVariable("ZENNORIX_STUBS"), "ftd2xx", "ftd2xx.so"),
-                Path.Combine(Path.GetDirectoryName(user.Assembly.Location), "FTD2XX.dll"), true);
+        // Mono looks for FTD2XX.dll beside the assembly that imports it (CommFTDI's), wherever the runner copied it.
+        File.Copy(Path.Combine(Environment.GetEnvironmentVariable("ZENNORIX_STUBS"), "ftd2xx", "ftd2xx.so"),
+            Path.Combine(Path.GetDirectoryName(typeof(CommFTDI).Assembly.Location), "FTD2XX.dll"), true);
     }
 
     private static StandInDevice Bootloader(DevTypes type, uint version)

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
 
-// The stand-in drive and the tests read the frame constants of DiscoveryUART from here.
+// The stand-in drive reads the frame constants of DiscoveryUART from here.
 [assembly: InternalsVisibleTo("PldDevice")]
-[assembly: InternalsVisibleTo("PldConfigurator.Tests")]

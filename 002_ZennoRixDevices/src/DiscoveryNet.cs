@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -31,7 +30,7 @@ namespace ZennoRix.Devices
 				{
 					comm.set_read_timeout(500);
 					comm.set_write_timeout(500);
-					byte[] answer = comm.send_and_read(DiscoveryUART.InfoRequestFrame());
+					byte[] answer = comm.send_and_read(DiscoveryUART.ProbeFrame(DiscoveryUART.InfoRequestCommands[0]));
 					if (answer.Length < 12)
 						continue;
 					var descr = new USBDevDescr((DevTypes)answer[3], new FlashVer(Convertor.ToUInt32(answer, 8)), Convertor.ToUInt32(answer, 0), true, vid, pid);
@@ -68,7 +67,7 @@ namespace ZennoRix.Devices
 				using (var socket = new UdpClient(new IPEndPoint(local, 0)))
 				{
 					socket.EnableBroadcast = true;
-					byte[] probe = DiscoveryUART.InfoRequestFrame();
+					byte[] probe = DiscoveryUART.ProbeFrame(DiscoveryUART.InfoRequestCommands[0]);
 					socket.Send(probe, probe.Length, new IPEndPoint(IPAddress.Broadcast, 5002));
 					socket.Client.ReceiveTimeout = 300;
 					try

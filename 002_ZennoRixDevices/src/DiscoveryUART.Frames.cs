@@ -28,10 +28,10 @@ namespace ZennoRix.Devices
 			ValueOffset = ParameterOffset + ParameterFieldSize;
 		}
 
-		/// <summary>The eight-byte frame probe of Search with the info request, as USB and UDP discovery send it.</summary>
-		internal static byte[] InfoRequestFrame()
+		/// <summary>The eight-byte frame probe of Search, the command in byte 3; USB and UDP discovery send it too.</summary>
+		internal static byte[] ProbeFrame(byte command)
 		{
-			return new byte[] { 1, 0, 0, InfoRequestCommands[0], 8, 0, 0, 0 };
+			return new byte[] { 1, 0, 0, command, 8, 0, 0, 0 };
 		}
 	}
 }

@@ -116,7 +116,7 @@ namespace ZennoRix.Devices
 				}
 				// Every frame is eight bytes with the command in byte 3. The other bytes are
 				// fixed, and only the fourth takes a value from the commands array.
-				WriteToPort(serialPort, new byte[] { 1, 0, 0, commands[i], 8, 0, 0, 0 }, out err);
+				WriteToPort(serialPort, ProbeFrame(commands[i]), out err);
 				if (err != RequestError.Ok)
 				{
 					ClosePort(serialPort);

@@ -1,5 +1,3 @@
-using System;
-
 namespace ZennoRix.Tools
 {
     // Table-driven CRC calculator. CRC_CCITT: width 16, polynomial 0x1021, initial 0xFFFF, not reflected,
@@ -8,6 +6,8 @@ namespace ZennoRix.Tools
     public class CRCTool
     {
         public enum CRCCode { CRC_CCITT, CRC11 }
+
+        static readonly CRCTool Ccitt = new CRCTool();
 
         int order;
         ulong polynom, crcinit, crcmask;
@@ -64,14 +64,7 @@ namespace ZennoRix.Tools
 
         public ushort CalcCRCITT(byte[] p, int offset, int len)
         {
-            ushort crc = 0xFFFF;
-            for (int i = offset; i < offset + len; i++)
-            {
-                crc ^= (ushort)(p[i] << 8);
-                for (int j = 0; j < 8; j++)
-                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-            }
-            return crc;
+            return (ushort)Ccitt.crctablefast(p, offset, len);
         }
     }
 }

@@ -10,7 +10,7 @@ using LibUsbDotNet.Main;
 
 namespace LibUsbDotNet.Main
 {
-    public enum ErrorCode { None = 0, IoTimedOut = -5, IoCancelled = -6, DeviceNotFound = -2 }
+    public enum ErrorCode { None = 0, IoTimedOut = -5, IoCancelled = -6 }
     public enum ReadEndpointID : byte { Ep02 = 0x82 }
     public enum WriteEndpointID : byte { Ep02 = 0x02 }
 

@@ -1,6 +1,5 @@
 // Stand-in for the drive hardware: the bootloader frame protocol (the 8-byte frame probe of
 // DiscoveryUART.Search, and the v3 flashing frames of DeviceFlashing.DeviceFlasher2).
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZennoRix.Devices;
@@ -47,13 +46,22 @@ namespace PldDevice
         /// <summary>When set, every flashing frame is answered with FlashPhase.Fault and changes nothing.</summary>
         public bool Fault { get; set; }
 
-        private readonly CRCTool crc11 = NewCrc11();
+        private readonly CRCTool crc11 = NewCrc(CRCTool.CRCCode.CRC11);
 
-        private static CRCTool NewCrc11()
+        private static CRCTool NewCrc(CRCTool.CRCCode code)
         {
             var crc = new CRCTool();
-            crc.Init(CRCTool.CRCCode.CRC11);
+            crc.Init(code);
             return crc;
+        }
+
+        /// <summary>Writes frame[12..end) into Image at the flash address, filling a gap with 0xFF.</summary>
+        private void WriteImage(int address, byte[] frame, int end)
+        {
+            while (Image.Count < address + end - 12)
+                Image.Add(0xFF);
+            for (int i = 12; i < end; i++)
+                Image[address + i - 12] = frame[i];
         }
 
         /// <summary>
@@ -82,10 +90,7 @@ namespace PldDevice
             if (!Fault && block == BlockType.Data)
             {
                 int address = frame[8] | frame[9] << 8 | frame[10] << 16;
-                while (Image.Count < address + length - 12)
-                    Image.Add(0xFF);
-                for (int i = 12; i < length; i++)
-                    Image[address + i - 12] = frame[i];
+                WriteImage(address, frame, length);
                 value = (uint)(address + length - 12);
             }
             if (block == BlockType.Read)

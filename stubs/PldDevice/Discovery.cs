@@ -1,6 +1,5 @@
 // Stand-in for the drive hardware: the discovery requests (binary ping/info/version/enter-bootloader
 // frames of DiscoveryUART.SearchBinary, and the "vid" console of DiscoveryPLC.Search).
-using System;
 using System.Linq;
 using System.Text;
 using ZennoRix.Devices;

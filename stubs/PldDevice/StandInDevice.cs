@@ -30,6 +30,8 @@ namespace PldDevice
         public uint Version { get; set; }
         public DeviceMode Mode { get; set; }
         public string PortName { get; }
+        /// <summary>The pty itself (PortName links to it when the link could be made).</summary>
+        public string PtyName { get; }
 
         /// <summary>Bytes received and not yet consumed by a handler; handlers run under lock (Input).</summary>
         protected List<byte> Input { get; } = new List<byte>();
@@ -52,7 +54,7 @@ namespace PldDevice
             tcgetattr(slave, tio);
             cfmakeraw(tio);
             tcsetattr(slave, 0, tio);
-            PortName = slavePath;
+            PtyName = PortName = slavePath;
             // Names are not reused at once within a process, so work left running on a gone device's
             // port cannot reach the next device.
             lock (LinkLock)

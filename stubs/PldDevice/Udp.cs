@@ -16,7 +16,7 @@ namespace PldDevice
         /// <summary>Listens on 0.0.0.0:5002 until the returned socket is disposed.</summary>
         public IDisposable ListenUdp()
         {
-            udp = new UdpClient(new IPEndPoint(IPAddress.Any, 5002)) { EnableBroadcast = true };
+            udp = new UdpClient(new IPEndPoint(IPAddress.Any, 5002));
             new Thread(UdpLoop) { IsBackground = true, Name = "StandInDevice UDP" }.Start(udp);
             return udp;
         }

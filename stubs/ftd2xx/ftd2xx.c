@@ -3,7 +3,7 @@
  * device it lists is a pseudo-terminal: ZENNORIX_FTDI_PTY names the pty (the stand-in drive holds
  * the other end), ZENNORIX_FTDI_SERIAL its serial text; its id is VID 0x0403, PID 0x8960, the
  * product id CommFTDI.GetPorts keeps. Bytes written go to the pty, bytes read come from it.
- * Mono finds it for [DllImport("FTD2XX.dll")] as libFTD2XX.so next to the assemblies. */
+ * Mono finds it for [DllImport("FTD2XX.dll")] as a file named FTD2XX.dll next to the assembly. */
 #include <errno.h>
 #include <fcntl.h>
 #include <poll.h>

@@ -365,10 +365,10 @@ namespace PldConfigurator.ViewModels
 				// already reset when the connection-dependent properties are raised.
 				if (state.ConnectionState == DeviceConnectionState.Disconnected || state.ConnectionState == DeviceConnectionState.Unknown)
 				{
-					_driverParameters.ReloadCommand();
+					_driverParameters.OnOnlineStateChanged();
 					var parameters = SimpleIoc.Default.GetInstance<PiParametersViewModel>();
 					parameters.ClearStates();
-					parameters.ReloadPiBlockCommand();
+					parameters.PldControlsOnUpdatedEvent();
 				}
 
 				DeviceConnectionState = state.ConnectionState;

@@ -45,14 +45,6 @@ namespace PldConfigurator.ViewModels
             InitMemoryBanks();
         }
 
-        /// <summary>
-        /// Drops the variables of a device that went away (OnOnlineStateChanged on a built list).
-        /// </summary>
-        internal void ReloadCommand()
-        {
-            OnOnlineStateChanged();
-        }
-
         public EventHandler<TEventArgs<HashSet<DriverVariableKey>>> ControlsUpdatedEventHandler { get; private set; }
 
         private void OnControlsUpdated(object sender, TEventArgs<HashSet<DriverVariableKey>> eventArgs)

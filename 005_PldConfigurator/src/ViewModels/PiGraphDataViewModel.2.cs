@@ -178,9 +178,8 @@ namespace PldConfigurator.ViewModels
 
         public PlotModel OxyPlotPI_Pos_Model
         {
-            // The four plot models raise no change notification, so a view binds to whatever
-            // instance it reads first; replacing a model later through the private setter is not
-            // seen by existing bindings.
+            // The four plot models raise no change notification in their setters; whoever
+            // replaces a model raises it (OnBoardIDChanged).
             get
             {
                 return IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF;

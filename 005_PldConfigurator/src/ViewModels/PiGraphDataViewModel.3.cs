@@ -48,7 +48,7 @@ namespace PldConfigurator.ViewModels
             get
             {
                 return FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM 
-                    ?? (FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ChangeSerieColor));
+                    ?? (FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.UpdateGraphColor));
             }
         }
 
@@ -84,16 +84,16 @@ namespace PldConfigurator.ViewModels
             this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.AutoReset = true;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the WPF
             // dispatcher thread.
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Elapsed += UpdateTimerEventHandler;
+            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Elapsed += UpdateCurrentDataGraph;
 
-            this.GraphsUpdatedEventHandler = ClientUpdatedEventHandler;
-            this.ControlsUpdatedEventHandler = PiControlUpdatedEventHandler;
+            this.GraphsUpdatedEventHandler = OnGraphsUpdated;
+            this.ControlsUpdatedEventHandler = OnControlsUpdated;
 
             // Builds all four plot models. This must happen before the flag below is set, so the
             // models exist first.
             ReloadPlotsAndLabels();
 
-            NEBPOGLPJOLCFJGACCJAOEFKLBDNDHBCLPNN = true;
+            _pi_i_IsExpanded = true;
         }
         #endregion
 
@@ -111,17 +111,17 @@ namespace PldConfigurator.ViewModels
             // call. A value with no matching flags clears nothing.
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Ref))
             {
-                ClearBuffer_PI_I_Ref();
+                ClearPlot1Series0();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Fbk))
             {
-                ClearBuffer_PI_I_Fbk();
+                ClearPlot1Series1();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Out))
             {
-                ClearBuffer_PI_I_Out();
+                ClearPlot1Series2();
             }
 
             // While the timer is stopped, nothing else redraws the plot here, so reset the axes
@@ -134,17 +134,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Ref))
             {
-                ClearBuffer_PI_POS_Ref();
+                ClearPlot3Series0();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk))
             {
-                ClearBuffer_PI_POS_Fbk();
+                ClearPlot3Series1();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Out))
             {
-                ClearBuffer_PI_POS_Out();
+                ClearPlot3Series2();
             }
 
             if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
@@ -155,17 +155,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Ref))
             {
-                ClearBuffer_PI_SPEED_Ref();
+                ClearPlot4Series0();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk))
             {
-                ClearBuffer_PI_SPEED_Fbk();
+                ClearPlot4Series1();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Out))
             {
-                ClearBuffer_PI_SPEED_Out();
+                ClearPlot4Series2();
             }
 
             if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
@@ -176,17 +176,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Ref))
             {
-                ClearBuffer_PI_M_Ref();
+                ResetMomentRefPoints();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk))
             {
-                ClearBuffer_PI_M_Fbk();
+                ResetMomentFbkPoints();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Out))
             {
-                ClearBuffer_PI_M_Out();
+                ResetMomentOutPoints();
             }
 
             if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
@@ -273,7 +273,7 @@ namespace PldConfigurator.ViewModels
             // startup.
             try
             {
-                OxyPlotPI_I_Model = OxyPlotPIController_I_GetModel();
+                OxyPlotPI_I_Model = GetSetPointGraph();
             }
             catch (Exception exc)
             {
@@ -284,7 +284,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_M_Model = OxyPlotPIController_M_GetModel();
+                OxyPlotPI_M_Model = GetSecondSetPointGraph();
             }
             catch (Exception exc)
             {
@@ -294,7 +294,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_Pos_Model = OxyPlotPIController_Pos_GetModel();
+                OxyPlotPI_Pos_Model = BuildGraphTwoPlotModel();
             }
             catch (Exception exc)
             {
@@ -304,7 +304,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_S_Model = OxyPlotPIController_S_GetModel();
+                OxyPlotPI_S_Model = BuildGraphOnePlotModel();
             }
             catch (Exception exc)
             {

@@ -16,19 +16,19 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdateCurrentDataGraph(object sender, ElapsedEventArgs e)
         {
-            if (NEBPOGLPJOLCFJGACCJAOEFKLBDNDHBCLPNN)
+            if (_pi_i_IsExpanded)
             {
                 GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.InvalidatePlot(true);
             }
-            if (LCFBFPACBENAJBOPAGBFINHCKMFMJOBJCKMA)
+            if (_pi_pos_IsExpanded)
             {
                 IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.InvalidatePlot(true);
             }
-            if (GCEABGHAENCKEJOBIBLJNOEGJDCFLHEENDFL)
+            if (_pi_S_IsExpanded)
             {
                 KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.InvalidatePlot(true);
             }
-            if (MHKLLEENEOCMGFNMIEOEGAFLIGOPIDKHLDAB)
+            if (_pi_M_IsExpanded)
             {
                 OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.InvalidatePlot(true);
             }
@@ -56,8 +56,7 @@ namespace PldConfigurator.ViewModels
             if (pointCount < GetMaxPointCount())
             {
                 // X advances by PlotTimeBase, one step per sample. For example, a last X of 4 and a
-                // step of 0.5 give
-                // 4.5. The first point of an empty series starts at 0.
+                // step of 0.5 give 4.5. The first point of an empty series starts at 0.
                 xValue = lineSeries.Points.Any()
                     ? lineSeries.Points[pointCount - 1].X + PlotTimeBase
                     : 0d;

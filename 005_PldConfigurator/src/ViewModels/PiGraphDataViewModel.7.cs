@@ -54,43 +54,43 @@ namespace PldConfigurator.ViewModels
             switch (upd_val)
             {
                 case PLDGraphDataType.PI_POS_Ref:
-                    ((LineSeries)PosGraphModel.Series[0]).Color = OxyColor.FromRgb(PiPosRefGraphColor.R, PiPosRefGraphColor.G, PiPosRefGraphColor.B);
+                    ((LineSeries)PosGraphModel.Series[0]).Color = OxyColor.FromRgb(PI_POS_Ref_SerieColor.R, PI_POS_Ref_SerieColor.G, PI_POS_Ref_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_POS_Fbk:
-                    ((LineSeries)PosGraphModel.Series[1]).Color = OxyColor.FromRgb(PiPosFbkGraphColor.R, PiPosFbkGraphColor.G, PiPosFbkGraphColor.B);
+                    ((LineSeries)PosGraphModel.Series[1]).Color = OxyColor.FromRgb(PI_POS_Fbk_SerieColor.R, PI_POS_Fbk_SerieColor.G, PI_POS_Fbk_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_POS_Out:
-                    ((LineSeries)PosGraphModel.Series[2]).Color = OxyColor.FromRgb(PiPosOutGraphColor.R, PiPosOutGraphColor.G, PiPosOutGraphColor.B);
+                    ((LineSeries)PosGraphModel.Series[2]).Color = OxyColor.FromRgb(PI_POS_Out_SerieColor.R, PI_POS_Out_SerieColor.G, PI_POS_Out_SerieColor.B);
                     break;
 
                 case PLDGraphDataType.PI_SPEED_Ref:
-                    ((LineSeries)SpeedGraphModel.Series[0]).Color = OxyColor.FromRgb(PiSpeedRefGraphColor.R, PiSpeedRefGraphColor.G, PiSpeedRefGraphColor.B);
+                    ((LineSeries)SpeedGraphModel.Series[0]).Color = OxyColor.FromRgb(PI_SPEED_Ref_SerieColor.R, PI_SPEED_Ref_SerieColor.G, PI_SPEED_Ref_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_SPEED_Fbk:
-                    ((LineSeries)SpeedGraphModel.Series[1]).Color = OxyColor.FromRgb(PiSpeedFbkGraphColor.R, PiSpeedFbkGraphColor.G, PiSpeedFbkGraphColor.B);
+                    ((LineSeries)SpeedGraphModel.Series[1]).Color = OxyColor.FromRgb(PI_SPEED_Fbk_SerieColor.R, PI_SPEED_Fbk_SerieColor.G, PI_SPEED_Fbk_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_SPEED_Out:
-                    ((LineSeries)SpeedGraphModel.Series[2]).Color = OxyColor.FromRgb(PiSpeedOutGraphColor.R, PiSpeedOutGraphColor.G, PiSpeedOutGraphColor.B);
+                    ((LineSeries)SpeedGraphModel.Series[2]).Color = OxyColor.FromRgb(PI_SPEED_Out_SerieColor.R, PI_SPEED_Out_SerieColor.G, PI_SPEED_Out_SerieColor.B);
                     break;
 
                 case PLDGraphDataType.PI_I_Ref:
-                    ((LineSeries)CurrGraphModel.Series[0]).Color = OxyColor.FromRgb(PiIRefGraphColor.R, PiIRefGraphColor.G, PiIRefGraphColor.B);
+                    ((LineSeries)CurrGraphModel.Series[0]).Color = OxyColor.FromRgb(PI_I_Ref_SerieColor.R, PI_I_Ref_SerieColor.G, PI_I_Ref_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_I_Fbk:
-                    ((LineSeries)CurrGraphModel.Series[1]).Color = OxyColor.FromRgb(PiIFbkGraphColor.R, PiIFbkGraphColor.G, PiIFbkGraphColor.B);
+                    ((LineSeries)CurrGraphModel.Series[1]).Color = OxyColor.FromRgb(PI_I_Fbk_SerieColor.R, PI_I_Fbk_SerieColor.G, PI_I_Fbk_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_I_Out:
-                    ((LineSeries)CurrGraphModel.Series[2]).Color = OxyColor.FromRgb(PiIOutGraphColor.R, PiIOutGraphColor.G, PiIOutGraphColor.B);
+                    ((LineSeries)CurrGraphModel.Series[2]).Color = OxyColor.FromRgb(PI_I_Out_SerieColor.R, PI_I_Out_SerieColor.G, PI_I_Out_SerieColor.B);
                     break;
 
                 case PLDGraphDataType.PI_M_Ref:
-                    ((LineSeries)MomentGraphModel.Series[0]).Color = OxyColor.FromRgb(PiMRefGraphColor.R, PiMRefGraphColor.G, PiMRefGraphColor.B);
+                    ((LineSeries)MomentGraphModel.Series[0]).Color = OxyColor.FromRgb(PI_M_Ref_SerieColor.R, PI_M_Ref_SerieColor.G, PI_M_Ref_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_M_Fbk:
-                    ((LineSeries)MomentGraphModel.Series[1]).Color = OxyColor.FromRgb(PiMFbkGraphColor.R, PiMFbkGraphColor.G, PiMFbkGraphColor.B);
+                    ((LineSeries)MomentGraphModel.Series[1]).Color = OxyColor.FromRgb(PI_M_Fbk_SerieColor.R, PI_M_Fbk_SerieColor.G, PI_M_Fbk_SerieColor.B);
                     break;
                 case PLDGraphDataType.PI_M_Out:
-                    ((LineSeries)MomentGraphModel.Series[2]).Color = OxyColor.FromRgb(PiMOutGraphColor.R, PiMOutGraphColor.G, PiMOutGraphColor.B);
+                    ((LineSeries)MomentGraphModel.Series[2]).Color = OxyColor.FromRgb(PI_M_Out_SerieColor.R, PI_M_Out_SerieColor.G, PI_M_Out_SerieColor.B);
                     break;
 
                 case PLDGraphDataType.DATA_POSITION_T:
@@ -199,7 +199,7 @@ namespace PldConfigurator.ViewModels
         /// predecessor. The order runs from the end downward so that no X is overwritten before it
         /// is read.
         /// </summary>
-        double ShiftToInvalidateAllReferences(IList<DataPoint> listdp)
+        double ShiftPoints(IList<DataPoint> listdp)
         {
             for (int i = listdp.Count - 1; i > 0; i--)
             {

@@ -153,7 +153,7 @@ namespace PldConfigurator.ViewModels
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static double GetDoubleG() => ConstantTable.Values.GetDoubleG();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static Color ColorFromRgb(
+        internal static Color ColorFromRGB(
           byte red,
             byte green,
             byte blue)
@@ -168,9 +168,9 @@ namespace PldConfigurator.ViewModels
             return ((List<DataPoint>)points).Count;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int GetInt() => ConstantTable.Values.GetInt();
+        internal static int GetMaxPointCount() => ConstantTable.Values.GetInt();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ClearPoints(
+        internal static void ResetSeriesPoints(
           object points)
         {
             ((List<DataPoint>)points).Clear();

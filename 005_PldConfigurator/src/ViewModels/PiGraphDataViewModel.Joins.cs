@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Timers;
-using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using OxyPlot;
@@ -11,7 +8,6 @@ using PldConfigurator.Core;
 using PldConfigurator.Core.Abstract;
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Helpers;
-using PldConfigurator.Shared.Models;
 
 namespace PldConfigurator.ViewModels
 {
@@ -19,13 +15,11 @@ namespace PldConfigurator.ViewModels
     /// The partial files of this view model name the same fields, handlers and methods under
     /// different names (readable, obfuscated, and those of the charts they were written for).
     /// Each name below points at the one member that is written, so there is one set of plot
-    /// models, colours, expanded flags, timer, dictionary and controls.
+    /// models and one controls reference.
     /// </summary>
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
         #region fields under their other names
-
-        private ResourceDictionary GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC { get => _translationResourceDictionary; set => _translationResourceDictionary = value; }
 
         private PldControls BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN { get => _pldControls; set => _pldControls = value; }
 
@@ -33,11 +27,6 @@ namespace PldConfigurator.ViewModels
         /// Redraw timer of the expanded graphs (SetEnableTimer).
         /// </summary>
         private Timer NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF;
-
-        private bool NEBPOGLPJOLCFJGACCJAOEFKLBDNDHBCLPNN { get => _pi_i_IsExpanded; set => _pi_i_IsExpanded = value; }
-        private bool LCFBFPACBENAJBOPAGBFINHCKMFMJOBJCKMA => _pi_pos_IsExpanded;
-        private bool GCEABGHAENCKEJOBIBLJNOEGJDCFLHEENDFL => _pi_S_IsExpanded;
-        private bool MHKLLEENEOCMGFNMIEOEGAFLIGOPIDKHLDAB => _pi_M_IsExpanded;
 
         private PlotModel GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP { get => _pi_I_PlotModel; set => _pi_I_PlotModel = value; }
         private PlotModel IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF { get => piPosPlotModel; set => piPosPlotModel = value; }
@@ -48,32 +37,6 @@ namespace PldConfigurator.ViewModels
         private PlotModel PosGraphModel => OxyPlotPI_Pos_Model;
         private PlotModel SpeedGraphModel => OxyPlotPI_S_Model;
         private PlotModel MomentGraphModel => OxyPlotPI_M_Model;
-
-        private Color MCEPCIEAGOACHOPPCOPDPBDDGAIIINGLCIIH { get => _pi_I_Ref_SerieColor; set => _pi_I_Ref_SerieColor = value; }
-        private Color DCIKLCMNKBBNJCEGEFJANOLEENAOENHIAIEK { get => _pi_I_Fbk_SerieColor; set => _pi_I_Fbk_SerieColor = value; }
-        private Color MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF { get => _pi_I_Out_SerieColor; set => _pi_I_Out_SerieColor = value; }
-        private Color LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG { get => _pi_POS_Ref_SerieColor; set => _pi_POS_Ref_SerieColor = value; }
-        private Color NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL { get => _pi_POS_Fbk_SerieColor; set => _pi_POS_Fbk_SerieColor = value; }
-        private Color LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE { get => _pi_POS_Out_SerieColor; set => _pi_POS_Out_SerieColor = value; }
-        private Color GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO { get => _pi_SPEED_Ref_SerieColor; set => _pi_SPEED_Ref_SerieColor = value; }
-        private Color AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD { get => _pi_SPEED_Fbk_SerieColor; set => _pi_SPEED_Fbk_SerieColor = value; }
-        private Color GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM { get => _pi_SPEED_Out_SerieColor; set => _pi_SPEED_Out_SerieColor = value; }
-        private Color OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC { get => _pi_M_Ref_SerieColor; set => _pi_M_Ref_SerieColor = value; }
-        private Color GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP { get => _pi_M_Fbk_SerieColor; set => _pi_M_Fbk_SerieColor = value; }
-        private Color KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA { get => _pi_M_Out_SerieColor; set => _pi_M_Out_SerieColor = value; }
-
-        private Color PiIRefGraphColor => PI_I_Ref_SerieColor;
-        private Color PiIFbkGraphColor => PI_I_Fbk_SerieColor;
-        private Color PiIOutGraphColor => PI_I_Out_SerieColor;
-        private Color PiPosRefGraphColor => PI_POS_Ref_SerieColor;
-        private Color PiPosFbkGraphColor => PI_POS_Fbk_SerieColor;
-        private Color PiPosOutGraphColor => PI_POS_Out_SerieColor;
-        private Color PiSpeedRefGraphColor => PI_SPEED_Ref_SerieColor;
-        private Color PiSpeedFbkGraphColor => PI_SPEED_Fbk_SerieColor;
-        private Color PiSpeedOutGraphColor => PI_SPEED_Out_SerieColor;
-        private Color PiMRefGraphColor => PI_M_Ref_SerieColor;
-        private Color PiMFbkGraphColor => PI_M_Fbk_SerieColor;
-        private Color PiMOutGraphColor => PI_M_Out_SerieColor;
 
         private ICommand MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH;
         private ICommand FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM;
@@ -88,55 +51,14 @@ namespace PldConfigurator.ViewModels
 
         #region handlers and methods under their other names
 
-        private ElapsedEventHandler UpdateTimerEventHandler => UpdateCurrentDataGraph;
-        private EventHandler<TEventArgs<HashSet<PLDGraphDataType>>> ClientUpdatedEventHandler => OnGraphsUpdated;
-        private EventHandler<TEventArgs<HashSet<DriverVariableKey>>> PiControlUpdatedEventHandler => OnControlsUpdated;
-
-        private void ChangeSerieColor(PLDGraphDataType graphDataType) => UpdateGraphColor(graphDataType);
-
-        private void ClearBuffer_PI_I_Ref() => ClearPlot1Series0();
-        private void ClearBuffer_PI_I_Fbk() => ClearPlot1Series1();
-        private void ClearBuffer_PI_I_Out() => ClearPlot1Series2();
-        private void ClearBuffer_PI_POS_Ref() => ClearPlot3Series0();
-        private void ClearBuffer_PI_POS_Fbk() => ClearPlot3Series1();
-        private void ClearBuffer_PI_POS_Out() => ClearPlot3Series2();
-        private void ClearBuffer_PI_SPEED_Ref() => ClearPlot4Series0();
-        private void ClearBuffer_PI_SPEED_Fbk() => ClearPlot4Series1();
-        private void ClearBuffer_PI_SPEED_Out() => ClearPlot4Series2();
-        private void ClearBuffer_PI_M_Ref() => ResetMomentRefPoints();
-        private void ClearBuffer_PI_M_Fbk() => ResetMomentFbkPoints();
-        private void ClearBuffer_PI_M_Out() => ResetMomentOutPoints();
-
-        private PlotModel OxyPlotPIController_I_GetModel() => GetSetPointGraph();
-        private PlotModel OxyPlotPIController_M_GetModel() => GetSecondSetPointGraph();
-        private PlotModel OxyPlotPIController_Pos_GetModel() => BuildGraphTwoPlotModel();
-        private PlotModel OxyPlotPIController_S_GetModel() => BuildGraphOnePlotModel();
-
-        private void UpdatePI_I_RefData() => LinePlotOneAddPoint();
-        private void UpdatePI_I_FbkData() => LinePlotTwoAddPoint();
-        private void UpdatePI_I_OutData() => LinePlotThreeAddPoint();
-        private void UpdatePI_POS_RefData() => LinePlotFourAddPoint();
-        private void UpdatePI_POS_FbkData() => LinePlotFiveAddPoint();
-        private void UpdatePI_POS_OutData() => LinePlotSixAddPoint();
-        private void UpdatePI_SPEED_RefData() => UpdateDipsonutPressureDataGraph();
-        private void UpdatePI_SPEED_FbkData() => UpdatePiOutputSeries();
-        private void UpdatePI_SPEED_OutData() => UpdatePiSetpointSeries();
-        private void UpdatePI_M_RefData() => UpdatePiErrorSeries();
-        private void UpdatePI_M_FbkData() => UpdatePiProportionalSeries();
-        private void UpdatePI_M_OutData() => UpdatePiIntegralSeries();
-
-        private static Color ColorFromRGB(byte red, byte green, byte blue) => ColorFromRgb(red, green, blue);
-        private double ShiftPoints(List<DataPoint> points) => ShiftToInvalidateAllReferences(points);
-        private double FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(List<DataPoint> points) => ShiftToInvalidateAllReferences(points);
-        private static void ResetSeriesPoints(IList<DataPoint> points) => ClearPoints(points);
+        private double FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(List<DataPoint> points) => ShiftPoints(points);
 
         // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.8.cs).
         private static double XAxisMinimum => GetDoubleD();
         private static double XAxisMaximum => GetDoubleE();
         private static double YAxisMinimum => GetDoubleF();
         private static double YAxisMaximum => GetDoubleG();
-        private static int GetMaxPointCount() => GetInt();
-        private static int ih() => GetInt();
+        private static int ih() => GetMaxPointCount();
 
         /// <summary>
         /// X distance between two samples of a series: one unit per received sample.
@@ -197,10 +119,7 @@ namespace PldConfigurator.ViewModels
             UtilityMethods.RunInDispatcherThread(() =>
             {
                 ReloadPlotsAndLabels();
-                RaisePropertyChanged(() => OxyPlotPI_I_Model);
-                RaisePropertyChanged(() => OxyPlotPI_Pos_Model);
-                RaisePropertyChanged(() => OxyPlotPI_S_Model);
-                RaisePropertyChanged(() => OxyPlotPI_M_Model);
+                NotifyControlsUpdated(PLDGraphDataType.PI_ALL_AXES);
             }, null);
         }
 

@@ -49,7 +49,7 @@ namespace PldConfigurator.ViewModels
 
         private readonly Stopwatch _stopwatch = new Stopwatch();
 
-        private ResourceDictionary _translationResourceDictionary;
+        private ResourceDictionary GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC;
 
         private PldControls _pldControls;
 
@@ -71,25 +71,25 @@ namespace PldConfigurator.ViewModels
 
         private Color _pi_I_Fbk_SerieColor;
 
-        private Color _pi_I_Out_SerieColor;
+        private Color MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF;
 
-        private Color _pi_POS_Ref_SerieColor;
+        private Color LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG;
 
-        private Color _pi_POS_Fbk_SerieColor;
+        private Color NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL;
 
-        private Color _pi_POS_Out_SerieColor;
+        private Color LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE;
 
-        private Color _pi_M_Ref_SerieColor;
+        private Color OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC;
 
-        private Color _pi_M_Fbk_SerieColor;
+        private Color GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP;
 
-        private Color _pi_M_Out_SerieColor;
+        private Color KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA;
 
-        private Color _pi_SPEED_Ref_SerieColor;
+        private Color GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO;
 
-        private Color _pi_SPEED_Fbk_SerieColor;
+        private Color AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD;
 
-        private Color _pi_SPEED_Out_SerieColor;
+        private Color GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM;
 
         private PlotModel _pi_I_PlotModel;
 
@@ -130,7 +130,7 @@ namespace PldConfigurator.ViewModels
                             // can run between traces of the same batch.
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_I_RefData();
+                                this.LinePlotOneAddPoint();
                             }
                         }
                         break;
@@ -139,7 +139,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_I_FbkData();
+                                this.LinePlotTwoAddPoint();
                             }
                         }
                         break;
@@ -148,7 +148,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_I_OutData();
+                                this.LinePlotThreeAddPoint();
                             }
                         }
                         break;
@@ -162,7 +162,7 @@ namespace PldConfigurator.ViewModels
                             // siblings; it is still the one the position traces must lock.
                             lock (this.piPosPlotModel.SyncRoot)
                             {
-                                this.UpdatePI_POS_RefData();
+                                this.LinePlotFourAddPoint();
                             }
                         }
                         break;
@@ -171,7 +171,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this.piPosPlotModel.SyncRoot)
                             {
-                                this.UpdatePI_POS_FbkData();
+                                this.LinePlotFiveAddPoint();
                             }
                         }
                         break;
@@ -180,7 +180,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this.piPosPlotModel.SyncRoot)
                             {
-                                this.UpdatePI_POS_OutData();
+                                this.LinePlotSixAddPoint();
                             }
                         }
                         break;
@@ -192,7 +192,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_M_RefData();
+                                this.UpdatePiErrorSeries();
                             }
                         }
                         break;
@@ -201,7 +201,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_M_FbkData();
+                                this.UpdatePiProportionalSeries();
                             }
                         }
                         break;
@@ -210,7 +210,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_M_OutData();
+                                this.UpdatePiIntegralSeries();
                             }
                         }
                         break;
@@ -222,7 +222,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_SPEED_RefData();
+                                this.UpdateDipsonutPressureDataGraph();
                             }
                         }
                         break;
@@ -231,7 +231,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_SPEED_FbkData();
+                                this.UpdatePiOutputSeries();
                             }
                         }
                         break;
@@ -240,7 +240,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePI_SPEED_OutData();
+                                this.UpdatePiSetpointSeries();
                             }
                         }
                         break;

@@ -819,14 +819,6 @@ namespace PldConfigurator.ViewModels
         }
 
         /// <summary>
-        /// Drops the PI variables of the last device: new empty lists and views.
-        /// </summary>
-        internal void ReloadPiBlockCommand()
-        {
-            PldControlsOnUpdatedEvent();
-        }
-
-        /// <summary>
         /// Re-reads the PI parameter and status lists through their filters.
         /// </summary>
         internal void RefreshParameters()

@@ -194,8 +194,8 @@ namespace PldConfigurator.ViewModels
             // colour, green from the line colour. With the defaults (white foreground, gray line
             // 128) this gives R 255, G 128, B 255. Alpha is dropped in all three, so highlights
             // are always opaque even when a theme colour is translucent.
-            this.MCEPCIEAGOACHOPPCOPDPBDDGAIIINGLCIIH = Color.FromRgb(foregroundColor.R, lineColour.G, foregroundColor.B);
-            this.DCIKLCMNKBBNJCEGEFJANOLEENAOENHIAIEK = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
+            this._pi_I_Ref_SerieColor = Color.FromRgb(foregroundColor.R, lineColour.G, foregroundColor.B);
+            this._pi_I_Fbk_SerieColor = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
             this.MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
             return model;
         }

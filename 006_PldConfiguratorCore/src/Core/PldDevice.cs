@@ -22,8 +22,6 @@ namespace PldConfigurator.Core.Core
     {
         event EventHandler<TEventArgs<DeviceState>> DeviceStateChanged;
         event EventHandler<TEventArgs<DriverData>> DriversUpdated;
-        DevDescr Description { get; }
-        IDriverConnection Connection { get; }
         IFlasher Flasher { get; }
         ConnectionState Connect();
         void Disconnect();
@@ -38,14 +36,10 @@ namespace PldConfigurator.Core.Core
 
         public PldDevice(DevDescr description, IDriverConnection connection, IFlasher flasher)
         {
-            Description = description;
-            Connection = connection;
             Flasher = flasher;
             _driver = new PldDriver(description, connection, new PldCommunicationProcessor());
         }
 
-        public DevDescr Description { get; }
-        public IDriverConnection Connection { get; }
         public IFlasher Flasher { get; }
 
         public event EventHandler<TEventArgs<DeviceState>> DeviceStateChanged

@@ -66,12 +66,7 @@ namespace PldConfigurator.Shared.Annotations
   /// Marks a method that raises PropertyChanged for the property named by its argument.
   /// </summary>
   [AttributeUsage(AttributeTargets.Method)]
-  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
-  {
-    public NotifyPropertyChangedInvocatorAttribute() { }
-    public NotifyPropertyChangedInvocatorAttribute(string parameterName) { ParameterName = parameterName; }
-    public string ParameterName { get; private set; }
-  }
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute { }
 }
 namespace PldConfigurator.Shared.Enums
 {

@@ -19,8 +19,6 @@ namespace ZennoRix.Flashers
         public BootloaderFlasher(DevDescr device)
         {
             _port = new SerialPort((device as UARTDevDescr).PortName, 57600, Parity.None, 8, StopBits.One);
-            _port.Handshake = Handshake.None;
-            _port.WriteTimeout = 1000;
             _packets = new PacketChecker(device);
         }
 

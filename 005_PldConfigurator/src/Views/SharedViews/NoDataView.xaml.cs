@@ -15,14 +15,7 @@ namespace PldConfigurator.Views.SharedViews {
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NoDataView() {
-            PrepareComponent(this);
             InitializeComponent();
-        }
-
-        /// <summary>
-        /// Obfuscator hook with no behaviour.
-        /// </summary>
-        internal static void PrepareComponent(object component) {
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
