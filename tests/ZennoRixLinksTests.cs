@@ -104,13 +104,14 @@ public class ZennoRixLinksTests
     }
 
     [Fact]
-    public void CommUSB_PacketChecker_PassesTheDevicesAnswer_AndRejectsAnother()
+    public void CommUSB_OpensBySerial_PacketCheckerRejectsAnother_TimesOut_AndDiscoveryUSB_FindsTheDrive()
     {
         using (var dev = Bootloader(DevTypes.PLD545_G4, 0x02000005))
         {
             OnUsb(dev);
             var comm = new CommUSB();
             string usbSerial = CommUSB.search(0x1FC9, 0x8001).Single().SerialNumber;
+            Assert.False(comm.open(0x1FC9, 0x8001, usbSerial + "0"));
             Assert.True(comm.open(0x1FC9, 0x8001, usbSerial));
             comm.set_read_timeout(1000);
             var checker = new SerialChecker { Serial = Serial };
@@ -118,7 +119,12 @@ public class ZennoRixLinksTests
             AssertIsDrive(comm.send_and_read(Probe), DevTypes.PLD545_G4, 0x02000005);
             checker.Serial = Serial + 1;
             Assert.Throws<CommInvalidAnswerException>(() => comm.send_and_read(Probe));
+            comm.set_read_timeout(200);
+            Assert.Throws<CommTimeoutException>(() => comm.read());
             comm.close();
+
+            USBDevDescr found = DiscoveryUSB.Search(0x1FC9, 0x8001, DevFamily.PLD).Single();
+            Assert.Equal(new object[] { DevTypes.PLD545_G4, 0x02000005u, true }, new object[] { found.Type, found.VerInt, found.BLMode });
         }
     }
 

@@ -32,6 +32,10 @@ namespace PldDevice
             new DriveVariable { Name = "VAR_DRV_INT_GRAPH_DATA", Max = 0xFFFF },
             new DriveVariable { Name = "SPEED", Q = 8, Min = -100 << 8, Max = 100 << 8, Raw = 1 << 8 },
             new DriveVariable { Name = "TEMPERATURE", Q = 8, Max = 150 << 8, Raw = 25 << 8, ReadOnly = true },
+            new DriveVariable { Name = "VAR_DRV_INT_ERROR_CODE", Max = 0xFF, ReadOnly = true },
+            new DriveVariable { Name = "VAR_DRV_INT_MOVE_START", Max = 1 },
+            new DriveVariable { Name = "VAR_DRV_INT_RESET_ERROR", Max = 1 },
+            new DriveVariable { Name = "VAR_DRV_INT_IMPULSE_IN", Max = 0xFFFF },
         };
 
         /// <summary>The integer variables (type x; 16 bits), index = position.</summary>

@@ -13,9 +13,8 @@ namespace PldConfigurator.ViewModels
 {
     /// <summary>
     /// The partial files of this view model name the same fields, handlers and methods under
-    /// different names (readable, obfuscated, and those of the charts they were written for).
-    /// Each name below points at the one member that is written, so there is one set of plot
-    /// models and one controls reference.
+    /// several names. Each name below points at the one member that is written, so there is one
+    /// set of plot models and one controls reference.
     /// </summary>
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {

@@ -1,7 +1,7 @@
 namespace PldConfigurator.Core.Constants
 {
     /// <summary>
-    /// Protocol values of the drive. The sources do not give them; they are chosen here, once.
+    /// Protocol values of the drive, defined once here.
     /// Binary frame: [header: 4][length][command][data...][crc hi][crc lo]; the length counts from
     /// the length byte through the CRC; the CRC (CCITT) covers length..data.
     /// Text protocol (19200 baud console): one command per line, ended by CR LF; the drive answers
