@@ -25,6 +25,7 @@ public class CoreTests : IDisposable
     readonly PldControls controls = ServiceLocator.Current.GetInstance<PldControls>();
     readonly List<DeviceConnectionState> states = new List<DeviceConnectionState>();
     readonly Publisher publisher = new Publisher();
+    readonly HashSet<DriverVariableKey> keys = new HashSet<DriverVariableKey>();
     int controlsUpdated, graphsUpdated;
 
     static PldMainCore StartCore()
@@ -60,7 +61,7 @@ public class CoreTests : IDisposable
         Core.GraphsUpdated -= OnGraphs;
     }
 
-    void OnControls(object s, TEventArgs<HashSet<DriverVariableKey>> e) => Interlocked.Increment(ref controlsUpdated);
+    void OnControls(object s, TEventArgs<HashSet<DriverVariableKey>> e) { lock (keys) keys.UnionWith(e.Data); Interlocked.Increment(ref controlsUpdated); }
     void OnGraphs(object s, TEventArgs<HashSet<PLDGraphDataType>> e) { if (e.Data.Contains(PLDGraphDataType.DATA_POSITION_X)) Interlocked.Increment(ref graphsUpdated); }
     void OnState(object s, TEventArgs<DeviceState> e) { lock (states) states.Add(e.Data.ConnectionState); }
 
@@ -93,7 +94,8 @@ public class CoreTests : IDisposable
 
     DriverVariableData Var(DriverVariableType type, int index) => controls.GetVariableData(new DriverVariableKey(type, index));
 
-    DriverVariableKey KeyOf(string name) => controls.GetVariableKeys.FirstOrDefault(k => controls.GetVariableData(k)?.OriginalName == name);
+    // As PiParametersViewModel does: the keys come with ControlsUpdated, the data from PldControls.
+    DriverVariableKey KeyOf(string name) { lock (keys) return keys.FirstOrDefault(k => controls.GetVariableData(k)?.OriginalName == name); }
 
     [Fact]
     public void Discovery_ReportsTheStandInDetected_AndLostAfterItGoesAway()
