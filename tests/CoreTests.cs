@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Resources;
+using System.Text;
 using System.Threading;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
@@ -156,6 +157,18 @@ public class CoreTests : IDisposable
             int polls = dev.DriveCommandCount;
             Assert.True(WaitFor(() => dev.DriveCommandCount > polls + 2 && Var(DriverVariableType.v, 3).Value == -2.5 && Var(DriverVariableType.x, 1).Value == 12));
             Assert.Equal("SPEED", Var(DriverVariableType.v, 3).OriginalName);
+
+            // Noise: a preamble split over two reads whose length byte is shorter than the bytes
+            // already taken. The frame is dropped and the link goes on reading.
+            dev.Mode = StandInDevice.DeviceMode.Plc;
+            Thread.Sleep(300);
+            dev.Send(new byte[] { 0 }.Concat(DiscoveryUART.FramePreamble).Concat(new byte[] { 1, 9 }).ToArray());
+            Thread.Sleep(300);
+            dev.Send(new byte[] { 9 });
+            Thread.Sleep(300);
+            dev.Variables[3].Set(3.5);
+            dev.Mode = StandInDevice.DeviceMode.Drive;
+            Assert.True(WaitFor(() => Var(DriverVariableType.v, 3).Value == 3.5));
         }
     }
 
@@ -209,6 +222,19 @@ public class CoreTests : IDisposable
             Assert.True(WaitFor(() => Var(DriverVariableType.v, 3)?.OriginalName == "SPEED" && Var(DriverVariableType.v, 3).Value == -1.25
                 && Var(DriverVariableType.v, 4)?.IsReadonly == true && Var(DriverVariableType.v, 0)?.OriginalName == "VAR_DRV_INT_ENABLE"));
             Assert.True(controlsUpdated > 0);
+
+            // Lines that arrive in pieces, as at 19200 baud: the drive stops answering, then sends a
+            // line cut before its end and one whose terminator is split over two reads.
+            dev.Mode = StandInDevice.DeviceMode.Drive;
+            Thread.Sleep(1500);
+            foreach (string piece in new[] { "v 3 RW SPEED = 1\r\n", "v 3 RW SPEED = 7", "5\r\n", "v 3 RW SPEED = 42\r" })
+            {
+                dev.Send(Encoding.ASCII.GetBytes(piece));
+                Thread.Sleep(300);
+            }
+            Assert.Equal(75, Var(DriverVariableType.v, 3).Value);
+            dev.Send(Encoding.ASCII.GetBytes("\n"));
+            Assert.True(WaitFor(() => Var(DriverVariableType.v, 3).Value == 42));
         }
     }
 

@@ -22,9 +22,25 @@ public sealed class PldControls
     private static ReaderWriterLockSlim _driverVariableDataLocker;
     private static ReaderWriterLockSlim _graphDataValuesLocker;
 
-    public DriverVariableKey[] GetVariableKeys => _driverVariableData.Keys.ToArray();
+    public DriverVariableKey[] GetVariableKeys
+    {
+        get
+        {
+            _driverVariableDataLocker.EnterReadLock();
+            try { return _driverVariableData.Keys.ToArray(); }
+            finally { _driverVariableDataLocker.ExitReadLock(); }
+        }
+    }
 
-    public PLDGraphDataType[] GetGraphDataKeys => _graphDataValues.Keys.ToArray();
+    public PLDGraphDataType[] GetGraphDataKeys
+    {
+        get
+        {
+            _graphDataValuesLocker.EnterReadLock();
+            try { return _graphDataValues.Keys.ToArray(); }
+            finally { _graphDataValuesLocker.ExitReadLock(); }
+        }
+    }
 
     public Config.AppSettings AppSettings { get; } = new Config.AppSettings();
 
@@ -35,8 +51,12 @@ public sealed class PldControls
     }
     public void ResetControls()
     {
+        _driverVariableDataLocker.EnterWriteLock();
         _driverVariableData.Clear();
+        _driverVariableDataLocker.ExitWriteLock();
+        _graphDataValuesLocker.EnterWriteLock();
         _graphDataValues.Clear();
+        _graphDataValuesLocker.ExitWriteLock();
     }
     public void AddOrUpdateGetGraphDataValue(PLDGraphDataType key, double value)
     {
@@ -78,8 +98,10 @@ public sealed class PldControls
     }
     public void RemoveDriverVariable(DriverVariableKey key)
     {
+        _driverVariableDataLocker.EnterWriteLock();
         if (_driverVariableData.ContainsKey(key))
             _driverVariableData.Remove(key);
+        _driverVariableDataLocker.ExitWriteLock();
     }
     public DriverVariableData GetVariableData(DriverVariableKey key)
     {

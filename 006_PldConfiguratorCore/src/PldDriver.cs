@@ -31,6 +31,7 @@ namespace PldConfigurator.Core
         private readonly ICommunicationClient _communicationClient;
         private readonly IMessageParser _messageParser;
         private Timer _readingTimer;
+        private volatile bool _reading;
 
         public EventHandler<TEventArgs<object>> ParserDataReceivedHandler { get; private set; }
 
@@ -230,6 +231,7 @@ namespace PldConfigurator.Core
                 SendData(_messageParser.CreateBinaryCommand(PLDCommands.CMD_GET_ALL_MOTOR_PROFILE_NAMES));
             }
             // The first poll comes one timer period after this call, not at once.
+            _reading = true;
             _readingTimer.Start();
         }
 
@@ -238,6 +240,7 @@ namespace PldConfigurator.Core
         /// </summary>
         public void StopReading()
         {
+            _reading = false;
             if (_readingTimer != null)
                 _readingTimer.Stop();
             _communicationClient.StopReceiving();
@@ -361,10 +364,11 @@ namespace PldConfigurator.Core
             }
 
             //--Go back to regular reading.
-            if (timerEnabled)
+            if (timerEnabled && _reading)
             {
-                // Polling resumes only if it was running on entry, after a 200 ms pause that gives
-                // the device time to answer the command before the next poll request goes out.
+                // Polling resumes only if it was running on entry and the send did not disconnect,
+                // after a 200 ms pause that gives the device time to answer the command before the
+                // next poll request goes out.
                 Thread.Sleep(200);
                 _readingTimer.Start();
             }

@@ -23,6 +23,7 @@ namespace PldConfigurator.Core.ComPort
         private SerialPort port;
         private IDeviceDataSink dataSink;
         private bool syncFound;
+        private SerialPort readPort;
         private static readonly object SyncRoot = new object();
         private static readonly object SinkLock = new object();
 
@@ -40,7 +41,7 @@ namespace PldConfigurator.Core.ComPort
         /// <summary>
         /// Receiving starts only here, and only if the port is already open. Open does not start a
         /// read, so a sink attached before Open does not start receiving; attaching again after
-        /// Open is needed.
+        /// Open is needed. Attaching again to a port that is already read only swaps the sink.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AttachDataSink(IDeviceDataSink d)
@@ -56,8 +57,9 @@ namespace PldConfigurator.Core.ComPort
                 return;
             }
             this.dataSink = d;
-            if (IsPortOpen(this.port))
+            if (IsPortOpen(this.port) && this.readPort != this.port)
             {
+                this.readPort = this.port;
                 this.BeginReceive();
                 LogMessage(FormatString(GetString(4712), GetPortName(this.port)), PldExceptionHandler.Level.Debug, this.logSource);
             }
@@ -195,8 +197,8 @@ namespace PldConfigurator.Core.ComPort
                     Port = this.port
                 };
                 // Each BeginReceive makes a fresh ReadState, so the parse stage starts at
-                // WaitingForSync. Calling it while a read is pending would run two parse chains on
-                // the same port.
+                // WaitingForSync. AttachDataSink calls it once per opened port, so one parse chain
+                // reads each port.
                 BeginRead(GetBaseStream(this.port), state.Buffer, 0, ((byte[]) state.Buffer).Length, new AsyncCallback(this.OnReadCompleted), state);
             }
             catch (IOException exception)
@@ -384,10 +386,9 @@ namespace PldConfigurator.Core.ComPort
                             // read goes on with the same frame.
                             if (state.HeaderReceived && ((GetLength(state.FrameStream) + count) >= state.FrameLength))
                             {
-                                // A zero length header is dropped and parsing goes back to sync.
-                                // If the header byte were ever less than the bytes already stored,
-                                // remaining would be negative.
-                                if (state.FrameLength > 0)
+                                // A zero length header, or one shorter than the bytes already
+                                // stored, is dropped and parsing goes back to sync.
+                                if (state.FrameLength > 0 && state.FrameLength >= GetLength(state.FrameStream))
                                 {
                                     int remaining = state.FrameLength - ((int) GetLength(state.FrameStream));
                                     WriteStream(state.FrameStream, state.Buffer, offset, remaining);
@@ -403,13 +404,14 @@ namespace PldConfigurator.Core.ComPort
                                     state.HeaderReceived = false;
                                     state.FrameLength = 0;
                                     state.Stage = ReadState.ParseStage.WaitingForSync;
-                                    if (this.dataSink != null)
+                                    IDeviceDataSink sink = this.dataSink;
+                                    if (sink != null)
                                     {
                                         // The frame is sent to the sink under a static lock, so
                                         // calls to the sink never overlap, even across instances.
                                         lock (SinkLock)
                                         {
-                                            ProcessData(this.dataSink, frame, DeviceDataFormat.Hex0X);
+                                            ProcessData(sink, frame, DeviceDataFormat.Hex0X);
                                         }
                                     }
                                     // Any bytes left after a full frame go back through the loop

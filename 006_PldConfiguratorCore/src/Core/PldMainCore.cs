@@ -387,6 +387,7 @@ namespace PldConfigurator.Core.Core
             catch (Exception ex)
             {
                 PldExceptionHandler.LogException(ex, PldExceptionHandler.Level.Error, nameof(PldMainCore));
+                _devDiscovering.StartAsync(DevFamily.PLD);
                 onCompleted?.Invoke(false, "Device reprogramming failed.");
             }
         }

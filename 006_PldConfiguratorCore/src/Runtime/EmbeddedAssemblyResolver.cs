@@ -122,20 +122,22 @@ namespace PldConfigurator.Core.Runtime
 									{
 										try
 										{
-											// Marks the path before writing; even if the write
-											// fails, the path stays recorded and is not rewritten
-											// in this process.
-											EmbeddedAssemblyResolver.SetEntry(EmbeddedAssemblyResolver.extractedFiles, filePath, null);
 											if (!EmbeddedAssemblyResolver.DirectoryExists(EmbeddedAssemblyResolver.GetDirectoryName(filePath)))
 											{
 												EmbeddedAssemblyResolver.CreateDirectory(EmbeddedAssemblyResolver.GetDirectoryName(filePath));
 											}
-											FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
-											EmbeddedAssemblyResolver.Write(fileStream, array, 0, array.Length);
-											EmbeddedAssemblyResolver.CloseStream(fileStream);
+											using (FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+											{
+												EmbeddedAssemblyResolver.Write(fileStream, array, 0, array.Length);
+												EmbeddedAssemblyResolver.CloseStream(fileStream);
+											}
+											// The path is marked only once written, so a failed write
+											// is tried again and never loads the file found there.
+											EmbeddedAssemblyResolver.SetEntry(EmbeddedAssemblyResolver.extractedFiles, filePath, null);
 										}
 										catch
 										{
+											return null;
 										}
 									}
 									loaded = (Assembly)EmbeddedAssemblyResolver.LoadAssemblyFile(filePath);

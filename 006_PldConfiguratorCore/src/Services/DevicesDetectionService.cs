@@ -69,8 +69,9 @@ namespace PldConfigurator.Core.Services {
 
 				PldExceptionHandler.LogMessage("Discovery task completed", PldExceptionHandler.Level.Debug, "DevicesDetectionService");
 
-			} catch (AggregateException) {
-
+			} catch (AggregateException ex) {
+				if (!(ex.InnerException is OperationCanceledException))
+					PldExceptionHandler.LogException(ex, PldExceptionHandler.Level.Error, "DevicesDetectionService");
 			} catch (OperationCanceledException ex) {
 					Console.WriteLine(ex);
 			

@@ -20,6 +20,7 @@ namespace PldConfigurator.Core.Transport
     private static readonly byte[] LongTerminator;
     private static readonly byte[] UnsupportedHeader;
     private SerialPort port;
+    private SerialPort readPort;
     private Links.DeviceSession session;
 
     public event EventHandler<TEventArgs<byte[]>> DataReceived;
@@ -39,7 +40,8 @@ namespace PldConfigurator.Core.Transport
 
     /// <summary>
     /// Stores the session even when the port is closed, but the background read is started only for
-    /// an open port; calling this again on an open port starts another read loop.
+    /// an open port, once per opened port; calling this again on a port already read only swaps the
+    /// session.
     /// </summary>
     public void StartReceiving(Links.DeviceSession d)
     {
@@ -54,10 +56,11 @@ namespace PldConfigurator.Core.Transport
         return;
       }
       this.session = d;
-      if (!port.IsOpen)
+      if (!port.IsOpen || readPort == port)
       {
         return;
       }
+      readPort = port;
       this.BeginReceive();
       PldExceptionHandler.LogMessage(string.Format(Text(4712), port.PortName), PldExceptionHandler.Level.Debug, "kaba");
     }
@@ -271,64 +274,39 @@ namespace PldConfigurator.Core.Transport
               }
               if (state.CurrentStage == Receiving.ReceiveState.Stage.Body)
               {
-                bool fromPacket = false;
+                // This read's bytes join the accumulated ones before the search, so a terminator
+                // split over two reads is found and bytes an earlier read left in the buffer are
+                // never searched. The short terminator is searched first, then the long one.
+                state.Packet.Write(state.Buffer, offset, count);
+                offset += count;
+                byte[] accumulated = state.Packet.ToArray();
                 int markerLength = Terminator.Length;
-                // Searches the new bytes first, then the accumulated packet, for the short
-                // terminator, and only then does the same for the long one.
-                int index = UtilityMethods.IndexOfByteSequence(state.Buffer, offset, Terminator, 0);
+                int index = UtilityMethods.IndexOfByteSequence(accumulated, 0, Terminator, 0);
                 if (index == -1)
                 {
-                  fromPacket = true;
-                  index = UtilityMethods.IndexOfByteSequence(state.Packet.ToArray(), 0, Terminator, 0);
-                  if (index == -1)
-                  {
-                    markerLength = LongTerminator.Length;
-                    fromPacket = false;
-                    index = UtilityMethods.IndexOfByteSequence(state.Buffer, offset, LongTerminator, 0);
-                    if (index == -1)
-                    {
-                      fromPacket = true;
-                      index = UtilityMethods.IndexOfByteSequence(state.Packet.ToArray(), 0, LongTerminator, 0);
-                    }
-                  }
+                  markerLength = LongTerminator.Length;
+                  index = UtilityMethods.IndexOfByteSequence(accumulated, 0, LongTerminator, 0);
                 }
                 if (index >= 0)
                 {
-                  // The returned index is treated as an absolute position in the buffer, so
-                  // subtracting offset gives the byte count to take; for example, a terminator at
-                  // index 10 of length 2 with offset 4 takes 8 bytes.
+                  // The bytes after the terminator came with this read; they are parsed again as
+                  // the start of the next packet.
                   int end = index + markerLength;
-                  byte[] frame;
-                  if (fromPacket)
-                  {
-                    // A terminator found in the accumulated bytes splits them; bytes after it stay
-                    // as the start of the next packet.
-                    byte[] accumulated = state.Packet.ToArray();
-                    frame = accumulated.Take(end).ToArray();
-                    byte[] rest = accumulated.Skip(end).ToArray();
-                    state.Packet = new MemoryStream();
-                    state.Packet.Write(rest, 0, rest.Length);
-                  }
-                  else
-                  {
-                    end -= offset;
-                    state.Packet.Write(state.Buffer, offset, end);
-                    frame = state.Packet.ToArray();
-                    offset += end;
-                    count -= end;
-                    state.Packet.SetLength(0L);
-                    state.Packet.Position = 0L;
-                  }
+                  byte[] frame = accumulated.Take(end).ToArray();
+                  count = accumulated.Length - end;
+                  offset -= count;
+                  state.Packet.SetLength(0L);
+                  state.Packet.Position = 0L;
                   string message = string.Concat(Text(5830), frame.Length, Text(1282));
                   PldExceptionHandler.LogMessage(message, PldExceptionHandler.Level.Debug, "kaba");
-                  if (this.session != null)
+                  Links.DeviceSession receiver = this.session;
+                  if (receiver != null)
                   {
-                    Links.DeviceSession receiver = this.session;
                     // Locking the session serializes HandleData with other code that locks the
                     // same session object.
                     lock (receiver)
                     {
-                      this.session.HandleData(frame, DeviceDataFormat.Text);
+                      receiver.HandleData(frame, DeviceDataFormat.Text);
                     }
                   }
                   // Reset for the next frame; leftover bytes in this read are parsed as a new
@@ -344,7 +322,6 @@ namespace PldConfigurator.Core.Transport
                 }
                 // No terminator yet, so the whole remainder is kept and the body continues in the
                 // next read.
-                state.Packet.Write(state.Buffer, offset, count);
                 count = 0;
                 break;
               }
