@@ -82,6 +82,9 @@ public class ZennoRixLinksTests
             Assert.Equal(new[] { "PLCM44A1" }, comm.GetPorts());
             Assert.False(comm.open("PLCM44B2"));
             Assert.True(comm.open("PLCM44A1"));
+            // Packets and replies longer than the 3000-byte buffers are refused.
+            Assert.Throws<ArgumentOutOfRangeException>(() => comm.send(new byte[3001]));
+            Assert.Throws<ArgumentOutOfRangeException>(() => comm.read(3001));
             comm.send(Probe);
             byte[] answer = null;
             for (int i = 0; i < 100 && (answer = comm.read(12)) == null; i++)

@@ -72,6 +72,9 @@ namespace ZennoRix.Communication
         {
             lock(DLL_LOCK)
             {
+                // A handle from an earlier open is closed first, so it is neither left open nor
+                // taken for this open's result.
+                close();
                 // A terminator is appended so the driver finds the end of the serial text; for
                 // "A1B2" five bytes are copied, one more zero byte stays allocated but unwritten.
                 serial_str += '\0';
@@ -99,14 +102,13 @@ namespace ZennoRix.Communication
                         if ((res = (FT_STATUS)FT_SetUSBParameters(handle_, 0, 0)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
                         flush();
                     }
-                    catch(CommDiscoverException e)
+                    catch(CommException e)
                     {
                         close();
                         throw e;
                     }
                 }
-                // Success is judged from handle_, not from res, so a handle kept from an earlier
-                // open still reports connected.
+                // Success is judged from handle_, which holds only this open's handle.
                 if (handle_ == 0) { connected_ = false; return false; }
                 else { connected_ = true; return true; }
             }
@@ -146,11 +148,13 @@ namespace ZennoRix.Communication
         }
 
         /// <summary>
-        /// Copies the packet into the shared 3000-byte unmanaged buffer, so packets longer than
-        /// 3000 bytes make Marshal.Copy throw before any write.
+        /// Copies the packet into the shared 3000-byte unmanaged buffer; a longer packet is refused
+        /// before any copy or write.
         /// </summary>
         public void send(byte[] a_packet)
         {
+            if (a_packet.Length > BUFFER_SIZE)
+                throw new ArgumentOutOfRangeException("a_packet");
             try
             {
                 if (handle_ == 0)
@@ -181,6 +185,9 @@ namespace ZennoRix.Communication
         uint rx_size_;
         public byte[] read(uint aSize)
         {
+            // The reply is read into the 3000-byte receive buffer, so a larger size is refused.
+            if (aSize > BUFFER_SIZE)
+                throw new ArgumentOutOfRangeException("aSize");
             rx_size_ = aSize;
             return read();
         }
@@ -400,12 +407,17 @@ namespace ZennoRix.Communication
         public byte[] send_and_read(byte[] a_packet) { return null; }
         #endregion
         /// <summary>
-        /// Both unmanaged buffers live for the object's lifetime; nothing here frees them.
+        /// Both unmanaged buffers live for the object's lifetime; the finalizer frees them.
         /// </summary>
         public CommFTDI()
         {
-            bytes_ptr_ = Marshal.AllocHGlobal(3000);
-            rx_ptr_ = Marshal.AllocHGlobal(3000);
+            bytes_ptr_ = Marshal.AllocHGlobal(BUFFER_SIZE);
+            rx_ptr_ = Marshal.AllocHGlobal(BUFFER_SIZE);
+        }
+        ~CommFTDI()
+        {
+            Marshal.FreeHGlobal(bytes_ptr_);
+            Marshal.FreeHGlobal(rx_ptr_);
         }
         /// <summary>
         /// One lock is shared by every instance because all of them call into the same driver
@@ -429,6 +441,7 @@ namespace ZennoRix.Communication
         private const uint DEVICE_PRODUCT_ID = 0x8960;
         
         private uint handle_ = 0;
+        private const int BUFFER_SIZE = 3000;
         private static object DLL_LOCK;
 
 
