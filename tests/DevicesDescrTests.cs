@@ -23,15 +23,22 @@ public class DevicesDescrTests
     public void Describe_GivesTextThatParsesBackToTheType()
     {
         var d = new UARTDevDescr(DevTypes.PLDB2080S, DevMediaType.UART, new FlashVer(0x01020003), 0x48A1B2C3, true, "COM3", false);
-        Assert.Equal("STANDARD; PLDB2080S; UART; 1.2.3; 48A1B2C3", d.FullDescription);
-        Assert.Equal("BL-PLDB2080S; UART; 1.2.3; 48A1B2C3", d.ToString());
+        Assert.Equal("USB: ,PLDB2080S,UART,1.2.3,48A1B2C3", d.FullDescription);
+        Assert.Equal("BL-PLDB2080S,UART,1.2.3,48A1B2C3", d.ToString());
         Assert.Equal(DevFamily.PLD, d.Family);
         foreach (DevTypes t in Enum.GetValues(typeof(DevTypes)))
         {
-            var x = new DevDescr(t, DevMediaType.UART, new FlashVer(0x01000000), 1u, false);
+            var x = new DevDescr(t, DevMediaType.UART, new FlashVer(0x01000000), 0x48A1B2C3, false);
             if (x.FullDescription != "Unknown")
-                Assert.Equal(t, new DevDescr(x.FullDescription).Type);
+            {
+                var back = new DevDescr(x.FullDescription);
+                Assert.Equal(new object[] { t, DevMediaType.UART, 0x01000000u, 0x48A1B2C3u }, new object[] { back.Type, back.MediaType, back.VerInt, back.Serial });
+            }
         }
+        // A text serial (FTDI) comes back as its text.
+        var ftdi = new FTDIDevDescr(DevTypes.PLCM4x, new FlashVer(0x03000001), "PLCM44A1", false);
+        var parsed = new DevDescr(ftdi.OriginalString);
+        Assert.Equal(new object[] { DevTypes.PLCM4x, DevMediaType.FTDI, "PLCM44A1" }, new object[] { parsed.Type, parsed.MediaType, parsed.SerialStr });
     }
 
     [Fact]
@@ -44,6 +51,8 @@ public class DevicesDescrTests
         var usb = new DevDescr(DevTypes.PLD880_G2, DevMediaType.USB, v, 0x00ABCDEF, false);
         Assert.False(a.Equals(usb));
         Assert.True(a.Equals(usb, true));
+        // Equal descriptors find each other as keys, whatever their versions.
+        Assert.True(new System.Collections.Generic.HashSet<DevDescr> { a }.Contains(new DevDescr(DevTypes.PLD880_G2, DevMediaType.UART, new FlashVer(0x01000000), 0x00ABCDEF, false)));
         var list = new[] { a, usb, new DevDescr(DevTypes.Pendant, DevMediaType.UART, v, 5u, false), new DevDescr(DevTypes.PLD880_G2, DevMediaType.UART, v, 1u, false) };
         Array.Sort(list);
         Assert.Equal(new uint[] { 5, 0x00ABCDEF, 1, 0x12ABCDEF }, list.Select(d => d.Serial));

@@ -343,7 +343,8 @@ namespace ZennoRix.Devices {
         default: aMedia = ""; break;
       };
       //
-      return "STANDARD; " + aType + "; " + aMedia + "; " + mVersion.VerStr + "; " + mSerialStr;
+      // The layout the string constructor reads back: "USB: " prefix, then comma fields.
+      return "USB: ," + aType + "," + aMedia + "," + mVersion.VerStr + "," + mSerialStr;
     }
     //
     public string OriginalString {
@@ -374,7 +375,7 @@ namespace ZennoRix.Devices {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string ToString() {
-      var o = FullDescription.Replace("STANDARD; ", "");
+      var o = FullDescription.Replace("USB: ,", "");
       return BLMode ? "BL-" + o : o;
     }
     /// <summary>
@@ -441,7 +442,8 @@ namespace ZennoRix.Devices {
     }
     //
     public override int GetHashCode() {
-      return FullDescription.GetHashCode();
+      // Only what Equals always compares: type, media and the low 24 bits of the serial.
+      return ((int)mType * 31 + (int)mMediaType) * 31 + (int)(mSerial & 0x00FFFFFF);
     }
   }
 }

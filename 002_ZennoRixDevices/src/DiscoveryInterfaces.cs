@@ -300,9 +300,8 @@ namespace ZennoRix.Devices
                     return new FlashVer ( verdig );
                     }
                 }
-            // OR with the complement sets every flag except VersionFound, so on this path the
-            // status is no longer a precise set of results.
-            retval |= ~DiscoveryStatus.VersionFound;
+            // Without a version text only VersionFound is cleared, as GetAddr does for the address.
+            retval &= ~DiscoveryStatus.VersionFound;
             return retVal;
             }
 

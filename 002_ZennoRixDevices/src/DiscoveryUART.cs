@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -147,10 +148,8 @@ namespace ZennoRix.Devices
 				return version;
 			}
 			int startIndex = answer.IndexOf(GetResourceString(1040), keyIndex + 8);
-			// FindNewLine is searched from index 0, so the end index is the first line break in
-			// the whole answer. If that break comes before the separator, the length passed to
-			// Substring is negative and the call throws.
-			int endIndex = FindNewLine(answer, 0);
+			// The end index is the first line break after the separator.
+			int endIndex = FindNewLine(answer, startIndex + 1);
 			if (startIndex == -1 || endIndex == -1)
 			{
 				return version;
@@ -303,12 +302,12 @@ namespace ZennoRix.Devices
 				return version;
 			}
 			// The CRC covers the bytes from the length field on, including the trailing CRC, so a
-			// correct frame gives 0. The length byte must count every byte after the preamble.
-			if (CrcTool.CalcCRCITT(answer, LengthOffset, answer[LengthOffset]) == 0)
+			// correct frame gives 0. The length byte must count every byte after the preamble. A
+			// frame without four payload bytes, such as an error reply, gives no version.
+			if (CrcTool.CalcCRCITT(answer, LengthOffset, answer[LengthOffset]) == 0 && answer[LengthOffset] >= LengthFieldSize + CommandFieldSize + 4 + CrcFieldSize)
 			{
 				version = new byte[4];
-				// The payload starts right after the command byte and is four bytes long. An
-				// answer shorter than CommandOffset + 5 makes Array.Copy throw.
+				// The payload starts right after the command byte and is four bytes long.
 				Array.Copy(answer, CommandOffset + 1, version, 0, 4);
 				success = true;
 			}
@@ -325,7 +324,8 @@ namespace ZennoRix.Devices
 			{
 				return info;
 			}
-			if (CrcTool.CalcCRCITT(answer, LengthOffset, answer[LengthOffset]) != 0)
+			// A frame without four payload bytes, such as an error reply, gives no info.
+			if (CrcTool.CalcCRCITT(answer, LengthOffset, answer[LengthOffset]) != 0 || answer[LengthOffset] < LengthFieldSize + CommandFieldSize + 4 + CrcFieldSize)
 			{
 				return info;
 			}
@@ -553,7 +553,11 @@ namespace ZennoRix.Devices
 			byte[] bytes = new byte[length / 2];
 			for (int i = 0; i < length; i += 2)
 			{
-				bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+				// Text that is not hex gives no bytes, as a wrong length does for the callers.
+				if (!byte.TryParse(hex.Substring(i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out bytes[i / 2]))
+				{
+					return new byte[0];
+				}
 			}
 			return bytes;
 		}
