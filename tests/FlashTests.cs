@@ -79,6 +79,9 @@ public class FlashTests
             dev.Fault = true;
             Assert.False(Assert.Single(Flash(dev, new byte[100])).Item1);
             Assert.Empty(dev.Image);
+            // No image: the error ends in a failure too.
+            dev.Fault = false;
+            Assert.False(Assert.Single(Flash(dev, null)).Item1);
         }
     }
 

@@ -13,20 +13,26 @@ namespace BroadcastTransport {
 	internal class BroadcastChannel : ChannelBase {
 		private UdpClient _socket;
 		private IPacketChecker _packets;
+		private readonly IPEndPoint _local;
 		
 		public BroadcastChannel( DevDescr dev ) {
 			IPAddress iface = ( dev as IPDevDescr ).Interface;
 			// Port 0 binds the chosen interface to any free local port.
-			_socket = new UdpClient( new IPEndPoint( iface, 0 ) );
+			_local = new IPEndPoint( iface, 0 );
+			_socket = new UdpClient( _local );
 			_packets = new PacketChecker( dev );
 		} // method Ctor
 
 		public bool Open() {
+			// A channel closed after use binds a new socket when it is opened again.
+			if ( _socket == null )
+				_socket = new UdpClient( _local );
 			return true;
 		} // method Open
 
 		public void Close() {
-			// nothing
+			_socket?.Close();
+			_socket = null;
 		} // method Close
 
 		public void Send( byte[] data ) {

@@ -108,7 +108,8 @@ namespace DeviceFlasher
             FlashDelegate flash = FlashFirmware;
             AsyncCallback callback = new AsyncCallback(OnFlashFinished);
             // Flashing runs on a thread-pool thread, so every handler is raised on that thread and
-            // not on the UI thread. EndInvoke is never called, so the Boolean result is discarded.
+            // not on the UI thread. EndInvoke is never called, so the Boolean result is discarded;
+            // FlashFirmware reports every exception through the completion handler.
             flash.BeginInvoke(firmware, callback, null);
         }
 
@@ -126,21 +127,20 @@ namespace DeviceFlasher
                 {
                     EnterBootloader();
                     WriteFirmware(firmware);
-                    // Success is reported once the port opens, even when no bootloader was found
-                    // or a block failed. Those outcomes appear only through the log handler and
-                    // the lastFlashSucceeded field.
+                    // Success is reported only when the bootloader was found and every block was
+                    // written.
                     if (completedHandler != null)
                     {
-                        completedHandler((DevDescr)(deviceDescription), true, null);
+                        completedHandler((DevDescr)(deviceDescription), lastFlashSucceeded, lastFlashSucceeded ? null : bootloaderFound ? "Firmware write failed" : "No bootloader");
                     }
-                    return (true);
+                    return (lastFlashSucceeded);
                 }
                 if (completedHandler != null)
                 {
                     completedHandler((DevDescr)(deviceDescription), false, "No bootloader");
                 }
             }
-            catch (FlasherException _e)
+            catch (Exception _e)
             {
                 if (completedHandler != null)
                 {
@@ -247,13 +247,16 @@ namespace DeviceFlasher
                 port.TryOpen();
             if (!bootloaderFound)
             {
+                lastFlashSucceeded = false;
                 if (wasOpen)
                     port.CloseDevice();
                 return;
             }
             // The image is copied, so changes the caller makes to its array during the background
-            // flash do not reach the sent data.
+            // flash do not reach the sent data. A tail of one to seven bytes is padded with zeros
+            // to a multiple of 8, so every byte of the image is sent.
             image = ((Byte[])(firmware).Clone());
+            Array.Resize(ref image, (image.Length + 7) & ~7);
             remaining = image.Length;
             offset = 0;
             failed = false;
@@ -264,9 +267,8 @@ namespace DeviceFlasher
                 {
                     if (progressHandler != null)
                         progressHandler(image.Length, remaining);
-                    // Blocks are at most 1024 bytes; a shorter tail is rounded down to a multiple
-                    // of 8, so 1500 bytes go as 1024 then 472. Up to 7 trailing bytes are never
-                    // sent, because the loop stops once 7 or fewer remain.
+                    // Blocks are at most 1024 bytes, so 1504 bytes go as 1024 then 480; the padded
+                    // image is a multiple of 8, so nothing is left over.
                     Int32 blockSize = remaining > 1024 ? 1024 : (remaining & ~7);
                     failed = !WriteBlock((UInt32)(baseAddress + offset), image, offset, blockSize);
                     remaining -= blockSize;

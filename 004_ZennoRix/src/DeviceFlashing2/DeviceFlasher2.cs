@@ -64,9 +64,14 @@ namespace DeviceFlashing2
 
                 err = CheckStatus();
                 // A status request that gets no answer counts as WRONG_DATA, which is then
-                // cleared; completion is reported as success whatever CheckStatus returned.
+                // cleared; any other status the device reports is a failure.
                 if (err == FlashStatus.FlashStatus.WRONG_DATA)
                     err = FlashStatus.FlashStatus.NONE;
+                if (err != FlashStatus.FlashStatus.NONE)
+                {
+                    FlasherCompleted_Delegat(err, "Status failed");
+                    return false;
+                }
 
                 // закончили успешно
                 FlasherCompleted_Delegat(FlashStatus.FlashStatus.NONE, null);
@@ -80,7 +85,7 @@ namespace DeviceFlashing2
                 FlasherCompleted_Delegat(_err, ex.Message);
                 return false;
             }
-            catch (IOException ex)
+            catch (Exception ex)
             {
                 FlashStatus.FlashStatus _err = err == FlashStatus.FlashStatus.NONE ? FlashStatus.FlashStatus.UNKNOW : err;
                 FlasherCompleted_Delegat(_err, ex.Message);

@@ -99,27 +99,30 @@ namespace FtdiDriver {
                 CloseDevice();
             }
             IntPtr data = Marshal.AllocHGlobal(64);
-            byte* pszSerialNumber = (byte*) data.ToPointer();
-            char[] serialChars = currentSerialNumber.ToCharArray();
-            for (int i = 0; i < currentSerialNumber.Length; i++) {
-                pszSerialNumber[i] = (byte) serialChars[i];
-            }
-            pszSerialNumber[currentSerialNumber.Length] = 0;
-            void* hFT = null;
-            // FT_OpenEx reads the serial number as a zero-terminated byte string, so each char is
-            // narrowed to one byte and a 0 terminator is written after the last one.
-            if (FT_OpenEx(pszSerialNumber, 0x40000001u, &hFT) == 0) {
-                handle.Value = hFT;
-                // Read timeout 500 ms and write timeout 50 ms (D2XX timeouts are in milliseconds).
-                // A failure here throws while the handle is already stored, so IsOpen stays true.
-                if (FT_SetTimeouts(handle.Value, 500, 50) != 0) {
-                    throw new EFTDIException(GetString(1238));
+            try {
+                byte* pszSerialNumber = (byte*) data.ToPointer();
+                char[] serialChars = currentSerialNumber.ToCharArray();
+                for (int i = 0; i < currentSerialNumber.Length; i++) {
+                    pszSerialNumber[i] = (byte) serialChars[i];
                 }
+                pszSerialNumber[currentSerialNumber.Length] = 0;
+                void* hFT = null;
+                // FT_OpenEx reads the serial number as a zero-terminated byte string, so each char is
+                // narrowed to one byte and a 0 terminator is written after the last one.
+                if (FT_OpenEx(pszSerialNumber, 0x40000001u, &hFT) == 0) {
+                    handle.Value = hFT;
+                    // Read timeout 500 ms and write timeout 50 ms (D2XX timeouts are in milliseconds).
+                    // A failure here throws while the handle is already stored, so IsOpen stays true.
+                    if (FT_SetTimeouts(handle.Value, 500, 50) != 0) {
+                        throw new EFTDIException(GetString(1238));
+                    }
+                }
+                // Read after the open attempt, so the result reflects whether a handle is held at all.
+                bool opened = handle.Value != null;
+                return opened;
+            } finally {
+                Marshal.FreeHGlobal(data);
             }
-            // Read after the open attempt, so the result reflects whether a handle is held at all.
-            bool opened = handle.Value != null;
-            Marshal.FreeHGlobal(data);
-            return opened;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(MethodImplOptions.NoInlining)]
@@ -259,10 +262,14 @@ namespace FtdiDriver {
             Thread.Sleep(100);
             PurgeBuffers();
             WriteText("\r");
-            string line = ReadLine();
-            // The device is closed after the check even when it was already open before, so
-            // callers must reopen it to continue.
-            CloseDevice();
+            string line;
+            // The device is closed after the check, also when no reply comes, and even when it was
+            // already open before, so callers must reopen it to continue.
+            try {
+                line = ReadLine();
+            } finally {
+                CloseDevice();
+            }
             // The check is case-sensitive and matches only a reply that begins with "Bootloader".
             return line.StartsWith("Bootloader");
         }
