@@ -52,7 +52,7 @@ public class DevicesDescrTests
         Assert.False(a.Equals(usb));
         Assert.True(a.Equals(usb, true));
         // Equal descriptors find each other as keys, whatever their versions.
-        Assert.True(new System.Collections.Generic.HashSet<DevDescr> { a }.Contains(new DevDescr(DevTypes.PLD880_G2, DevMediaType.UART, new FlashVer(0x01000000), 0x00ABCDEF, false)));
+        Assert.Contains(new DevDescr(DevTypes.PLD880_G2, DevMediaType.UART, new FlashVer(0x01000000), 0x00ABCDEF, false), new System.Collections.Generic.HashSet<DevDescr> { a });
         var list = new[] { a, usb, new DevDescr(DevTypes.Pendant, DevMediaType.UART, v, 5u, false), new DevDescr(DevTypes.PLD880_G2, DevMediaType.UART, v, 1u, false) };
         Array.Sort(list);
         Assert.Equal(new uint[] { 5, 0x00ABCDEF, 1, 0x12ABCDEF }, list.Select(d => d.Serial));

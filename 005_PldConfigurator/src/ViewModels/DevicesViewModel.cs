@@ -51,6 +51,7 @@ namespace PldConfigurator.ViewModels
 		private DeviceState.FlasherCompletedHandler FlasherCompletedEventHandler { get; set; }
 
 		private List<Device> _availableDevicesCollection;
+		private ResourceDictionary _deviceDictionary;
 
 
 		private Device _device;
@@ -232,6 +233,7 @@ namespace PldConfigurator.ViewModels
 				// connect request is still sent. The device then runs with whatever resources are
 				// already merged.
 				Application.Current.Resources.MergedDictionaries.Add(resource);
+				_deviceDictionary = resource;
 			}
 			catch (Exception ex)
 			{
@@ -264,11 +266,10 @@ namespace PldConfigurator.ViewModels
 			}
 
 			var mergedDictionaries = Application.Current.Resources.MergedDictionaries;
-			// Only the last merged dictionary is removed, so this relies on the device dictionary
-			// added on connect still being last. Anything merged after it would be removed here
-			// instead, and a second connect without a disconnect leaves an extra dictionary
-			// behind.
-			if (mergedDictionaries.Count > 0) mergedDictionaries.RemoveAt(mergedDictionaries.Count - 1);
+			// Only the device dictionary merged on connect is removed; none is when it failed to
+			// load.
+			if (_deviceDictionary != null) mergedDictionaries.Remove(_deviceDictionary);
+			_deviceDictionary = null;
 		}
 
 		private void ReprogramDevice()
@@ -299,9 +300,8 @@ namespace PldConfigurator.ViewModels
 			var device = e.Data;
 			if (device == null) return;
 
-			// The lock covers only the check and the add. DeviceLostHandler removes items on the
-			// dispatcher without this lock, so detection and loss can both touch the list at the
-			// same time.
+			// The lock covers the check and the add; DeviceLostHandler takes it for its check and
+			// its removal, so detection and loss never touch the list at the same time.
 			lock (SyncRoot)
 			{
 				// A duplicate detection is ignored, as decided by Device.Equals through
@@ -326,7 +326,10 @@ namespace PldConfigurator.ViewModels
 		{
 			var device = e.Data;
 			if (device == null) return;
-			if (!_availableDevicesCollection.Contains(device)) return;
+			lock (SyncRoot)
+			{
+				if (!_availableDevicesCollection.Contains(device)) return;
+			}
 
 			// If a connected device is lost, it is marked disconnected and a Disconnect request is
 			// raised.
@@ -343,7 +346,8 @@ namespace PldConfigurator.ViewModels
 			{
 				// Removal is queued on the dispatcher, so the device can stay in the list for a
 				// short time after this handler returns.
-				_availableDevicesCollection.Remove(device);
+				lock (SyncRoot)
+					_availableDevicesCollection.Remove(device);
 				_availableDevicesView.Refresh();
 			}, null);
 		}

@@ -452,7 +452,8 @@ namespace PldConfigurator.ViewModels
                 XElement rootDouble = new XElement("Double");
 
 
-                foreach (var item in _controlData)
+                // The entries are copied on the dispatcher thread, where updates change them.
+                foreach (var item in Application.Current.Dispatcher.Invoke(() => _controlData.ToList()))
                 {
                     // Motor-profile entries are not exported; they are handled through the
                     // memory-bank commands.
@@ -554,7 +555,7 @@ namespace PldConfigurator.ViewModels
 
                             foreach (var parameter in parameters)
                             {
-                                foreach (var controlCurrent in _controlData)
+                                foreach (var controlCurrent in Application.Current.Dispatcher.Invoke(() => _controlData.ToList()))
                                 {
                                     if (!controlCurrent.Value.OriginalName.Equals(parameter.Name.LocalName))
                                     {
@@ -696,15 +697,17 @@ namespace PldConfigurator.ViewModels
         private void InitMemoryBanks()
         {
             // The bank list is built once from the localized name with banks 0 to 6; later calls
-            // clear it.
+            // fill it anew.
+            var bankName = _localizer.CurrentDictionary["ControlMemoryBank"] as string;
             if (null != _mpMemoryBanks)
             {
                 _mpMemoryBanks.Clear();
+                for (byte bank = 0; bank <= 6; bank++)
+                    _mpMemoryBanks.Add(bank, bankName + bank);
                 UtilityMethods.RunInDispatcherThread(_mpMemoryBanksCmbView.Refresh);
                 return;
             }
 
-            var bankName = _localizer.CurrentDictionary["ControlMemoryBank"] as string;
             _mpMemoryBanks = new ObservableDictionary<byte, string>
             {
                 { 0, bankName + 0 },

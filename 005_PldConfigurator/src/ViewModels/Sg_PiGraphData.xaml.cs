@@ -190,11 +190,9 @@ namespace PldConfigurator.ViewModels
             model.Series.Add(dataSeries2);
             model.Series.Add(dataSeries3);
 
-            // The first highlight colour mixes channels: red and blue come from the foreground
-            // colour, green from the line colour. With the defaults (white foreground, gray line
-            // 128) this gives R 255, G 128, B 255. Alpha is dropped in all three, so highlights
-            // are always opaque even when a theme colour is translucent.
-            this._pi_I_Ref_SerieColor = Color.FromRgb(foregroundColor.R, lineColour.G, foregroundColor.B);
+            // Each highlight colour is its series' colour. Alpha is dropped in all three, so
+            // highlights are always opaque even when a theme colour is translucent.
+            this._pi_I_Ref_SerieColor = Color.FromRgb(foregroundColor.R, foregroundColor.G, foregroundColor.B);
             this._pi_I_Fbk_SerieColor = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
             this.MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
             return model;
@@ -351,10 +349,9 @@ namespace PldConfigurator.ViewModels
             model.Series.Add(dataSeries2);
             model.Series.Add(dataSeries3);
 
-            // The first highlight colour takes red and blue from the foreground colour and green
-            // from the line colour, so with the defaults it is R 255, G 128, B 255. All three drop
-            // alpha and are fully opaque.
-            this.OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC = Color.FromRgb(foregroundColor.R, lineColour.G, foregroundColor.B);
+            // Each highlight colour is its series' colour. All three drop alpha and are fully
+            // opaque.
+            this.OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC = Color.FromRgb(foregroundColor.R, foregroundColor.G, foregroundColor.B);
             this.GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
             this.KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
             return model;
