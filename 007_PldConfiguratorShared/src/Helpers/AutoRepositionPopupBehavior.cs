@@ -13,6 +13,24 @@ namespace PldConfigurator.Shared.Helpers
             AssociatedObject.Opened += OnPopupOpened;
         }
 
+        /// <summary>
+        /// Unhooks the popup and the window, so a window that stays open no longer keeps the
+        /// behavior and its popup.
+        /// </summary>
+        protected override void OnDetaching()
+        {
+            AssociatedObject.Opened -= OnPopupOpened;
+            if (_window != null)
+            {
+                _window.LocationChanged -= OnWindowChanged;
+                _window.SizeChanged -= OnWindowChanged;
+                _window.LayoutUpdated -= OnWindowChanged;
+            }
+            _window = null;
+            _isAttachedToWindow = false;
+            base.OnDetaching();
+        }
+
         void OnPopupOpened(object sender, EventArgs e)
         {
             // The window events are hooked on the first opening only, so repeated openings add no
@@ -29,6 +47,7 @@ namespace PldConfigurator.Shared.Helpers
             window.SizeChanged += OnWindowChanged;
             // LayoutUpdated fires after every layout pass, so Reposition runs often.
             window.LayoutUpdated += OnWindowChanged;
+            _window = window;
             _isAttachedToWindow = true;
         }
 
@@ -38,6 +57,7 @@ namespace PldConfigurator.Shared.Helpers
         }
 
         private bool _isAttachedToWindow = false;
+        private Window _window;
 
         void Reposition()
         {

@@ -131,6 +131,7 @@ namespace PldConfigurator.Shared.Models
                 {
                     isBinaryProto = value;
                     PropertyChanged.Raise(this, nameof(IsBinaryProto));
+                    PropertyChanged.Raise(this, nameof(DisplayConnectionType));
                 }
             }
         }
@@ -204,9 +205,8 @@ namespace PldConfigurator.Shared.Models
 
         public string DisplayConnectionType
         {
-            // The result depends on both connectionType and isBinaryProto, but only the
-            // ConnectionType setter raises DisplayConnectionType. A change to IsBinaryProto alone
-            // leaves bound views of this text stale.
+            // The result depends on both connectionType and isBinaryProto; both setters raise
+            // DisplayConnectionType.
             get { return String.Concat(connectionType, " ", (isBinaryProto ? "Binary" : "Ascii"), " ", ConnectionPortName); }
         }
 

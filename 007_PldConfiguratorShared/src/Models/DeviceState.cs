@@ -36,9 +36,9 @@ namespace PldConfigurator.Shared.Models
             get { return _device; }
             set
             {
-                // Equality check stops a no-op set from raising PropertyChanged, so bound WPF
-                // views don't refresh for nothing; Equals handles a null device on either side.
-                if (Equals(_device, value))
+                // Only the same instance is a no-op set: Device.Equals compares descriptors, so an
+                // updated device with the same descriptor still replaces the old one.
+                if (ReferenceEquals(_device, value))
                     return;
                 _device = value;
                 // Raise is given the literal name, so renaming the property without renaming this
