@@ -84,7 +84,7 @@ namespace ZennoRix.Communication
                 uint h = 0;
                 // The serial text is passed as a NUL-terminated ASCII buffer; only the
                 // serial-number flag selects how the driver reads it.
-                var res = (FT_STATUS)FT_OpenEx(buf_ptr, FT_OPEN_BY_SERIAL_NUMBER|FT_LIST_BY_INDEX, ref h);
+                var res = FT_OpenEx(buf_ptr, FT_OPEN_BY_SERIAL_NUMBER|FT_LIST_BY_INDEX, ref h);
                 Marshal.FreeHGlobal(buf_ptr);
                 if (res == FT_STATUS.FT_OK)
                 {   
@@ -93,13 +93,13 @@ namespace ZennoRix.Communication
                         handle_ = h;
                         // Read timeout 15 ms and write timeout 50 ms bound how long FT_Read and
                         // FT_Write may block while DLL_LOCK is held.
-                        if ((res = (FT_STATUS)FT_SetTimeouts(handle_, 15, 50)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
+                        if ((res = FT_SetTimeouts(handle_, 15, 50)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
                         // A 2 ms latency timer makes the adapter hand short replies to the host
                         // sooner.
-                        if ((res = (FT_STATUS)FT_SetLatencyTimer(handle_, 2)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
-                        // The handle is already stored, so a failure in any setup step leaves
-                        // handle_ nonzero.
-                        if ((res = (FT_STATUS)FT_SetUSBParameters(handle_, 0, 0)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
+                        if ((res = FT_SetLatencyTimer(handle_, 2)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
+                        // The handle is already stored, so the catch below closes it after a
+                        // failure in any setup step.
+                        if ((res = FT_SetUSBParameters(handle_, 0, 0)) != FT_STATUS.FT_OK) throw new CommException(string.Format("Failed to open device with error {0} ", res));
                         flush();
                     }
                     catch(CommException e)
