@@ -59,12 +59,10 @@ namespace ZennoRix.Tools
 
         public static string UIntIPToString(uint ip)
         {
-            string res = (ip & 0xFF)
+            return (ip & 0xFF)
                     + "." + ((ip >> 8) & 0xFF)
                     + "." + ((ip >> 16) & 0xFF)
                     + "." + ((ip >> 24) & 0xFF);
-
-            return res;
         }
 
         public static uint StringToUIntIp(string ip)
