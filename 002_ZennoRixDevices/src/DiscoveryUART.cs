@@ -461,10 +461,10 @@ namespace ZennoRix.Devices
 			}
 		}
 
-		protected static SerialPort OpenPort(string port_name, int boundrate, out RequestError err)
+		protected static SerialPort OpenPort(string port_name, int baudrate, out RequestError err)
 		{
 			err = RequestError.Ok;
-			SerialPort port = new SerialPort(port_name, boundrate, Parity.None, 8, StopBits.One);
+			SerialPort port = new SerialPort(port_name, baudrate, Parity.None, 8, StopBits.One);
 			port.Handshake = Handshake.None;
 			port.ReadTimeout = 500;
 			port.WriteTimeout = 1000;
