@@ -141,7 +141,7 @@ namespace ZennoRix.Devices {
       else
       {
         // Without parentheses the serial text is "#N/A" and the number is 0.
-        mSerialStr = "#" + "N/A";
+        mSerialStr = "#N/A";
         mSerial = 0;
       }
     }
@@ -156,7 +156,7 @@ namespace ZennoRix.Devices {
       mVersion = FlashVer.Find(aTags[2]);
       mBootloader = (aTags[0].IndexOf("BL")>=0);
       mSerialStr = ((mType == DevTypes.PLCMLPT || mType == DevTypes.PLCM4x) ? aTags[3].Trim() : aTags[1].Trim());
-      mSerial = (mType == DevTypes.PLCMLPT || mType == DevTypes.PLCM4x) ? (UInt32)0 : System.Convert.ToUInt32(mSerialStr, 16);
+      mSerial = (mType == DevTypes.PLCMLPT || mType == DevTypes.PLCM4x) ? 0 : System.Convert.ToUInt32(mSerialStr, 16);
     }
     //
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -169,7 +169,7 @@ namespace ZennoRix.Devices {
       mMediaType = FillDeviceMedia(aTags[2]);
       mVersion = FlashVer.Find(aTags[3]);
       mSerialStr = aTags[4].Trim();
-      mSerial = (mMediaType == DevMediaType.FTDI) ? (UInt32)0 : System.Convert.ToUInt32(mSerialStr, 16);
+      mSerial = (mMediaType == DevMediaType.FTDI) ? 0 : System.Convert.ToUInt32(mSerialStr, 16);
     }
     //
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -333,8 +333,7 @@ namespace ZennoRix.Devices {
         default: return "Unknown";
       };
       //
-      DevMediaType aMType = mMediaType;
-      switch (aMType) {
+      switch (mMediaType) {
         case DevMediaType.FTDI: aMedia = "VCP"; break;
         case DevMediaType.USB: aMedia = "USB"; break;
         case DevMediaType.UART: aMedia = "UART"; break;
