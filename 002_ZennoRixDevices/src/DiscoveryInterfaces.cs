@@ -107,22 +107,22 @@ namespace ZennoRix.Devices
             // searches on different ports would overwrite each other's replies.
             responseLines = new String[0];
             // ------------------ Запрос строк информации об устройстве ------------------
-            var type = GetModelString ( a_port_name );
+            var status = GetModelString ( a_port_name );
             // Any failure to talk to the port yields null instead of a descriptor, so callers must
             // treat null as "no board on this port".
-            if ( type.HasFlag ( DiscoveryStatus.PortWriteReadError ) ||
-                 type.HasFlag ( DiscoveryStatus.AccessToPortDenied ) ||
-                 type.HasFlag ( DiscoveryStatus.NoResponseToVid ) ||
-                 type.HasFlag ( DiscoveryStatus.DeviceIsBusyError ) )
+            if ( status.HasFlag ( DiscoveryStatus.PortWriteReadError ) ||
+                 status.HasFlag ( DiscoveryStatus.AccessToPortDenied ) ||
+                 status.HasFlag ( DiscoveryStatus.NoResponseToVid ) ||
+                 status.HasFlag ( DiscoveryStatus.DeviceIsBusyError ) )
                 return null;
             // ------------------ Проверка: есть ли в ответе строки адреса и версии прошивки ------------------
-            type = CheckFor_FTDI_VCOM ( responseLines );
+            status = CheckFor_FTDI_VCOM ( responseLines );
             // Определим адрес устройства
-            if ( type.HasFlag ( DiscoveryStatus.AddressFound ) )
-                addr = GetAddr ( responseLines, ref type );
+            if ( status.HasFlag ( DiscoveryStatus.AddressFound ) )
+                addr = GetAddr ( responseLines, ref status );
             // Определим версию прошивки
-            if ( type.HasFlag ( DiscoveryStatus.VersionFound ) )
-                flashVer = getFlashVer ( responseLines, ref type );
+            if ( status.HasFlag ( DiscoveryStatus.VersionFound ) )
+                flashVer = getFlashVer ( responseLines, ref status );
             // Тип устройства берётся из последнего байта представления адреса
             byte[] addrBytes = BitConverter.GetBytes ( addr );
             // With little-endian bytes the last element is the highest byte of the address, so an
@@ -137,7 +137,7 @@ namespace ZennoRix.Devices
         #region --   ФУНКЦИИ ПОИСКА УСТРОЙСТВ   --
 
         // ---------------- Функция определения наличия в ответе строк адреса и версии прошивки ----------------
-        [MethodImpl(MethodImplOptions.NoInlining)] static DiscoveryStatus CheckFor_FTDI_VCOM ( Object ports )
+        [MethodImpl(MethodImplOptions.NoInlining)] static DiscoveryStatus CheckFor_FTDI_VCOM ( Object lines )
             {
             DiscoveryStatus retVal = 0;
             try
@@ -145,15 +145,15 @@ namespace ZennoRix.Devices
                 // Blank and whitespace-only lines are dropped before prefix checks. A null
                 // argument makes the cast yield null and Where throw, which is reported as
                 // ExceptionThrown.
-                ports = ( ports as IEnumerable<String> ).Where ( line => !String.IsNullOrWhiteSpace ( line ) ).ToArray ();
-                if ( ports != null )
+                lines = ( lines as IEnumerable<String> ).Where ( line => !String.IsNullOrWhiteSpace ( line ) ).ToArray ();
+                if ( lines != null )
                     {
-                    if ( ( (Array)ports ).Length > 0 )
+                    if ( ( (Array)lines ).Length > 0 )
                         {
                         // ---------------- Если есть хоть какие-то непустые строки ----------------
-                        if ( ( ports as IEnumerable<String> ).Any ( line => line.StartsWith ( "Y250." ) ) )
+                        if ( ( lines as IEnumerable<String> ).Any ( line => line.StartsWith ( "Y250." ) ) )
                             retVal |= DiscoveryStatus.AddressFound;
-                        if ( ( ports as IEnumerable<String> ).Any ( line => line.StartsWith ( "PLCM44." ) ) )
+                        if ( ( lines as IEnumerable<String> ).Any ( line => line.StartsWith ( "PLCM44." ) ) )
                             retVal |= DiscoveryStatus.VersionFound;
                         }
                     }
@@ -166,12 +166,12 @@ namespace ZennoRix.Devices
             }
 
         // ------------------ Функция проверки: возможно ли обнаружить плату на порту? ------------------
-        [MethodImpl(MethodImplOptions.NoInlining)] static Boolean CanAccessToPort ( Object p, out DiscoveryStatus retval )
+        [MethodImpl(MethodImplOptions.NoInlining)] static Boolean CanAccessToPort ( Object p, out DiscoveryStatus status )
             {
             Boolean retVal = false;
             SerialPort port = null;
             RequestError err = RequestError.Ok;
-            retval = 0;
+            status = 0;
 
             // ------------------ Попытка открытия порта ------------------
             try
@@ -180,14 +180,14 @@ namespace ZennoRix.Devices
                 if ( err == RequestError.Busy )
                     {
                     // A busy port ends the check at once with false and no write is attempted.
-                    retval |= DiscoveryStatus.AccessToPortDenied;
+                    status |= DiscoveryStatus.AccessToPortDenied;
                     return retVal;
                     }
 
                 // ---------------- Отправка запроса ----------------
                 WriteToPort ( port, @"$$$", out err );
                 if ( err != RequestError.Ok )
-                    retval |= DiscoveryStatus.AccessToPortDenied;
+                    status |= DiscoveryStatus.AccessToPortDenied;
                 // Подождём немного, чтобы ответ успел прийти
                 Thread.Sleep ( 150 );
                 // ---------------- Приём ответа на запрос ----------------
@@ -205,15 +205,15 @@ namespace ZennoRix.Devices
                             retVal = true;
                             // On success the status holds only IdentificationSuccess, with earlier
                             // flags discarded.
-                            retval = DiscoveryStatus.IdentificationSuccess;
+                            status = DiscoveryStatus.IdentificationSuccess;
                             }
-                        else retval |= DiscoveryStatus.UnknownDeviceResponse;
+                        else status |= DiscoveryStatus.UnknownDeviceResponse;
                         }
-                    else retval |= DiscoveryStatus.PortWriteReadError;
+                    else status |= DiscoveryStatus.PortWriteReadError;
                     }
                 else
                     // ---------------- Произошла ошибка приёма (или таймаут) ----------------
-                    retval |= DiscoveryStatus.PortWriteReadError;
+                    status |= DiscoveryStatus.PortWriteReadError;
                 }
             catch ( Exception )
                 {
@@ -253,7 +253,7 @@ namespace ZennoRix.Devices
         #region --   СЕРВИСНЫЕ ФУНКИИ   --
 
         // ------------------ Выделение адреса устройства из строк ответа ------------------
-        [MethodImpl(MethodImplOptions.NoInlining)] static UInt32 GetAddr ( Object lines, ref DiscoveryStatus retval )
+        [MethodImpl(MethodImplOptions.NoInlining)] static UInt32 GetAddr ( Object lines, ref DiscoveryStatus status )
             {
             UInt32 retVal = 0;
             byte[] retBytes = new Byte[0];
@@ -274,17 +274,17 @@ namespace ZennoRix.Devices
                     // AddressFound and returns 0.
                     if ( retBytes.Length == 4 )
                         {
-                        retval |= DiscoveryStatus.AddressFound;
+                        status |= DiscoveryStatus.AddressFound;
                         return BitConverter.ToUInt32 ( retBytes, 0 );
                         }
                     }
                 }
-            retval &= ~DiscoveryStatus.AddressFound;
+            status &= ~DiscoveryStatus.AddressFound;
             return retVal;
             }
 
         // ---------------- Выделение версии прошивки из строк ответа ----------------
-        [MethodImpl(MethodImplOptions.NoInlining)] static FlashVer getFlashVer ( Object lines, ref DiscoveryStatus retval )
+        [MethodImpl(MethodImplOptions.NoInlining)] static FlashVer getFlashVer ( Object lines, ref DiscoveryStatus status )
             {
             FlashVer retVal = new FlashVer ( 0 );
             if ( lines != null && ( (Array)lines ).Length > 0 )
@@ -296,12 +296,12 @@ namespace ZennoRix.Devices
                     {
                     // This assignment replaces all earlier flags in the status rather than adding
                     // to it.
-                    retval = DiscoveryStatus.VersionFound | DiscoveryStatus.VersionParsed;
+                    status = DiscoveryStatus.VersionFound | DiscoveryStatus.VersionParsed;
                     return new FlashVer ( verdig );
                     }
                 }
             // Without a version text only VersionFound is cleared, as GetAddr does for the address.
-            retval &= ~DiscoveryStatus.VersionFound;
+            status &= ~DiscoveryStatus.VersionFound;
             return retVal;
             }
 
