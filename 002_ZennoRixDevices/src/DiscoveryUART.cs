@@ -339,7 +339,7 @@ namespace ZennoRix.Devices
 		{
 			success = false;
 			RequestError err;
-			byte[] request = BuildCommand(BootloaderCommand.Ping, (byte)16, (ushort)0);
+			byte[] request = BuildCommand(BootloaderCommand.Ping, 16, 0);
 			byte[] answer = SyncBinaryRequest(portName, request, out err);
 			if (err != RequestError.Ok || answer.Length <= PreambleSize)
 			{
