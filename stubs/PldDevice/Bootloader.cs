@@ -1,5 +1,5 @@
 // Stand-in for the drive hardware: the bootloader frame protocol (the 8-byte frame probe of
-// DiscoveryUART.Search, and the v3 flashing frames of DeviceFlashing.DeviceFlasher2).
+// DiscoveryUART.Search, and the v3 flashing frames of FlashProtocols.FlashProtocol3).
 using System.Collections.Generic;
 using System.Linq;
 using ZennoRix.Devices;

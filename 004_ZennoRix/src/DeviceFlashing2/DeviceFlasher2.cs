@@ -195,7 +195,7 @@ namespace DeviceFlashing2
                 byte ThisByte;
                 {
                     // работа в инкапсулированном интерфейсе
-                    if (this.link is DeviceFlashing.DeviceFlasher2)                    
+                    if (this.link is FlashProtocols.FlashProtocol3)                    
                         ThisByte = data[6];
 
                     else

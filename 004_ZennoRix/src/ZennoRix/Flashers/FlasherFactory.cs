@@ -127,7 +127,7 @@ namespace ZennoRix.Flashers
 				//--------
 				case 3:
 				{
-					link = new DeviceFlashing.DeviceFlasher2();
+					link = new FlashProtocol3();
 					
 					if (media == DevMediaType.IP)
 						channel = new BroadcastChannel(device);

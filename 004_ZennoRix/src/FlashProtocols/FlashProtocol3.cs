@@ -4,9 +4,9 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Flashers.Faults;
 using ZennoRix.Tools;
-namespace DeviceFlashing
+namespace FlashProtocols
 {
-	internal partial class DeviceFlasher2 : DeviceLink
+	internal partial class FlashProtocol3 : DeviceLink
 	{
 		/// <summary>
 		/// CRC engine shared by every frame; the constructor sets it to CRC11 before any frame is
@@ -15,7 +15,7 @@ namespace DeviceFlashing
 		private object obj1Flash;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public DeviceFlasher2()
+		public FlashProtocol3()
 		{
 			obj1Flash = new CRCTool();
 			InitCrc(obj1Flash, CRCTool.CRCCode.CRC11);
