@@ -142,7 +142,7 @@ namespace ZennoRix.Flashers
 					return null;
 			} //-- switch
 			
-			return new DeviceFlashing2.DeviceFlasher2(device, channel, link);
+			return new DeviceFlasher2(device, channel, link);
 		}
 
 		

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using ZennoRix.Flashers;
 
-namespace DeviceFlashing2
+namespace DeviceFlasher
 {
     /// <summary>
     /// FwFlasher
