@@ -102,7 +102,7 @@ namespace DeviceFlasher
         }
         #endregion
 
-        #region Proroma
+        #region Команды загрузчика
         private FlashStatus.FlashStatus CheckStatus()
         {
             uint? offset = null;
@@ -186,11 +186,11 @@ namespace DeviceFlasher
             return FlashStatus.FlashStatus.NONE;
         }
 
-        private FlashStatus.FlashStatus SendFrame(byte[] data, ref uint? normal_close_offset)
+        private FlashStatus.FlashStatus SendFrame(byte[] data, ref uint? offset)
         {
             FlashStatus.FlashStatus result = FlashStatus.FlashStatus.NONE;
 
-            BlockType FlaithStage;
+            BlockType blockType;
             {
                 byte ThisByte;
                 {
@@ -204,14 +204,14 @@ namespace DeviceFlasher
 
                 // The block type is byte 6 of the frame for that link type and byte 0 otherwise;
                 // it selects the read timeout and how the answer is parsed.
-                FlaithStage = (BlockType)ThisByte;
+                blockType = (BlockType)ThisByte;
             }
 
             int WaitMS = 2000;
             // A progress block to a PLD_Camera device waits 10 seconds per answer instead of 2.
             if (this.device.MediaType == ZennoRix.Devices.DevMediaType.PLD_Camera)
             {
-                if (FlaithStage == BlockType.PROGRESS)
+                if (blockType == BlockType.PROGRESS)
                     WaitMS = 10000;
             }
 
@@ -249,7 +249,7 @@ namespace DeviceFlasher
                             continue;
                         }
 
-                        object ResObject = this.link.ParseResponse(this.device, FlaithStage, ans);
+                        object ResObject = this.link.ParseResponse(this.device, blockType, ans);
 
                         if (ResObject is FlashStatus.FlashStatus)
                         {
@@ -267,11 +267,11 @@ namespace DeviceFlasher
 
                         // Only callers that pass a non-null offset, which WriteFile does, get it
                         // updated; CheckStatus and SendWriteCommand pass null.
-                        if (normal_close_offset != null)
+                        if (offset != null)
                         {
                             ResultWrite RWr = ResObject as ResultWrite;
                             if (RWr != null)
-                                normal_close_offset = RWr.next_offset;
+                                offset = RWr.next_offset;
                         }
 
                         done = true;
@@ -291,7 +291,7 @@ namespace DeviceFlasher
 
         #endregion
 
-        #region Овраги авеоста
+        #region Вспомогательные
 
         private void ThrowError(string msg)
         {
@@ -305,7 +305,7 @@ namespace DeviceFlasher
         }
         #endregion
 
-        #region Экстрим
+        #region Делегаты
         private delegate bool FlashDelegate(byte[] s);
         #endregion
     }
