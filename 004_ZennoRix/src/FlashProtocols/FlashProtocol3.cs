@@ -12,17 +12,17 @@ namespace FlashProtocols
 		/// CRC engine shared by every frame; the constructor sets it to CRC11 before any frame is
 		/// built.
 		/// </summary>
-		private object obj1Flash;
+		private object crc;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public FlashProtocol3()
 		{
-			obj1Flash = new CRCTool();
-			InitCrc(obj1Flash, CRCTool.CRCCode.CRC11);
+			crc = new CRCTool();
+			InitCrc(crc, CRCTool.CRCCode.CRC11);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private byte[] BuildCommandFrame(BlockType oPos, DevDescr devd)
+		private byte[] BuildCommandFrame(BlockType type, DevDescr devd)
 		{
 			// Ten bytes: eight of header followed by a two-byte CRC. Byte 7 is left at zero.
 			byte[] array = new byte[10];
@@ -32,11 +32,11 @@ namespace FlashProtocols
 			array[3] = (byte)GetDeviceType(devd);
 			// The length field counts the bytes the CRC covers, not the CRC itself.
 			WriteUInt16(8, array, 4);
-			array[6] = (byte)oPos;
-			ulong num = ComputeCrc(obj1Flash, array, 8);
+			array[6] = (byte)type;
+			ulong checksum = ComputeCrc(crc, array, 8);
 			// The CRC is stored low byte first, right after the covered bytes.
-			array[8] = (byte)num;
-			array[9] = (byte)(num >> 8);
+			array[8] = (byte)checksum;
+			array[9] = (byte)(checksum >> 8);
 			return array;
 		}
 
@@ -62,12 +62,12 @@ namespace FlashProtocols
 		public byte[] BuildPayloadFrame(DevDescr devd, byte[] data, uint FlashAddr, int DataLen, bool EndOfBlock)
 		{
 			// Header of 12 plus the data. Casting to ushort wraps once DataLen goes above 65523.
-			ushort num = (ushort)(DataLen + 12);
-			byte[] array = new byte[num + 2];
+			ushort length = (ushort)(DataLen + 12);
+			byte[] array = new byte[length + 2];
 			WriteUInt32(GetSerial(devd), array, 0);
 			array[3] = (byte)GetDeviceType(devd);
-			WriteUInt16(num, array, 4);
-			array[6] = 2;
+			WriteUInt16(length, array, 4);
+			array[6] = (byte)BlockType.Data;
 			// This fills bytes 8 to 11, and byte 11 is then reused for flags, so only three
 			// address bytes survive.
 			WriteUInt32(FlashAddr, array, 8);
@@ -79,30 +79,30 @@ namespace FlashProtocols
 			// The source index is FlashAddr, so data is the whole image indexed by flash address.
 			// It must hold at least FlashAddr + DataLen bytes.
 			CopyArray(data, FlashAddr, array, 12L, DataLen);
-			ulong num2 = ComputeCrc(obj1Flash, array, num);
-			array[(int)num] = (byte)num2;
-			array[num + 1] = (byte)(num2 >> 8);
+			ulong checksum = ComputeCrc(crc, array, length);
+			array[length] = (byte)checksum;
+			array[length + 1] = (byte)(checksum >> 8);
 			return array;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public object ParseResponse(DevDescr devd, BlockType oPosReq, byte[] data)
+		public object ParseResponse(DevDescr devd, BlockType requested, byte[] data)
 		{
 			if (data.Length < 8)
 			{
 				throw new FlasherException((string)GetString(2194));
 			}
 			// Masked to 24 bits because byte 3 of every frame carries the device type.
-			uint num6 = ReadUInt32(data, 0) & 0xFFFFFF;
+			uint serial = ReadUInt32(data, 0) & 0xFFFFFF;
 			DevTypes devTypes = (DevTypes)data[3];
-			BlockType num = (BlockType)data[5];
+			BlockType block = (BlockType)data[5];
 			FlashPhase fromFirmwareState = (FlashPhase)data[6];
-			uint num2 = data[7];
-			if (num6 != (GetSerial(devd) & 0xFFFFFF) || devTypes != GetDeviceType(devd))
+			uint code = data[7];
+			if (serial != (GetSerial(devd) & 0xFFFFFF) || devTypes != GetDeviceType(devd))
 			{
 				return FlashStatus.FlashStatus.WrongDevice;
 			}
-			if (oPosReq != num)
+			if (requested != block)
 			{
 				return FlashStatus.FlashStatus.WrongBlock;
 			}
@@ -115,15 +115,15 @@ namespace FlashProtocols
 				throw new FlasherException((string)ConcatStrings(new string[]
 				{
 					(string)GetString(1956),
-					num.ToString(),
+					block.ToString(),
 					(string)GetString(2008),
 					fromFirmwareState.ToString(),
 					(string)GetString(2016),
-					num2.ToString(),
+					code.ToString(),
 					(string)GetString(1232)
 				}));
 			}
-			switch (num)
+			switch (block)
 			{
 			case BlockType.Write:
 			case BlockType.Status:
