@@ -41,52 +41,52 @@ namespace FlashProtocols
 		}
 
 		/// <summary>
-		/// Layout: word 2 at 0, offset v at 4, CRC at 8, then w bytes of u from offset v; e.g.
-		/// w=256 gives 268 bytes.
+		/// Layout: word 2 at 0, offset at 4, CRC at 8, then length bytes of data from offset; e.g.
+		/// length=256 gives 268 bytes.
 		/// </summary>
-		public byte[] BuildPayloadFrame(DevDescr o, byte[] u, uint v, int w, bool x)
+		public byte[] BuildPayloadFrame(DevDescr o, byte[] data, uint offset, int length, bool last)
 		{
-			byte[] array = new byte[12 + w];
-			Convertor.UInt32ToArray(2u, array, 0);
-			Convertor.UInt32ToArray(v, array, 4);
-			Array.Copy(u, (long)v, array, (long)12, (long)w);
+			byte[] array = new byte[12 + length];
+			Convertor.UInt32ToArray((uint)BlockType.Data, array, 0);
+			Convertor.UInt32ToArray(offset, array, 4);
+			Array.Copy(data, (long)offset, array, 12L, (long)length);
 			// The CRC covers only the payload, not the header.
-			uint num = (uint)this.crc.crctablefast(array, 12, w);
-			if (x)
+			uint checksum = (uint)this.crc.crctablefast(array, 12, length);
+			if (last)
 			{
-				// The top bit of the CRC word flags the packet when x is set, so the CRC itself
+				// The top bit of the CRC word flags the packet when last is set, so the CRC itself
 				// keeps 31 bits.
-				num |= 2147483648U;
+				checksum |= 2147483648U;
 			}
-			Convertor.UInt32ToArray(num, array, 8);
+			Convertor.UInt32ToArray(checksum, array, 8);
 			return array;
 		}
 
-		public object ParseResponse(DevDescr o, BlockType u, byte[] v)
+		public object ParseResponse(DevDescr o, BlockType requested, byte[] reply)
 		{
 			// A reply of any length other than 16 is read as an ASCII version string.
-			if (v.Length != 16)
+			if (reply.Length != 16)
 			{
-				string @string = Encoding.ASCII.GetString(v, 0, v.Length);
+				string text = Encoding.ASCII.GetString(reply, 0, reply.Length);
 				ResultVersion resultVersion = new ResultVersion();
-				resultVersion.version = FlashVer.Find(@string);
+				resultVersion.version = FlashVer.Find(text);
 				if (resultVersion.version.VerInt != 0u)
 				{
 					return resultVersion;
 				}
-				throw new FlasherException("Не удалось распознать версию специализированного ПО \"" + @string + "\"");
+				throw new FlasherException("Не удалось распознать версию специализированного ПО \"" + text + "\"");
 			}
-			BlockType blockType = (BlockType)Convertor.ToUInt32(v, 0);
-			FlashStatus.FlashStatus flashStatus = (FlashStatus.FlashStatus)Convertor.ToUInt32(v, 4);
-			uint num = Convertor.ToUInt32(v, 8);
+			BlockType blockType = (BlockType)Convertor.ToUInt32(reply, 0);
+			FlashStatus.FlashStatus flashStatus = (FlashStatus.FlashStatus)Convertor.ToUInt32(reply, 4);
+			uint offset = Convertor.ToUInt32(reply, 8);
 			// A reply for another block type is returned as Mismatch rather than thrown.
-			if (blockType != u)
+			if (blockType != requested)
 			{
 				return FlashStatus.FlashStatus.Mismatch;
 			}
 			if (flashStatus != FlashStatus.FlashStatus.Ok)
 			{
-				throw new FlasherException("dtype = " + blockType.ToString() + ", answer.dtype = " + flashStatus.ToString() + ", offset = " + num.ToString() + ", data size = ");
+				throw new FlasherException("dtype = " + blockType.ToString() + ", answer.dtype = " + flashStatus.ToString() + ", offset = " + offset.ToString() + ", data size = ");
 			}
 			switch (blockType)
 			{
@@ -97,7 +97,7 @@ namespace FlashProtocols
 			case BlockType.Data:
 				return new ResultWrite
 				{
-					next_offset = Convertor.ToUInt32(v, 12)
+					next_offset = Convertor.ToUInt32(reply, 12)
 				};
 			default:
 				throw new FlasherException("Неизвестный тип пакета");

@@ -22,12 +22,12 @@ namespace ProtocolStubs
 			return null;
 		}
 
-		public byte[] BuildPayloadFrame(DevDescr o, byte[] u, uint v, int w, bool x)
+		public byte[] BuildPayloadFrame(DevDescr o, byte[] data, uint offset, int length, bool last)
 		{
 			return null;
 		}
 
-		public object ParseResponse(DevDescr o, BlockType u, byte[] v)
+		public object ParseResponse(DevDescr o, BlockType requested, byte[] reply)
 		{
 			return null;
 		}
