@@ -73,7 +73,7 @@ namespace BroadcastTransport {
 				if ( result == null )
 					throw new ZennoRix.Communication.CommTimeoutException();
 					
-				return (byte[]) result;
+				return result;
 				
 			} // try ReceiveOnce
 			catch(SocketException) {

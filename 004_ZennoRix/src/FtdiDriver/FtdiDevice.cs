@@ -118,8 +118,7 @@ namespace FtdiDriver {
                     }
                 }
                 // Read after the open attempt, so the result reflects whether a handle is held at all.
-                bool opened = handle.Value != null;
-                return opened;
+                return handle.Value != null;
             } finally {
                 Marshal.FreeHGlobal(data);
             }

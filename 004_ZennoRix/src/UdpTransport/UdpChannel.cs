@@ -35,7 +35,7 @@ namespace UdpTransport {
         public byte[] Receive(int timeout) {
             _socket.read_timeout = timeout;
             try {
-                byte[] response = (byte[]) _socket.read();
+                byte[] response = _socket.read();
                 if ( response == null )
                     throw new NoDataException();
                 return response;

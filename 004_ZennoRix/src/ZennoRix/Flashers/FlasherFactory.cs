@@ -183,7 +183,7 @@ namespace ZennoRix.Flashers
 			{
 				return
 				(
-					from device in DiscoveryUSB.Search((ushort)0x0403, (ushort)0x8961, o.Family)
+					from device in DiscoveryUSB.Search(0x0403, 0x8961, o.Family)
 					where device.Equals(o, true)
 					select device
 				).SingleOrDefault();
