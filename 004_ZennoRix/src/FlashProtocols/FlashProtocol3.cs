@@ -12,7 +12,7 @@ namespace FlashProtocols
 		/// CRC engine shared by every frame; the constructor sets it to CRC11 before any frame is
 		/// built.
 		/// </summary>
-		private object crc;
+		private CRCTool crc;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public FlashProtocol3()
@@ -143,45 +143,45 @@ namespace FlashProtocols
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void InitCrc(object p1, CRCTool.CRCCode p2)
+		internal static void InitCrc(CRCTool crc, CRCTool.CRCCode code)
 		{
-			((CRCTool)p1).Init(p2);
+			crc.Init(code);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint GetSerial(object p1)
+		internal static uint GetSerial(DevDescr device)
 		{
-			return ((DevDescr)p1).Serial;
+			return device.Serial;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteUInt32(uint p1, object p2, int p3)
+		internal static void WriteUInt32(uint value, byte[] array, int index)
 		{
-			Convertor.UInt32ToArray(p1, (byte[])p2, p3);
+			Convertor.UInt32ToArray(value, array, index);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static DevTypes GetDeviceType(object p1)
+		internal static DevTypes GetDeviceType(DevDescr device)
 		{
-			return ((DevDescr)p1).Type;
+			return device.Type;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteUInt16(ushort p1, object p2, int p3)
+		internal static void WriteUInt16(ushort value, byte[] array, int index)
 		{
-			Convertor.UInt16ToArray(p1, (byte[])p2, p3);
+			Convertor.UInt16ToArray(value, array, index);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ulong ComputeCrc(object p1, object p2, int p3)
+		internal static ulong ComputeCrc(CRCTool crc, byte[] array, int length)
 		{
-			return ((CRCTool)p1).crctablefast((byte[])p2, p3);
+			return crc.crctablefast(array, length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void CopyArray(object p1, long p2, object p3, long p4, long p5)
+		internal static void CopyArray(Array source, long sourceIndex, Array destination, long destinationIndex, long length)
 		{
-			Array.Copy((Array)p1, p2, (Array)p3, p4, p5);
+			Array.Copy(source, sourceIndex, destination, destinationIndex, length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -191,15 +191,15 @@ namespace FlashProtocols
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint ReadUInt32(object p1, int p2)
+		internal static uint ReadUInt32(byte[] array, int index)
 		{
-			return Convertor.ToUInt32((byte[])p1, p2);
+			return Convertor.ToUInt32(array, index);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ConcatStrings(object p1)
+		internal static object ConcatStrings(string[] parts)
 		{
-			return string.Concat((string[])p1);
+			return string.Concat(parts);
 		}
 	}
 }
