@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using ZennoRix.Devices;
 using System.Threading;
 using ZennoRix.Flashers;
