@@ -127,7 +127,7 @@ namespace ZennoRix.Flashers
 				//--------
 				case 3:
 				{
-					link = new DeviceFlashing.DeviceFlasher2();
+					link = new FlashProtocol3();
 					
 					if (media == DevMediaType.IP)
 						channel = new BroadcastChannel(device);
@@ -142,7 +142,7 @@ namespace ZennoRix.Flashers
 					return null;
 			} //-- switch
 			
-			return new DeviceFlashing2.DeviceFlasher2(device, channel, link);
+			return new DeviceFlasher2(device, channel, link);
 		}
 
 		
@@ -183,7 +183,7 @@ namespace ZennoRix.Flashers
 			{
 				return
 				(
-					from device in DiscoveryUSB.Search((ushort)0x0403, (ushort)0x8961, o.Family)
+					from device in DiscoveryUSB.Search(0x0403, 0x8961, o.Family)
 					where device.Equals(o, true)
 					select device
 				).SingleOrDefault();
