@@ -52,7 +52,7 @@ namespace PldConfigurator.ViewModels
 
         private double FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(List<DataPoint> points) => ShiftPoints(points);
 
-        // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.8.cs).
+        // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.StaticHelpers.cs).
         private static double XAxisMinimum => GetDoubleD();
         private static double XAxisMaximum => GetDoubleE();
         private static double YAxisMinimum => GetDoubleF();
