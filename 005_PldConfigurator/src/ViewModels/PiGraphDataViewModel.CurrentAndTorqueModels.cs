@@ -194,7 +194,7 @@ namespace PldConfigurator.ViewModels
             // highlights are always opaque even when a theme colour is translucent.
             this._pi_I_Ref_SerieColor = Color.FromRgb(foregroundColor.R, foregroundColor.G, foregroundColor.B);
             this._pi_I_Fbk_SerieColor = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
-            this.MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
+            this._pi_I_Out_SerieColor = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
             return model;
         }
 
@@ -351,9 +351,9 @@ namespace PldConfigurator.ViewModels
 
             // Each highlight colour is its series' colour. All three drop alpha and are fully
             // opaque.
-            this.OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC = Color.FromRgb(foregroundColor.R, foregroundColor.G, foregroundColor.B);
-            this.GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
-            this.KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
+            this._pi_M_Ref_SerieColor = Color.FromRgb(foregroundColor.R, foregroundColor.G, foregroundColor.B);
+            this._pi_M_Fbk_SerieColor = Color.FromRgb(pointsColour.R, pointsColour.G, pointsColour.B);
+            this._pi_M_Out_SerieColor = Color.FromRgb(sensitivityColour.R, sensitivityColour.G, sensitivityColour.B);
             return model;
         }
     }

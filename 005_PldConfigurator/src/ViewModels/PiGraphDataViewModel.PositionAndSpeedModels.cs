@@ -69,21 +69,21 @@ namespace PldConfigurator.ViewModels
                     pmt = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
                     // This value is replaced after the series are built. The later write is the
                     // one that remains.
-                    LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = tmpColor;
+                    _pi_POS_Ref_SerieColor = tmpColor;
                 }
 
                 if (pd != null)
                 {
                     var tmp = (Color) pd;
                     pdTmp = OxyColor.FromArgb(tmp.A, tmp.R, tmp.G, tmp.B);
-                    NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = tmp;
+                    _pi_POS_Fbk_SerieColor = tmp;
                 }
 
                 if (pi != null)
                 {
                     var mf = (Color)pi;
                     piColor = OxyColor.FromArgb(mf.A, mf.R, mf.G, mf.B);
-                    LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = mf;
+                    _pi_POS_Out_SerieColor = mf;
                 }
             }
             catch (Exception e)
@@ -203,11 +203,11 @@ namespace PldConfigurator.ViewModels
             // Overwrites the field set at the PMT colour step, so the field always ends up
             // matching the series colour. Only RGB is passed, so the stored colour loses the theme
             // alpha.
-            LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = ColorFromRGB(pmt.R, pmt.G, pmt.B);
+            _pi_POS_Ref_SerieColor = ColorFromRGB(pmt.R, pmt.G, pmt.B);
 
-            NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
+            _pi_POS_Fbk_SerieColor = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
 
-            LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = ColorFromRGB(piColor.R, piColor.G, piColor.B);
+            _pi_POS_Out_SerieColor = ColorFromRGB(piColor.R, piColor.G, piColor.B);
 
             return plotModel;
         }
@@ -260,14 +260,14 @@ namespace PldConfigurator.ViewModels
                     var tmpColor = (Color)pmtX18;
 
                     pmt = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
-                    GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = tmpColor;
+                    _pi_SPEED_Ref_SerieColor = tmpColor;
                 }
 
                 if (pd != null)
                 {
                     var tmp = (Color) pd;
                     pdTmp = OxyColor.FromArgb(tmp.A, tmp.R, tmp.G, tmp.B);
-                    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = tmp;
+                    _pi_SPEED_Fbk_SerieColor = tmp;
                 }
 
                 if (pi != null)
@@ -277,7 +277,7 @@ namespace PldConfigurator.ViewModels
                     // that point are kept, and every later one stays at its default.
                     var mf = (Color)pi;
                     piColor = OxyColor.FromArgb(mf.A, mf.R, mf.G, mf.B);
-                    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = mf;
+                    _pi_SPEED_Out_SerieColor = mf;
                 }
             }
             catch (Exception e)
@@ -394,11 +394,11 @@ namespace PldConfigurator.ViewModels
             // are therefore always set, even when a resource is missing or a cast failed, and they
             // then hold the default colour. Only R, G and B are passed, so any alpha from the
             // theme is not carried over.
-            GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = ColorFromRGB(pmt.R, pmt.G, pmt.B);
+            _pi_SPEED_Ref_SerieColor = ColorFromRGB(pmt.R, pmt.G, pmt.B);
 
-            AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
+            _pi_SPEED_Fbk_SerieColor = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
 
-            GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = ColorFromRGB(piColor.R, piColor.G, piColor.B);
+            _pi_SPEED_Out_SerieColor = ColorFromRGB(piColor.R, piColor.G, piColor.B);
 
             return plotModel;
         }

@@ -22,14 +22,14 @@ namespace PldConfigurator.ViewModels
             // Color is a struct, so this getter returns a copy; changing a channel on the result
             // leaves the stored colour unchanged, and only assigning a whole Color through the
             // setter is seen and announced.
-            get { return MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF; }
+            get { return _pi_I_Out_SerieColor; }
             set
             {
                 // Color compares by value, so assigning the colour already held raises no
                 // PropertyChanged and bindings are not refreshed for a non-change.
-                if (MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF != value  )
+                if (_pi_I_Out_SerieColor != value)
                 {
-                    MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF = value;
+                    _pi_I_Out_SerieColor = value;
                     // The lambda form takes the property name from the expression, so renaming the
                     // property keeps the notification in step; a plain string would drift
                     // silently.
@@ -44,12 +44,12 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         public Color PI_POS_Ref_SerieColor
         {
-            get { return LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG; }
+            get { return _pi_POS_Ref_SerieColor; }
             set
             {
-                if (LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG != value )
+                if (_pi_POS_Ref_SerieColor != value)
                 {
-                    LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = value;
+                    _pi_POS_Ref_SerieColor = value;
                     RaisePropertyChanged(() => PI_POS_Ref_SerieColor);
                 }
             }
@@ -57,12 +57,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_POS_Fbk_SerieColor
         {
-            get { return NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL; }
+            get { return _pi_POS_Fbk_SerieColor; }
             set
             {
-                if ( NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL !=    value )
+                if (_pi_POS_Fbk_SerieColor != value)
                 {
-                    NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = value;
+                    _pi_POS_Fbk_SerieColor = value;
                     RaisePropertyChanged(() => PI_POS_Fbk_SerieColor);
                 }
             }
@@ -75,12 +75,12 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         public Color PI_POS_Out_SerieColor
         {
-            get { return LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE; }
+            get { return _pi_POS_Out_SerieColor; }
             set
             {
-                if ( LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE !=   value  )
+                if (_pi_POS_Out_SerieColor != value)
                 {
-                    LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = value;
+                    _pi_POS_Out_SerieColor = value;
                     RaisePropertyChanged(() => PI_POS_Out_SerieColor);
                 }
             }
@@ -88,12 +88,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_SPEED_Ref_SerieColor
         {
-            get { return GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO; }
+            get { return _pi_SPEED_Ref_SerieColor; }
             set
             {
-                if (GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO   != value)
+                if (_pi_SPEED_Ref_SerieColor != value)
                 {
-                    GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = value;
+                    _pi_SPEED_Ref_SerieColor = value;
                     RaisePropertyChanged(() => PI_SPEED_Ref_SerieColor);
                 }
             }
@@ -101,12 +101,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_SPEED_Fbk_SerieColor
         {
-            get { return AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD; }
+            get { return _pi_SPEED_Fbk_SerieColor; }
             set
             {
-                if (    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD != value )
+                if (_pi_SPEED_Fbk_SerieColor != value)
                 {
-                    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = value;
+                    _pi_SPEED_Fbk_SerieColor = value;
                     RaisePropertyChanged(() => PI_SPEED_Fbk_SerieColor);
                 }
             }
@@ -114,12 +114,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_SPEED_Out_SerieColor
         {
-            get { return GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM; }
+            get { return _pi_SPEED_Out_SerieColor; }
             set
             {
-                if (    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM    != value)
+                if (_pi_SPEED_Out_SerieColor != value)
                 {
-                    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = value;
+                    _pi_SPEED_Out_SerieColor = value;
                     RaisePropertyChanged(() => PI_SPEED_Out_SerieColor);
                 }
             }
@@ -127,12 +127,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_M_Ref_SerieColor
         {
-            get { return OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC; }
+            get { return _pi_M_Ref_SerieColor; }
             set
             {
-                if (    OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC    != value)
+                if (_pi_M_Ref_SerieColor != value)
                 {
-                    OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC = value;
+                    _pi_M_Ref_SerieColor = value;
                     RaisePropertyChanged(() => PI_M_Ref_SerieColor);
                 }
             }
@@ -140,12 +140,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_M_Fbk_SerieColor
         {
-            get { return GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP; }
+            get { return _pi_M_Fbk_SerieColor; }
             set
             {
-                if (  GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP  != value)
+                if (_pi_M_Fbk_SerieColor != value)
                 {
-                    GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP = value;
+                    _pi_M_Fbk_SerieColor = value;
                     RaisePropertyChanged(() => PI_M_Fbk_SerieColor);
                 }
             }
@@ -153,12 +153,12 @@ namespace PldConfigurator.ViewModels
 
         public Color PI_M_Out_SerieColor
         {
-            get { return KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA; }
+            get { return _pi_M_Out_SerieColor; }
             set
             {
-                if (  KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA  != value)
+                if (_pi_M_Out_SerieColor != value)
                 {
-                    KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA = value;
+                    _pi_M_Out_SerieColor = value;
                     RaisePropertyChanged(() => PI_M_Out_SerieColor);
                 }
             }

@@ -71,25 +71,25 @@ namespace PldConfigurator.ViewModels
 
         private Color _pi_I_Fbk_SerieColor;
 
-        private Color MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF;
+        private Color _pi_I_Out_SerieColor;
 
-        private Color LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG;
+        private Color _pi_POS_Ref_SerieColor;
 
-        private Color NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL;
+        private Color _pi_POS_Fbk_SerieColor;
 
-        private Color LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE;
+        private Color _pi_POS_Out_SerieColor;
 
-        private Color OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC;
+        private Color _pi_M_Ref_SerieColor;
 
-        private Color GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP;
+        private Color _pi_M_Fbk_SerieColor;
 
-        private Color KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA;
+        private Color _pi_M_Out_SerieColor;
 
-        private Color GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO;
+        private Color _pi_SPEED_Ref_SerieColor;
 
-        private Color AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD;
+        private Color _pi_SPEED_Fbk_SerieColor;
 
-        private Color GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM;
+        private Color _pi_SPEED_Out_SerieColor;
 
         private PlotModel _pi_I_PlotModel;
 
