@@ -20,12 +20,10 @@ namespace PldConfigurator.ViewModels
     {
         #region fields under their other names
 
-        private PldControls BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN { get => _pldControls; set => _pldControls = value; }
-
         /// <summary>
         /// Redraw timer of the expanded graphs (SetEnableTimer).
         /// </summary>
-        private Timer NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF;
+        private Timer _redrawTimer;
 
         private PlotModel GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP { get => _pi_I_PlotModel; set => _pi_I_PlotModel = value; }
         private PlotModel IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF { get => piPosPlotModel; set => piPosPlotModel = value; }
@@ -37,9 +35,9 @@ namespace PldConfigurator.ViewModels
         private PlotModel SpeedGraphModel => OxyPlotPI_S_Model;
         private PlotModel MomentGraphModel => OxyPlotPI_M_Model;
 
-        private ICommand MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH;
-        private ICommand FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM;
-        private ICommand IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF;
+        private ICommand _clearGraphCommand;
+        private ICommand _changeSerieColorCommand;
+        private ICommand _resetAllAxisCommand;
 
         /// <summary>
         /// While true, a colour change leaves the axes as they are.

@@ -38,8 +38,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH 
-                    ?? (MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ClearGraph));
+                return _clearGraphCommand 
+                    ?? (_clearGraphCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ClearGraph));
             }
         }
 
@@ -47,8 +47,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM 
-                    ?? (FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.UpdateGraphColor));
+                return _changeSerieColorCommand 
+                    ?? (_changeSerieColorCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.UpdateGraphColor));
             }
         }
 
@@ -56,8 +56,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF 
-                    ?? (IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ResetAllAxis));
+                return _resetAllAxisCommand 
+                    ?? (_resetAllAxisCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ResetAllAxis));
             }
         }
 
@@ -72,19 +72,19 @@ namespace PldConfigurator.ViewModels
         {
             var LocalizationManagerInstance = SimpleIoc.Default.GetInstance<LocalizationManager>();
 
-            this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC = LocalizationManagerInstance.CurrentDictionary;
+            this._translationResourceDictionary = LocalizationManagerInstance.CurrentDictionary;
 
-            BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN = SimpleIoc.Default.GetInstance<PldControls>();
+            _pldControls = SimpleIoc.Default.GetInstance<PldControls>();
 
             // Timer interval comes from the persisted settings, in milliseconds. The timer is
             // created stopped and runs only after SetEnableTimer(true).
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF = new Timer(BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.AppSettings.PersistedModel.GraphUpdateTimerInterval);
+            this._redrawTimer = new Timer(_pldControls.AppSettings.PersistedModel.GraphUpdateTimerInterval);
             // AutoReset keeps Elapsed firing at every interval until Stop is called, not just
             // once.
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.AutoReset = true;
+            this._redrawTimer.AutoReset = true;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the WPF
             // dispatcher thread.
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Elapsed += UpdateCurrentDataGraph;
+            this._redrawTimer.Elapsed += UpdateCurrentDataGraph;
 
             this.GraphsUpdatedEventHandler = OnGraphsUpdated;
             this.ControlsUpdatedEventHandler = OnControlsUpdated;
@@ -126,7 +126,7 @@ namespace PldConfigurator.ViewModels
 
             // While the timer is stopped, nothing else redraws the plot here, so reset the axes
             // and redraw with updated data. While it runs, the plot is left as is.
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_I_Model.ResetAllAxes();
                 OxyPlotPI_I_Model.InvalidatePlot(true);
@@ -147,7 +147,7 @@ namespace PldConfigurator.ViewModels
                 ClearPlot3Series2();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_Pos_Model.ResetAllAxes();
                 OxyPlotPI_Pos_Model.InvalidatePlot(true);
@@ -168,7 +168,7 @@ namespace PldConfigurator.ViewModels
                 ClearPlot4Series2();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_S_Model.ResetAllAxes();
                 OxyPlotPI_S_Model.InvalidatePlot(true);
@@ -189,7 +189,7 @@ namespace PldConfigurator.ViewModels
                 ResetMomentOutPoints();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_M_Model.ResetAllAxes();
                 OxyPlotPI_M_Model.InvalidatePlot(true);
@@ -212,7 +212,7 @@ namespace PldConfigurator.ViewModels
                 OxyPlotPI_I_Model.ResetAllAxes();
                 // While the timer runs it redraws; otherwise passing false redraws with the new
                 // axis ranges without re-reading the series data.
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_I_Model.InvalidatePlot(false);
             }
 
@@ -221,21 +221,21 @@ namespace PldConfigurator.ViewModels
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk | PLDGraphDataType.PI_M_Out))
             {
                 OxyPlotPI_M_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_M_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk | PLDGraphDataType.PI_SPEED_Out))
             {
                 OxyPlotPI_S_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_S_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk | PLDGraphDataType.PI_POS_Out))
             {
                 OxyPlotPI_Pos_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_Pos_Model.InvalidatePlot(false);
             }
         }
@@ -251,11 +251,11 @@ namespace PldConfigurator.ViewModels
             // Start and Stop on an already running or stopped timer leave it in the same state.
             if (value)
             {
-                this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Start();
+                this._redrawTimer.Start();
             }
             else
             {
-                this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Stop();
+                this._redrawTimer.Stop();
             }
         }
 

@@ -92,7 +92,7 @@ namespace PldConfigurator.ViewModels
             // own, for example in the tracker.
             var model = new OxyPlot.PlotModel
             {
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["PiGraphDataTitle"] as string,
+                Title = this._translationResourceDictionary["PiGraphDataTitle"] as string,
                 TitlePadding = 15,
                 TitleColor = lineColour,
                 IsLegendVisible = false,
@@ -106,7 +106,7 @@ namespace PldConfigurator.ViewModels
                 Key = "TimeAxis",
                 Position = OxyPlot.Axes.AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["XAxisTitle"] as string,
+                Title = this._translationResourceDictionary["XAxisTitle"] as string,
                 AxislineColor = lineColour,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -133,7 +133,7 @@ namespace PldConfigurator.ViewModels
                 Key = "PercentageAxis",
                 Position = OxyPlot.Axes.AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["YAxisTitle"] as string,
+                Title = this._translationResourceDictionary["YAxisTitle"] as string,
                 AxislineColor = lineColour,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -162,8 +162,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries1 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_3MilestonePoints"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_3MilestonePoints"] as string,
+                Title = this._translationResourceDictionary["Legend_3MilestonePoints"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_3MilestonePoints"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = foregroundColor
             };
@@ -171,8 +171,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries2 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_3SensitivityLine"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_3SensitivityLine"] as string,
+                Title = this._translationResourceDictionary["Legend_3SensitivityLine"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_3SensitivityLine"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pointsColour
             };
@@ -180,8 +180,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries3 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_5MilestonePoints"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_5MilestonePoints"] as string,
+                Title = this._translationResourceDictionary["Legend_5MilestonePoints"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_5MilestonePoints"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = sensitivityColour
             };
@@ -254,7 +254,7 @@ namespace PldConfigurator.ViewModels
 
             var model = new OxyPlot.PlotModel
             {
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["SecondGraphTitle"] as string,
+                Title = this._translationResourceDictionary["SecondGraphTitle"] as string,
                 TitlePadding = 15,
                 TitleColor = lineColour,
                 IsLegendVisible = false,
@@ -268,7 +268,7 @@ namespace PldConfigurator.ViewModels
                 Key = "SecondTimeAxis",
                 Position = OxyPlot.Axes.AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["SecondXAxisTitle"] as string,
+                Title = this._translationResourceDictionary["SecondXAxisTitle"] as string,
                 AxislineColor = lineColour,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -295,7 +295,7 @@ namespace PldConfigurator.ViewModels
                 Key = "SecondPercentageAxis",
                 Position = OxyPlot.Axes.AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["SecondYAxisTitle"] as string,
+                Title = this._translationResourceDictionary["SecondYAxisTitle"] as string,
                 AxislineColor = lineColour,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -321,8 +321,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries1 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondPoints"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondPoints"] as string,
+                Title = this._translationResourceDictionary["Legend_SecondPoints"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_SecondPoints"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = foregroundColor
             };
@@ -330,8 +330,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries2 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondSensitivityLine"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondSensitivityLine"] as string,
+                Title = this._translationResourceDictionary["Legend_SecondSensitivityLine"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_SecondSensitivityLine"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pointsColour
             };
@@ -339,8 +339,8 @@ namespace PldConfigurator.ViewModels
             var dataSeries3 = new OxyPlot.Series.LineSeries
             {
                 StrokeThickness = 2,
-                Title = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["Legend_SecondMilestonePoints"] as string,
-                ToolTip = this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC["ToolTip_SecondMilestonePoints"] as string,
+                Title = this._translationResourceDictionary["Legend_SecondMilestonePoints"] as string,
+                ToolTip = this._translationResourceDictionary["ToolTip_SecondMilestonePoints"] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = sensitivityColour
             };

@@ -35,11 +35,11 @@ namespace PldConfigurator.ViewModels
             OxyColor piColor = OxyColors.Yellow;
 
             // Absent keys are expected here, since each value is null-checked below before use.
-            var backgroundValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
-            var gridValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.GRID_COLOR];
-            var pmtX18 = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0];
-            var pd = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700];
-            var pi = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096];
+            var backgroundValue = _translationResourceDictionary[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
+            var gridValue = _translationResourceDictionary[ResourceDictionaryKeyNames.GRID_COLOR];
+            var pmtX18 = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0];
+            var pd = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700];
+            var pi = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096];
 
             // The casts share one try block, so a single bad entry stops the remaining colours
             // from being read. The exception is logged and the chart is still built with whatever
@@ -96,7 +96,7 @@ namespace PldConfigurator.ViewModels
             // the tracker.
             var plotModel = new PlotModel
             {
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
                 TitlePadding = 15,
                 TitleColor = gridColor,
                 IsLegendVisible = false,
@@ -113,7 +113,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainXAxis",
                 Position = AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -145,7 +145,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainYAxis",
                 Position = AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -176,8 +176,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -185,8 +185,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -194,8 +194,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });
@@ -231,11 +231,11 @@ namespace PldConfigurator.ViewModels
             OxyColor pdTmp = OxyColors.Blue;
             OxyColor piColor = OxyColors.Yellow;
 
-            var backgroundValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
-            var gridValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.GRID_COLOR];
-            var pmtX18 = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0];
-            var pd = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700];
-            var pi = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096];
+            var backgroundValue = _translationResourceDictionary[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
+            var gridValue = _translationResourceDictionary[ResourceDictionaryKeyNames.GRID_COLOR];
+            var pmtX18 = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0];
+            var pd = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700];
+            var pi = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096];
 
             try
             {
@@ -291,7 +291,7 @@ namespace PldConfigurator.ViewModels
             // recolours all of the chart text.
             var plotModel = new PlotModel
             {
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
                 TitlePadding = 15,
                 TitleColor = gridColor,
                 IsLegendVisible = false,
@@ -307,7 +307,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainXAxis",
                 Position = AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -339,7 +339,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainYAxis",
                 Position = AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -366,8 +366,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -375,8 +375,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -384,8 +384,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });

@@ -48,7 +48,7 @@ namespace PldConfigurator.ViewModels
 
             // Read before the count so the value stored is the same whether the point is appended
             // or written over the last slot.
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             // When the series already holds the maximum number of points, no new X is computed and
@@ -85,7 +85,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Fbk);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -112,7 +112,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Out);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -141,7 +141,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -168,7 +168,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Fbk);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -195,7 +195,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Out);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -226,7 +226,7 @@ namespace PldConfigurator.ViewModels
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())

@@ -31,7 +31,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Fbk);
+            double value = this._pldControls.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Fbk);
             int count = series.Points.Count;
             double x;
 
@@ -73,7 +73,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Out);
+            double value = this._pldControls.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Out);
             int count = series.Points.Count;
             double x;
 
@@ -104,7 +104,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Ref);
+            double value = this._pldControls.GetGraphDataValue(PLDGraphDataType.PI_M_Ref);
             int count = series.Points.Count;
             double x;
 
@@ -135,7 +135,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Fbk);
+            double value = this._pldControls.GetGraphDataValue(PLDGraphDataType.PI_M_Fbk);
             int count = series.Points.Count;
             double x;
 
@@ -166,7 +166,7 @@ namespace PldConfigurator.ViewModels
             if (series.XAxis == null)
                 return;
 
-            double value = this.BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_M_Out);
+            double value = this._pldControls.GetGraphDataValue(PLDGraphDataType.PI_M_Out);
             int count = series.Points.Count;
             double x;
 

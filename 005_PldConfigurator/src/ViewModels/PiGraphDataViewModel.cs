@@ -49,7 +49,7 @@ namespace PldConfigurator.ViewModels
 
         private readonly Stopwatch _stopwatch = new Stopwatch();
 
-        private ResourceDictionary GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC;
+        private ResourceDictionary _translationResourceDictionary;
 
         private PldControls _pldControls;
 
