@@ -25,11 +25,6 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private Timer _redrawTimer;
 
-        private PlotModel GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP { get => _pi_I_PlotModel; set => _pi_I_PlotModel = value; }
-        private PlotModel IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF { get => piPosPlotModel; set => piPosPlotModel = value; }
-        private PlotModel KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE { get => _pi_S_PlotModel; set => _pi_S_PlotModel = value; }
-        private PlotModel OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC { get => _pi_M_PlotModel; set => _pi_M_PlotModel = value; }
-
         private PlotModel CurrGraphModel => OxyPlotPI_I_Model;
         private PlotModel PosGraphModel => OxyPlotPI_Pos_Model;
         private PlotModel SpeedGraphModel => OxyPlotPI_S_Model;

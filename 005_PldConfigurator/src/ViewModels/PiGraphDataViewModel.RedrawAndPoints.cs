@@ -18,19 +18,19 @@ namespace PldConfigurator.ViewModels
         {
             if (_pi_i_IsExpanded)
             {
-                GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.InvalidatePlot(true);
+                _pi_I_PlotModel.InvalidatePlot(true);
             }
             if (_pi_pos_IsExpanded)
             {
-                IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.InvalidatePlot(true);
+                _pi_Pos_PlotModel.InvalidatePlot(true);
             }
             if (_pi_S_IsExpanded)
             {
-                KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.InvalidatePlot(true);
+                _pi_S_PlotModel.InvalidatePlot(true);
             }
             if (_pi_M_IsExpanded)
             {
-                OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.InvalidatePlot(true);
+                _pi_M_PlotModel.InvalidatePlot(true);
             }
         }
 
@@ -38,7 +38,7 @@ namespace PldConfigurator.ViewModels
         {
             // The series index fixes which reading this chart shows. The plot model must hold at
             // least three series in this order.
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[0];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[0];
             // AbsoluteMaximum on the axis is read below, so a series with no X axis assigned yet
             // is skipped for this tick.
             if (lineSeries.XAxis == null)
@@ -79,7 +79,7 @@ namespace PldConfigurator.ViewModels
 
         private void LinePlotTwoAddPoint()
         {
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[1];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
             {
                 return;
@@ -106,7 +106,7 @@ namespace PldConfigurator.ViewModels
 
         private void LinePlotThreeAddPoint()
         {
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[2];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
             {
                 return;
@@ -135,7 +135,7 @@ namespace PldConfigurator.ViewModels
         {
             // The series index selects a series on the second plot model, so that model needs at
             // least three series as well.
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[0];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[0];
             if (lineSeries.XAxis == null)
             {
                 return;
@@ -162,7 +162,7 @@ namespace PldConfigurator.ViewModels
 
         private void LinePlotFiveAddPoint()
         {
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[1];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
             {
                 return;
@@ -189,7 +189,7 @@ namespace PldConfigurator.ViewModels
 
         private void LinePlotSixAddPoint()
         {
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[2];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
             {
                 return;
@@ -220,7 +220,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdateDipsonutPressureDataGraph()
         {
-            var lineSeries = (LineSeries)KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[0];
+            var lineSeries = (LineSeries)_pi_S_PlotModel.Series[0];
             if (lineSeries.XAxis == null)
             {
                 return;

@@ -182,13 +182,13 @@ namespace PldConfigurator.ViewModels
             // replaces a model raises it (OnBoardIDChanged).
             get
             {
-                return IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF;
+                return _pi_Pos_PlotModel;
             }
             // Only this class can swap the model; outside code can change series and axes on the
             // returned PlotModel but cannot replace it.
             private set
             {
-                IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF = value;
+                _pi_Pos_PlotModel = value;
             }
         }
 
@@ -196,11 +196,11 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE;
+                return _pi_S_PlotModel;
             }
             private set
             {
-                KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE = value;
+                _pi_S_PlotModel = value;
             }
         }
 
@@ -208,11 +208,11 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC;
+                return _pi_M_PlotModel;
             }
             private set
             {
-                OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC = value;
+                _pi_M_PlotModel = value;
             }
         }
 
@@ -224,11 +224,11 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP;
+                return _pi_I_PlotModel;
             }
             private set
             {
-                GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP = value;
+                _pi_I_PlotModel = value;
             }
         }
 

@@ -24,7 +24,7 @@ namespace PldConfigurator.ViewModels
         {
             // This is series 1 of the same model that ClearPlot4Series1 empties, so that clear
             // command resets this curve.
-            var series = (LineSeries)this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[1];
+            var series = (LineSeries)this._pi_S_PlotModel.Series[1];
 
             // AbsoluteMaximum is read from the axis below. While no axis is attached, the sample
             // is dropped rather than stored.
@@ -68,7 +68,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdatePiSetpointSeries()
         {
-            var series = (LineSeries)this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[2];
+            var series = (LineSeries)this._pi_S_PlotModel.Series[2];
 
             if (series.XAxis == null)
                 return;
@@ -99,7 +99,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdatePiErrorSeries()
         {
-            var series = (LineSeries)this.OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.Series[0];
+            var series = (LineSeries)this._pi_M_PlotModel.Series[0];
 
             if (series.XAxis == null)
                 return;
@@ -130,7 +130,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdatePiProportionalSeries()
         {
-            var series = (LineSeries)this.OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.Series[1];
+            var series = (LineSeries)this._pi_M_PlotModel.Series[1];
 
             if (series.XAxis == null)
                 return;
@@ -161,7 +161,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void UpdatePiIntegralSeries()
         {
-            var series = (LineSeries)this.OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.Series[2];
+            var series = (LineSeries)this._pi_M_PlotModel.Series[2];
 
             if (series.XAxis == null)
                 return;
@@ -194,49 +194,49 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void ClearPlot1Series0()
         {
-            lock (this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.SyncRoot)
+            lock (this._pi_I_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[0]).Points.Clear();
+                ((LineSeries)this._pi_I_PlotModel.Series[0]).Points.Clear();
             }
         }
 
         private void ClearPlot1Series1()
         {
-            lock (this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.SyncRoot)
+            lock (this._pi_I_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[1]).Points.Clear();
+                ((LineSeries)this._pi_I_PlotModel.Series[1]).Points.Clear();
             }
         }
 
         private void ClearPlot1Series2()
         {
-            lock (this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.SyncRoot)
+            lock (this._pi_I_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[2]).Points.Clear();
+                ((LineSeries)this._pi_I_PlotModel.Series[2]).Points.Clear();
             }
         }
 
         private void ClearPlot3Series0()
         {
-            lock (this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.SyncRoot)
+            lock (this._pi_Pos_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[0]).Points.Clear();
+                ((LineSeries)this._pi_Pos_PlotModel.Series[0]).Points.Clear();
             }
         }
 
         private void ClearPlot3Series1()
         {
-            lock (this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.SyncRoot)
+            lock (this._pi_Pos_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[1]).Points.Clear();
+                ((LineSeries)this._pi_Pos_PlotModel.Series[1]).Points.Clear();
             }
         }
 
         private void ClearPlot3Series2()
         {
-            lock (this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.SyncRoot)
+            lock (this._pi_Pos_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[2]).Points.Clear();
+                ((LineSeries)this._pi_Pos_PlotModel.Series[2]).Points.Clear();
             }
         }
 
@@ -246,25 +246,25 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         private void ClearPlot4Series0()
         {
-            lock (this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.SyncRoot)
+            lock (this._pi_S_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[0]).Points.Clear();
+                ((LineSeries)this._pi_S_PlotModel.Series[0]).Points.Clear();
             }
         }
 
         private void ClearPlot4Series1()
         {
-            lock (this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.SyncRoot)
+            lock (this._pi_S_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[1]).Points.Clear();
+                ((LineSeries)this._pi_S_PlotModel.Series[1]).Points.Clear();
             }
         }
 
         private void ClearPlot4Series2()
         {
-            lock (this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.SyncRoot)
+            lock (this._pi_S_PlotModel.SyncRoot)
             {
-                ((LineSeries)this.KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[2]).Points.Clear();
+                ((LineSeries)this._pi_S_PlotModel.Series[2]).Points.Clear();
             }
         }
 

@@ -95,7 +95,7 @@ namespace PldConfigurator.ViewModels
 
         private PlotModel _pi_M_PlotModel;
 
-        private PlotModel piPosPlotModel;
+        private PlotModel _pi_Pos_PlotModel;
 
         private PlotModel _pi_S_PlotModel;
 
@@ -158,9 +158,7 @@ namespace PldConfigurator.ViewModels
                     case PLDGraphDataType.PI_POS_Ref:
                         if (this._pi_pos_IsExpanded)
                         {
-                            // The position model lives in a field named differently from its
-                            // siblings; it is still the one the position traces must lock.
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
                                 this.LinePlotFourAddPoint();
                             }
@@ -169,7 +167,7 @@ namespace PldConfigurator.ViewModels
                     case PLDGraphDataType.PI_POS_Fbk:
                         if (this._pi_pos_IsExpanded)
                         {
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
                                 this.LinePlotFiveAddPoint();
                             }
@@ -178,7 +176,7 @@ namespace PldConfigurator.ViewModels
                     case PLDGraphDataType.PI_POS_Out:
                         if (this._pi_pos_IsExpanded)
                         {
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
                                 this.LinePlotSixAddPoint();
                             }
