@@ -43,14 +43,12 @@ namespace PldConfigurator.ViewModels
 
         #region handlers and methods under their other names
 
-        private double FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(List<DataPoint> points) => ShiftPoints(points);
 
         // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.StaticHelpers.cs).
         private static double XAxisMinimum => GetDoubleD();
         private static double XAxisMaximum => GetDoubleE();
         private static double YAxisMinimum => GetDoubleF();
         private static double YAxisMaximum => GetDoubleG();
-        private static int ih() => GetMaxPointCount();
 
         /// <summary>
         /// X distance between two samples of a series: one unit per received sample.

@@ -21,7 +21,7 @@ namespace PldConfigurator.ViewModels
         /// These three methods clear the torque series of the same index under the chart's
         /// SyncRoot, so that rendering does not read the list while it is being changed.
         /// </summary>
-        void ResetMomentRefPoints()
+        void ClearBuffer_PI_M_Ref()
         {
             lock (MomentGraphModel.SyncRoot)
             {
@@ -29,7 +29,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        void ResetMomentFbkPoints()
+        void ClearBuffer_PI_M_Fbk()
         {
             lock (MomentGraphModel.SyncRoot)
             {
@@ -37,7 +37,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        void ResetMomentOutPoints()
+        void ClearBuffer_PI_M_Out()
         {
             lock (MomentGraphModel.SyncRoot)
             {

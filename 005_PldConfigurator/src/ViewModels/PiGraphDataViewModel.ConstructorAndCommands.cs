@@ -84,7 +84,7 @@ namespace PldConfigurator.ViewModels
             this._redrawTimer.AutoReset = true;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the WPF
             // dispatcher thread.
-            this._redrawTimer.Elapsed += UpdateCurrentDataGraph;
+            this._redrawTimer.Elapsed += UpdateTimerEventHandler;
 
             this.GraphsUpdatedEventHandler = OnGraphsUpdated;
             this.ControlsUpdatedEventHandler = OnControlsUpdated;
@@ -111,17 +111,17 @@ namespace PldConfigurator.ViewModels
             // call. A value with no matching flags clears nothing.
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Ref))
             {
-                ClearPlot1Series0();
+                ClearBuffer_PI_I_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Fbk))
             {
-                ClearPlot1Series1();
+                ClearBuffer_PI_I_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Out))
             {
-                ClearPlot1Series2();
+                ClearBuffer_PI_I_Out();
             }
 
             // While the timer is stopped, nothing else redraws the plot here, so reset the axes
@@ -134,17 +134,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Ref))
             {
-                ClearPlot3Series0();
+                ClearBuffer_PI_POS_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk))
             {
-                ClearPlot3Series1();
+                ClearBuffer_PI_POS_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Out))
             {
-                ClearPlot3Series2();
+                ClearBuffer_PI_POS_Out();
             }
 
             if (!_redrawTimer.Enabled)
@@ -155,17 +155,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Ref))
             {
-                ClearPlot4Series0();
+                ClearBuffer_PI_SPEED_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk))
             {
-                ClearPlot4Series1();
+                ClearBuffer_PI_SPEED_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Out))
             {
-                ClearPlot4Series2();
+                ClearBuffer_PI_SPEED_Out();
             }
 
             if (!_redrawTimer.Enabled)
@@ -176,17 +176,17 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Ref))
             {
-                ResetMomentRefPoints();
+                ClearBuffer_PI_M_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk))
             {
-                ResetMomentFbkPoints();
+                ClearBuffer_PI_M_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Out))
             {
-                ResetMomentOutPoints();
+                ClearBuffer_PI_M_Out();
             }
 
             if (!_redrawTimer.Enabled)
@@ -273,7 +273,7 @@ namespace PldConfigurator.ViewModels
             // startup.
             try
             {
-                OxyPlotPI_I_Model = GetSetPointGraph();
+                OxyPlotPI_I_Model = OxyPlotPIController_I_GetModel();
             }
             catch (Exception exc)
             {
@@ -284,7 +284,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_M_Model = GetSecondSetPointGraph();
+                OxyPlotPI_M_Model = OxyPlotPIController_M_GetModel();
             }
             catch (Exception exc)
             {
@@ -294,7 +294,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_Pos_Model = BuildGraphTwoPlotModel();
+                OxyPlotPI_Pos_Model = OxyPlotPIController_Pos_GetModel();
             }
             catch (Exception exc)
             {
@@ -304,7 +304,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_S_Model = BuildGraphOnePlotModel();
+                OxyPlotPI_S_Model = OxyPlotPIController_S_GetModel();
             }
             catch (Exception exc)
             {

@@ -29,7 +29,7 @@ namespace PldConfigurator.ViewModels
         /// looks it up by method.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel GetSetPointGraph()
+        private PlotModel OxyPlotPIController_I_GetModel()
         {
             OxyColor backgroundColor = OxyColors.Black;
             OxyColor lineColour = OxyColors.Gray;
@@ -199,7 +199,7 @@ namespace PldConfigurator.ViewModels
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel GetSecondSetPointGraph()
+        private PlotModel OxyPlotPIController_M_GetModel()
         {
             OxyColor backgroundColor = OxyColors.Black;
             OxyColor lineColour = OxyColors.Gray;

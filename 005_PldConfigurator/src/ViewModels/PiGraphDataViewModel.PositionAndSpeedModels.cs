@@ -16,15 +16,15 @@ namespace PldConfigurator.ViewModels
 {
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
-        #region X18_0 Era Graph #2
+        #region Position graph
 
         /// <summary>
-        /// Builds the second chart: a themed background and grid, two linear axes and three line
+        /// Builds the position chart: a themed background and grid, two linear axes and three line
         /// series. Each theme entry is optional and falls back to a hard-coded colour. The resolved
         /// channel colours are also stored in three fields for use elsewhere on the screen.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel BuildGraphTwoPlotModel()
+        private PlotModel OxyPlotPIController_Pos_GetModel()
         {
             // Fallback colours used when a theme key is absent or its cast fails. For example,
             // with no PD_X0_700 entry the second series is drawn in blue.
@@ -213,17 +213,17 @@ namespace PldConfigurator.ViewModels
         }
         #endregion
 
-        #region X18_0 Era Graph #1
+        #region Speed graph
 
         /// <summary>
-        /// Builds the first chart in the same way as BuildGraphTwoPlotModel; the only difference is
-        /// that the resolved channel colours go to a different set of three fields. NoInlining
+        /// Builds the speed chart in the same way as OxyPlotPIController_Pos_GetModel; the only
+        /// difference is that the resolved channel colours go to a different set of three fields. NoInlining
         /// keeps the method as its own frame in stack traces.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel BuildGraphOnePlotModel()
+        private PlotModel OxyPlotPIController_S_GetModel()
         {
-            // Same fallback colours as graph two, so both charts look alike when the theme omits a
+            // Same fallback colours as the position graph, so both charts look alike when the theme omits a
             // key.
             OxyColor backDefault = OxyColors.Black;
             OxyColor gridColor = OxyColors.Gray;
@@ -362,7 +362,7 @@ namespace PldConfigurator.ViewModels
             plotModel.Axes.Add(xAxis);
             plotModel.Axes.Add(yAxis);
 
-            // Channel order matches graph two: PMT, PD, then PI.
+            // Channel order matches the position graph: PMT, PD, then PI.
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,

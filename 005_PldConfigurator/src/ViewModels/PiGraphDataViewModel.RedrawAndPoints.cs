@@ -14,7 +14,7 @@ namespace PldConfigurator.ViewModels
         /// Timer Elapsed handler. Only charts whose flag is set are redrawn. InvalidatePlot(true)
         /// makes OxyPlot re-read the series data, not just repaint.
         /// </summary>
-        private void UpdateCurrentDataGraph(object sender, ElapsedEventArgs e)
+        private void UpdateTimerEventHandler(object sender, ElapsedEventArgs e)
         {
             if (_pi_i_IsExpanded)
             {
@@ -34,7 +34,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void LinePlotOneAddPoint()
+        private void UpdatePI_I_RefData()
         {
             // The series index fixes which reading this chart shows. The plot model must hold at
             // least three series in this order.
@@ -77,7 +77,7 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotTwoAddPoint()
+        private void UpdatePI_I_FbkData()
         {
             var lineSeries = (LineSeries)_pi_I_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
@@ -104,7 +104,7 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotThreeAddPoint()
+        private void UpdatePI_I_OutData()
         {
             var lineSeries = (LineSeries)_pi_I_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
@@ -131,9 +131,9 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotFourAddPoint()
+        private void UpdatePI_POS_RefData()
         {
-            // The series index selects a series on the second plot model, so that model needs at
+            // The series index selects a series on the position plot model, so that model needs at
             // least three series as well.
             var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[0];
             if (lineSeries.XAxis == null)
@@ -160,7 +160,7 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotFiveAddPoint()
+        private void UpdatePI_POS_FbkData()
         {
             var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
@@ -187,7 +187,7 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotSixAddPoint()
+        private void UpdatePI_POS_OutData()
         {
             var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
@@ -215,10 +215,10 @@ namespace PldConfigurator.ViewModels
         }
 
         /// <summary>
-        /// Same add-or-shift steps as the numbered line plots, applied to the single series of the
-        /// third plot model.
+        /// Same add-or-shift steps as the current and position series, applied to series 0 of the
+        /// speed plot model.
         /// </summary>
-        private void UpdateDipsonutPressureDataGraph()
+        private void UpdatePI_SPEED_RefData()
         {
             var lineSeries = (LineSeries)_pi_S_PlotModel.Series[0];
             if (lineSeries.XAxis == null)

@@ -16,14 +16,14 @@ namespace PldConfigurator.ViewModels
         #region Methods
 
         /// <summary>
-        /// Appends the current PI output to its curve, one time step after the last point. Once the
+        /// Appends the current speed feedback to its curve, one time step after the last point. Once the
         /// point limit or the axis end is reached, it rewrites the last point instead, so the curve
         /// never grows past either bound.
         /// </summary>
-        private void UpdatePiOutputSeries()
+        private void UpdatePI_SPEED_FbkData()
         {
-            // This is series 1 of the same model that ClearPlot4Series1 empties, so that clear
-            // command resets this curve.
+            // This is series 1 of the same model that ClearBuffer_PI_SPEED_Fbk empties, so that
+            // clear command resets this curve.
             var series = (LineSeries)this._pi_S_PlotModel.Series[1];
 
             // AbsoluteMaximum is read from the axis below. While no axis is attached, the sample
@@ -35,9 +35,9 @@ namespace PldConfigurator.ViewModels
             int count = series.Points.Count;
             double x;
 
-            // ih() is the point cap. At or above it, no point is added and the sample goes
-            // straight to the last-point rewrite.
-            if (count < ih())
+            // GetMaxPointCount() is the point cap. At or above it, no point is added and the sample
+            // goes straight to the last-point rewrite.
+            if (count < GetMaxPointCount())
             {
                 // The first point sits at x = 0. Each later point is one PlotTimeBase after
                 // the last, e.g. last X 2.5 with resolution 0.1 gives 2.6.
@@ -54,19 +54,18 @@ namespace PldConfigurator.ViewModels
                 }
             }
 
-            // The X for the rewritten point comes from FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN over
-            // the existing points. This step runs both when the cap is hit and when the next step
-            // would pass the axis end.
-            x = FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(series.Points);
+            // The X for the rewritten point comes from ShiftPoints over the existing points. This
+            // step runs both when the cap is hit and when the next step would pass the axis end.
+            x = ShiftPoints(series.Points);
             // The point count stays the same here; only the newest sample replaces the tail.
             series.Points[count - 1] = new DataPoint(x, value);
         }
 
         /// <summary>
-        /// Same add-or-rewrite rule as the output curve, applied to the setpoint in series 2.
-        /// ClearPlot4Series2 clears this curve.
+        /// Same add-or-rewrite rule as the speed feedback curve, applied to the speed output in series 2.
+        /// ClearBuffer_PI_SPEED_Out clears this curve.
         /// </summary>
-        private void UpdatePiSetpointSeries()
+        private void UpdatePI_SPEED_OutData()
         {
             var series = (LineSeries)this._pi_S_PlotModel.Series[2];
 
@@ -77,7 +76,7 @@ namespace PldConfigurator.ViewModels
             int count = series.Points.Count;
             double x;
 
-            if (count < ih())
+            if (count < GetMaxPointCount())
             {
                 x = series.Points.Any()
                         ? series.Points[count - 1].X + PlotTimeBase
@@ -90,14 +89,14 @@ namespace PldConfigurator.ViewModels
                 }
             }
 
-            x = FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(series.Points);
+            x = ShiftPoints(series.Points);
             series.Points[count - 1] = new DataPoint(x, value);
         }
 
         /// <summary>
-        /// Same rule for the PI error, fed into series 0 of the second plot model.
+        /// Same rule for the torque reference, fed into series 0 of the torque plot model.
         /// </summary>
-        private void UpdatePiErrorSeries()
+        private void UpdatePI_M_RefData()
         {
             var series = (LineSeries)this._pi_M_PlotModel.Series[0];
 
@@ -108,7 +107,7 @@ namespace PldConfigurator.ViewModels
             int count = series.Points.Count;
             double x;
 
-            if (count < ih())
+            if (count < GetMaxPointCount())
             {
                 x = series.Points.Any()
                         ? series.Points[count - 1].X + PlotTimeBase
@@ -121,14 +120,14 @@ namespace PldConfigurator.ViewModels
                 }
             }
 
-            x = FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(series.Points);
+            x = ShiftPoints(series.Points);
             series.Points[count - 1] = new DataPoint(x, value);
         }
 
         /// <summary>
-        /// Same rule for the proportional term, fed into series 1 of the second plot model.
+        /// Same rule for the torque feedback, fed into series 1 of the torque plot model.
         /// </summary>
-        private void UpdatePiProportionalSeries()
+        private void UpdatePI_M_FbkData()
         {
             var series = (LineSeries)this._pi_M_PlotModel.Series[1];
 
@@ -139,7 +138,7 @@ namespace PldConfigurator.ViewModels
             int count = series.Points.Count;
             double x;
 
-            if (count < ih())
+            if (count < GetMaxPointCount())
             {
                 x = series.Points.Any()
                         ? series.Points[count - 1].X + PlotTimeBase
@@ -152,14 +151,14 @@ namespace PldConfigurator.ViewModels
                 }
             }
 
-            x = FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(series.Points);
+            x = ShiftPoints(series.Points);
             series.Points[count - 1] = new DataPoint(x, value);
         }
 
         /// <summary>
-        /// Same rule for the integral term, fed into series 2 of the second plot model.
+        /// Same rule for the torque output, fed into series 2 of the torque plot model.
         /// </summary>
-        private void UpdatePiIntegralSeries()
+        private void UpdatePI_M_OutData()
         {
             var series = (LineSeries)this._pi_M_PlotModel.Series[2];
 
@@ -170,7 +169,7 @@ namespace PldConfigurator.ViewModels
             int count = series.Points.Count;
             double x;
 
-            if (count < ih())
+            if (count < GetMaxPointCount())
             {
                 x = series.Points.Any()
                         ? series.Points[count - 1].X + PlotTimeBase
@@ -183,7 +182,7 @@ namespace PldConfigurator.ViewModels
                 }
             }
 
-            x = FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(series.Points);
+            x = ShiftPoints(series.Points);
             series.Points[count - 1] = new DataPoint(x, value);
         }
 
@@ -192,7 +191,7 @@ namespace PldConfigurator.ViewModels
         /// renders a model, so emptying the point list does not run in the middle of a draw. The
         /// other clear methods follow the same pattern for their own model and series index.
         /// </summary>
-        private void ClearPlot1Series0()
+        private void ClearBuffer_PI_I_Ref()
         {
             lock (this._pi_I_PlotModel.SyncRoot)
             {
@@ -200,7 +199,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot1Series1()
+        private void ClearBuffer_PI_I_Fbk()
         {
             lock (this._pi_I_PlotModel.SyncRoot)
             {
@@ -208,7 +207,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot1Series2()
+        private void ClearBuffer_PI_I_Out()
         {
             lock (this._pi_I_PlotModel.SyncRoot)
             {
@@ -216,7 +215,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot3Series0()
+        private void ClearBuffer_PI_POS_Ref()
         {
             lock (this._pi_Pos_PlotModel.SyncRoot)
             {
@@ -224,7 +223,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot3Series1()
+        private void ClearBuffer_PI_POS_Fbk()
         {
             lock (this._pi_Pos_PlotModel.SyncRoot)
             {
@@ -232,7 +231,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot3Series2()
+        private void ClearBuffer_PI_POS_Out()
         {
             lock (this._pi_Pos_PlotModel.SyncRoot)
             {
@@ -241,10 +240,10 @@ namespace PldConfigurator.ViewModels
         }
 
         /// <summary>
-        /// This model is the one the output and setpoint updates write to. After a clear, the next
+        /// This model is the one the speed feedback and output updates write to. After a clear, the next
         /// update starts that curve again at x = 0.
         /// </summary>
-        private void ClearPlot4Series0()
+        private void ClearBuffer_PI_SPEED_Ref()
         {
             lock (this._pi_S_PlotModel.SyncRoot)
             {
@@ -252,7 +251,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot4Series1()
+        private void ClearBuffer_PI_SPEED_Fbk()
         {
             lock (this._pi_S_PlotModel.SyncRoot)
             {
@@ -260,7 +259,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        private void ClearPlot4Series2()
+        private void ClearBuffer_PI_SPEED_Out()
         {
             lock (this._pi_S_PlotModel.SyncRoot)
             {

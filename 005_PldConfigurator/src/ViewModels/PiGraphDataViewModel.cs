@@ -130,7 +130,7 @@ namespace PldConfigurator.ViewModels
                             // can run between traces of the same batch.
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotOneAddPoint();
+                                this.UpdatePI_I_RefData();
                             }
                         }
                         break;
@@ -139,7 +139,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotTwoAddPoint();
+                                this.UpdatePI_I_FbkData();
                             }
                         }
                         break;
@@ -148,7 +148,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotThreeAddPoint();
+                                this.UpdatePI_I_OutData();
                             }
                         }
                         break;
@@ -160,7 +160,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotFourAddPoint();
+                                this.UpdatePI_POS_RefData();
                             }
                         }
                         break;
@@ -169,7 +169,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotFiveAddPoint();
+                                this.UpdatePI_POS_FbkData();
                             }
                         }
                         break;
@@ -178,7 +178,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotSixAddPoint();
+                                this.UpdatePI_POS_OutData();
                             }
                         }
                         break;
@@ -190,7 +190,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiErrorSeries();
+                                this.UpdatePI_M_RefData();
                             }
                         }
                         break;
@@ -199,7 +199,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiProportionalSeries();
+                                this.UpdatePI_M_FbkData();
                             }
                         }
                         break;
@@ -208,7 +208,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiIntegralSeries();
+                                this.UpdatePI_M_OutData();
                             }
                         }
                         break;
@@ -220,7 +220,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdateDipsonutPressureDataGraph();
+                                this.UpdatePI_SPEED_RefData();
                             }
                         }
                         break;
@@ -229,7 +229,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiOutputSeries();
+                                this.UpdatePI_SPEED_FbkData();
                             }
                         }
                         break;
@@ -238,7 +238,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiSetpointSeries();
+                                this.UpdatePI_SPEED_OutData();
                             }
                         }
                         break;
