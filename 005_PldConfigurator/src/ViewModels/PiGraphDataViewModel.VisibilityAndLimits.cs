@@ -1,10 +1,8 @@
-using System.Collections.Generic;
 using System.Timers;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using OxyPlot;
-using PldConfigurator.Core;
 using PldConfigurator.Core.Abstract;
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Helpers;
@@ -12,13 +10,12 @@ using PldConfigurator.Shared.Helpers;
 namespace PldConfigurator.ViewModels
 {
     /// <summary>
-    /// The partial files of this view model name the same fields, handlers and methods under
-    /// several names. Each name below points at the one member that is written, so there is one
-    /// set of plot models and one controls reference.
+    /// The redraw timer, the command fields, short names of the four plot models, the axis limits,
+    /// and the graph visibility with the members the view and the other parts call.
     /// </summary>
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
-        #region fields under their other names
+        #region fields
 
         /// <summary>
         /// Redraw timer of the expanded graphs (SetEnableTimer).
@@ -41,8 +38,7 @@ namespace PldConfigurator.ViewModels
 
         #endregion
 
-        #region handlers and methods under their other names
-
+        #region axis limits
 
         // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.StaticHelpers.cs).
         private static double XAxisMinimum => GetDoubleD();
@@ -63,7 +59,8 @@ namespace PldConfigurator.ViewModels
         private static double GetMaximumAxisValue() => XAxisAbsoluteMaximum;
 
         #endregion
-        #region members the partials and the view call
+
+        #region visibility and the members the view and other parts call
 
         private bool _piGraphsVisible;
 
