@@ -182,7 +182,7 @@ namespace PldConfigurator.ViewModels
 			DeviceDetectedEventHandler = DeviceDetectedHandler;
 			StateUpdatedEventHandler = StateUpdatedHandler;
 			FlasherProgressEventHandler = FlasherProgressUpdated;
-			FlasherCompletedEventHandler = FilshingCompleted;
+			FlasherCompletedEventHandler = FlashingCompleted;
 
 			// Both view models are taken from SimpleIoc when the object is built, so they must be
 			// registered before it is constructed.
@@ -379,7 +379,7 @@ namespace PldConfigurator.ViewModels
 			}, null);
 		}
 
-		private void FilshingCompleted(bool result, string message)
+		private void FlashingCompleted(bool result, string message)
 		{
 			// Completion shows a message box with the result and then clears the UI state.
 			MessageBox.Show("Обновление прошивки " + result.ToString() + ". " + message, "Заглушка");
