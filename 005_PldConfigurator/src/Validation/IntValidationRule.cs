@@ -30,7 +30,7 @@ namespace PldConfigurator.Validation
             // as invalid.
             double num = UtilityMethods.GetInt32(text, int.MinValue);
             // The comparison is exact, since any int converts to double without loss.
-            if (num.Equals(-2147483648.0))
+            if (num.Equals(int.MinValue))
             {
                 return new ValidationResult(false, dictionary["FIELD_IS_INVALID"]);
             }
