@@ -8,13 +8,6 @@ namespace PldConfigurator.ViewModels
     public partial class PiGraphDataViewModel
         : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
-// COLORS
-// COLORS
-// COLORS
-// COLORS
-// COLORS
-// COLORS
-// COLORS
         #region display color
 
         public Color PI_I_Out_SerieColor
@@ -165,14 +158,6 @@ namespace PldConfigurator.ViewModels
         }
 
         #endregion display color
-
-// OXYPLOT
-// OXYPLOT
-// OXYPLOT
-// OXYPLOT
-// OXYPLOT
-// OXYPLOT
-// OXYPLOT
 
         #region oxy plot
 
