@@ -140,51 +140,43 @@ namespace PldConfigurator.ViewModels
             // by its key, and a chart without that key is left as it is.
             lock (CurrGraphModel.SyncRoot)
             {
+                var axismax = CurrGraphModel.GetAxisOrDefault("Current max value", null);
+                if (axismax != null)
                 {
-                    var axismax = CurrGraphModel.GetAxisOrDefault("Current max value", null);
-                    if (axismax != null)
-                    {
-                        // Maximum and AbsoluteMaximum get the same value, so the view starts at
-                        // the limit and cannot be panned or zoomed past it.
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    // Maximum and AbsoluteMaximum get the same value, so the view starts at
+                    // the limit and cannot be panned or zoomed past it.
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (PosGraphModel.SyncRoot)
             {
+                var axismax = PosGraphModel.GetAxisOrDefault("Position max value", null);
+                if (axismax != null)
                 {
-                    var axismax = PosGraphModel.GetAxisOrDefault("Position max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (SpeedGraphModel.SyncRoot)
             {
+                var axismax = SpeedGraphModel.GetAxisOrDefault("Speed max value", null);
+                if (axismax != null)
                 {
-                    var axismax = SpeedGraphModel.GetAxisOrDefault("Speed max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (MomentGraphModel.SyncRoot)
             {
+                var axismax = MomentGraphModel.GetAxisOrDefault("Torque max value", null);
+                if (axismax != null)
                 {
-                    var axismax = MomentGraphModel.GetAxisOrDefault("Torque max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
