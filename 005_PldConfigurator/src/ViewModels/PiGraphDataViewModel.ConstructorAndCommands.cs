@@ -70,9 +70,7 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         public PiGraphDataViewModel()
         {
-            var LocalizationManagerInstance = SimpleIoc.Default.GetInstance<LocalizationManager>();
-
-            this._translationResourceDictionary = LocalizationManagerInstance.CurrentDictionary;
+            this._translationResourceDictionary = SimpleIoc.Default.GetInstance<LocalizationManager>().CurrentDictionary;
 
             _pldControls = SimpleIoc.Default.GetInstance<PldControls>();
 
