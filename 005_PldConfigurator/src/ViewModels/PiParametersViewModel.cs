@@ -47,7 +47,7 @@ namespace PldConfigurator.ViewModels
         string errDescrString;
         bool btnEnableDriverIsChecked;
         bool btnGraphDataEnableIsChecked;
-        bool BtnSetImpulseIsChecked_;
+        bool btnSetImpulseIsChecked;
         double pidriverImpulseOldValue;
         double pidriverImpulseNewValue;
         double pidriverImpulseDuration;
@@ -367,12 +367,12 @@ namespace PldConfigurator.ViewModels
 
         public bool BtnSetImpulseIsChecked
         {
-            get { return BtnSetImpulseIsChecked_; }
+            get { return btnSetImpulseIsChecked; }
             set
             {
-                if (BtnSetImpulseIsChecked_ == value) return;
+                if (btnSetImpulseIsChecked == value) return;
 
-                BtnSetImpulseIsChecked_ = value;
+                btnSetImpulseIsChecked = value;
                 RaisePropertyChanged("BtnSetImpulseIsChecked");
             }
         }
