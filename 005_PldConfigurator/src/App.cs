@@ -84,12 +84,12 @@ namespace PldConfigurator
     {
       // SimpleIoc returns the same default instance each time. A view model registered both as
       // publisher and as subscriber is therefore one object.
-      PldMainCore.Instance.RegisterControlActionEventPublisher((IControlActionEventPublisher) SimpleIoc.Default.GetInstance<DriverParametersViewModel>());
-      PldMainCore.Instance.RegisterControlActionEventPublisher((IControlActionEventPublisher) SimpleIoc.Default.GetInstance<PiParametersViewModel>());
-      PldMainCore.Instance.RegisterControlActionEventSubscriber((IControlUpdatedEventSubscriber) SimpleIoc.Default.GetInstance<DriverParametersViewModel>());
-      PldMainCore.Instance.RegisterControlActionEventSubscriber((IControlUpdatedEventSubscriber) SimpleIoc.Default.GetInstance<PiParametersViewModel>());
-      PldMainCore.Instance.RegisterControlActionEventSubscriber((IControlUpdatedEventSubscriber) SimpleIoc.Default.GetInstance<PiGraphDataViewModel>());
-      PldMainCore.Instance.RegisterGraphsUpdatedEventSubscriber((IGraphsUpdatedEventSubscriber) SimpleIoc.Default.GetInstance<PiGraphDataViewModel>());
+      PldMainCore.Instance.RegisterControlActionEventPublisher(SimpleIoc.Default.GetInstance<DriverParametersViewModel>());
+      PldMainCore.Instance.RegisterControlActionEventPublisher(SimpleIoc.Default.GetInstance<PiParametersViewModel>());
+      PldMainCore.Instance.RegisterControlActionEventSubscriber(SimpleIoc.Default.GetInstance<DriverParametersViewModel>());
+      PldMainCore.Instance.RegisterControlActionEventSubscriber(SimpleIoc.Default.GetInstance<PiParametersViewModel>());
+      PldMainCore.Instance.RegisterControlActionEventSubscriber(SimpleIoc.Default.GetInstance<PiGraphDataViewModel>());
+      PldMainCore.Instance.RegisterGraphsUpdatedEventSubscriber(SimpleIoc.Default.GetInstance<PiGraphDataViewModel>());
     }
 
     private void Application_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
