@@ -49,7 +49,7 @@ namespace PldConfigurator.ViewModels
 
         private readonly Stopwatch _stopwatch = new Stopwatch();
 
-        private ResourceDictionary GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC;
+        private ResourceDictionary _translationResourceDictionary;
 
         private PldControls _pldControls;
 
@@ -71,31 +71,31 @@ namespace PldConfigurator.ViewModels
 
         private Color _pi_I_Fbk_SerieColor;
 
-        private Color MMLDNCKFALKGFIAMEKMBCPDKALJBHJDOGACF;
+        private Color _pi_I_Out_SerieColor;
 
-        private Color LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG;
+        private Color _pi_POS_Ref_SerieColor;
 
-        private Color NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL;
+        private Color _pi_POS_Fbk_SerieColor;
 
-        private Color LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE;
+        private Color _pi_POS_Out_SerieColor;
 
-        private Color OAPFDDPJKLBHFLJIACIMDHBPBNIHJPJIBBPC;
+        private Color _pi_M_Ref_SerieColor;
 
-        private Color GEBINKANOKGGPCKOONJGPNBNDELFEFABDBDP;
+        private Color _pi_M_Fbk_SerieColor;
 
-        private Color KCKCOJDALEOPEDMCGCDLDDOIJBEDPJFJFJFA;
+        private Color _pi_M_Out_SerieColor;
 
-        private Color GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO;
+        private Color _pi_SPEED_Ref_SerieColor;
 
-        private Color AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD;
+        private Color _pi_SPEED_Fbk_SerieColor;
 
-        private Color GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM;
+        private Color _pi_SPEED_Out_SerieColor;
 
         private PlotModel _pi_I_PlotModel;
 
         private PlotModel _pi_M_PlotModel;
 
-        private PlotModel piPosPlotModel;
+        private PlotModel _pi_Pos_PlotModel;
 
         private PlotModel _pi_S_PlotModel;
 
@@ -130,7 +130,7 @@ namespace PldConfigurator.ViewModels
                             // can run between traces of the same batch.
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotOneAddPoint();
+                                this.UpdatePI_I_RefData();
                             }
                         }
                         break;
@@ -139,7 +139,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotTwoAddPoint();
+                                this.UpdatePI_I_FbkData();
                             }
                         }
                         break;
@@ -148,7 +148,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_I_PlotModel.SyncRoot)
                             {
-                                this.LinePlotThreeAddPoint();
+                                this.UpdatePI_I_OutData();
                             }
                         }
                         break;
@@ -158,29 +158,27 @@ namespace PldConfigurator.ViewModels
                     case PLDGraphDataType.PI_POS_Ref:
                         if (this._pi_pos_IsExpanded)
                         {
-                            // The position model lives in a field named differently from its
-                            // siblings; it is still the one the position traces must lock.
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotFourAddPoint();
+                                this.UpdatePI_POS_RefData();
                             }
                         }
                         break;
                     case PLDGraphDataType.PI_POS_Fbk:
                         if (this._pi_pos_IsExpanded)
                         {
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotFiveAddPoint();
+                                this.UpdatePI_POS_FbkData();
                             }
                         }
                         break;
                     case PLDGraphDataType.PI_POS_Out:
                         if (this._pi_pos_IsExpanded)
                         {
-                            lock (this.piPosPlotModel.SyncRoot)
+                            lock (this._pi_Pos_PlotModel.SyncRoot)
                             {
-                                this.LinePlotSixAddPoint();
+                                this.UpdatePI_POS_OutData();
                             }
                         }
                         break;
@@ -192,7 +190,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiErrorSeries();
+                                this.UpdatePI_M_RefData();
                             }
                         }
                         break;
@@ -201,7 +199,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiProportionalSeries();
+                                this.UpdatePI_M_FbkData();
                             }
                         }
                         break;
@@ -210,7 +208,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_M_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiIntegralSeries();
+                                this.UpdatePI_M_OutData();
                             }
                         }
                         break;
@@ -222,7 +220,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdateDipsonutPressureDataGraph();
+                                this.UpdatePI_SPEED_RefData();
                             }
                         }
                         break;
@@ -231,7 +229,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiOutputSeries();
+                                this.UpdatePI_SPEED_FbkData();
                             }
                         }
                         break;
@@ -240,7 +238,7 @@ namespace PldConfigurator.ViewModels
                         {
                             lock (this._pi_S_PlotModel.SyncRoot)
                             {
-                                this.UpdatePiSetpointSeries();
+                                this.UpdatePI_SPEED_OutData();
                             }
                         }
                         break;

@@ -38,8 +38,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH 
-                    ?? (MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ClearGraph));
+                return _clearGraphCommand 
+                    ?? (_clearGraphCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ClearGraph));
             }
         }
 
@@ -47,8 +47,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM 
-                    ?? (FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.UpdateGraphColor));
+                return _changeSerieColorCommand 
+                    ?? (_changeSerieColorCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.UpdateGraphColor));
             }
         }
 
@@ -56,8 +56,8 @@ namespace PldConfigurator.ViewModels
         {
             get
             {
-                return IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF 
-                    ?? (IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ResetAllAxis));
+                return _resetAllAxisCommand 
+                    ?? (_resetAllAxisCommand = new GalaSoft.MvvmLight.Command.RelayCommand<PLDGraphDataType>(this.ResetAllAxis));
             }
         }
 
@@ -70,21 +70,19 @@ namespace PldConfigurator.ViewModels
         /// </summary>
         public PiGraphDataViewModel()
         {
-            var LocalizationManagerInstance = SimpleIoc.Default.GetInstance<LocalizationManager>();
+            this._translationResourceDictionary = SimpleIoc.Default.GetInstance<LocalizationManager>().CurrentDictionary;
 
-            this.GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC = LocalizationManagerInstance.CurrentDictionary;
-
-            BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN = SimpleIoc.Default.GetInstance<PldControls>();
+            _pldControls = SimpleIoc.Default.GetInstance<PldControls>();
 
             // Timer interval comes from the persisted settings, in milliseconds. The timer is
             // created stopped and runs only after SetEnableTimer(true).
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF = new Timer(BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.AppSettings.PersistedModel.GraphUpdateTimerInterval);
+            this._redrawTimer = new Timer(_pldControls.AppSettings.PersistedModel.GraphUpdateTimerInterval);
             // AutoReset keeps Elapsed firing at every interval until Stop is called, not just
             // once.
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.AutoReset = true;
+            this._redrawTimer.AutoReset = true;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the WPF
             // dispatcher thread.
-            this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Elapsed += UpdateCurrentDataGraph;
+            this._redrawTimer.Elapsed += UpdateTimerEventHandler;
 
             this.GraphsUpdatedEventHandler = OnGraphsUpdated;
             this.ControlsUpdatedEventHandler = OnControlsUpdated;
@@ -111,22 +109,22 @@ namespace PldConfigurator.ViewModels
             // call. A value with no matching flags clears nothing.
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Ref))
             {
-                ClearPlot1Series0();
+                ClearBuffer_PI_I_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Fbk))
             {
-                ClearPlot1Series1();
+                ClearBuffer_PI_I_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_I_Out))
             {
-                ClearPlot1Series2();
+                ClearBuffer_PI_I_Out();
             }
 
             // While the timer is stopped, nothing else redraws the plot here, so reset the axes
             // and redraw with updated data. While it runs, the plot is left as is.
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_I_Model.ResetAllAxes();
                 OxyPlotPI_I_Model.InvalidatePlot(true);
@@ -134,20 +132,20 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Ref))
             {
-                ClearPlot3Series0();
+                ClearBuffer_PI_POS_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk))
             {
-                ClearPlot3Series1();
+                ClearBuffer_PI_POS_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Out))
             {
-                ClearPlot3Series2();
+                ClearBuffer_PI_POS_Out();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_Pos_Model.ResetAllAxes();
                 OxyPlotPI_Pos_Model.InvalidatePlot(true);
@@ -155,20 +153,20 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Ref))
             {
-                ClearPlot4Series0();
+                ClearBuffer_PI_SPEED_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk))
             {
-                ClearPlot4Series1();
+                ClearBuffer_PI_SPEED_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Out))
             {
-                ClearPlot4Series2();
+                ClearBuffer_PI_SPEED_Out();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_S_Model.ResetAllAxes();
                 OxyPlotPI_S_Model.InvalidatePlot(true);
@@ -176,20 +174,20 @@ namespace PldConfigurator.ViewModels
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Ref))
             {
-                ResetMomentRefPoints();
+                ClearBuffer_PI_M_Ref();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk))
             {
-                ResetMomentFbkPoints();
+                ClearBuffer_PI_M_Fbk();
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Out))
             {
-                ResetMomentOutPoints();
+                ClearBuffer_PI_M_Out();
             }
 
-            if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+            if (!_redrawTimer.Enabled)
             {
                 OxyPlotPI_M_Model.ResetAllAxes();
                 OxyPlotPI_M_Model.InvalidatePlot(true);
@@ -212,7 +210,7 @@ namespace PldConfigurator.ViewModels
                 OxyPlotPI_I_Model.ResetAllAxes();
                 // While the timer runs it redraws; otherwise passing false redraws with the new
                 // axis ranges without re-reading the series data.
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_I_Model.InvalidatePlot(false);
             }
 
@@ -221,21 +219,21 @@ namespace PldConfigurator.ViewModels
             if (graphDataType.HasFlag(PLDGraphDataType.PI_M_Fbk | PLDGraphDataType.PI_M_Out))
             {
                 OxyPlotPI_M_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_M_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_SPEED_Fbk | PLDGraphDataType.PI_SPEED_Out))
             {
                 OxyPlotPI_S_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_S_Model.InvalidatePlot(false);
             }
 
             if (graphDataType.HasFlag(PLDGraphDataType.PI_POS_Fbk | PLDGraphDataType.PI_POS_Out))
             {
                 OxyPlotPI_Pos_Model.ResetAllAxes();
-                if (!NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Enabled)
+                if (!_redrawTimer.Enabled)
                     OxyPlotPI_Pos_Model.InvalidatePlot(false);
             }
         }
@@ -251,11 +249,11 @@ namespace PldConfigurator.ViewModels
             // Start and Stop on an already running or stopped timer leave it in the same state.
             if (value)
             {
-                this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Start();
+                this._redrawTimer.Start();
             }
             else
             {
-                this.NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF.Stop();
+                this._redrawTimer.Stop();
             }
         }
 
@@ -273,7 +271,7 @@ namespace PldConfigurator.ViewModels
             // startup.
             try
             {
-                OxyPlotPI_I_Model = GetSetPointGraph();
+                OxyPlotPI_I_Model = OxyPlotPIController_I_GetModel();
             }
             catch (Exception exc)
             {
@@ -284,7 +282,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_M_Model = GetSecondSetPointGraph();
+                OxyPlotPI_M_Model = OxyPlotPIController_M_GetModel();
             }
             catch (Exception exc)
             {
@@ -294,7 +292,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_Pos_Model = BuildGraphTwoPlotModel();
+                OxyPlotPI_Pos_Model = OxyPlotPIController_Pos_GetModel();
             }
             catch (Exception exc)
             {
@@ -304,7 +302,7 @@ namespace PldConfigurator.ViewModels
             }
             try
             {
-                OxyPlotPI_S_Model = BuildGraphOnePlotModel();
+                OxyPlotPI_S_Model = OxyPlotPIController_S_GetModel();
             }
             catch (Exception exc)
             {

@@ -1,10 +1,8 @@
-using System.Collections.Generic;
 using System.Timers;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using OxyPlot;
-using PldConfigurator.Core;
 using PldConfigurator.Core.Abstract;
 using PldConfigurator.Shared.Enums;
 using PldConfigurator.Shared.Helpers;
@@ -12,34 +10,26 @@ using PldConfigurator.Shared.Helpers;
 namespace PldConfigurator.ViewModels
 {
     /// <summary>
-    /// The partial files of this view model name the same fields, handlers and methods under
-    /// several names. Each name below points at the one member that is written, so there is one
-    /// set of plot models and one controls reference.
+    /// The redraw timer, the command fields, short names of the four plot models, the axis limits,
+    /// and the graph visibility with the members the view and the other parts call.
     /// </summary>
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
-        #region fields under their other names
-
-        private PldControls BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN { get => _pldControls; set => _pldControls = value; }
+        #region fields
 
         /// <summary>
         /// Redraw timer of the expanded graphs (SetEnableTimer).
         /// </summary>
-        private Timer NFNHLJNGFEBAOJGGOAOLHCGODDFOJFKANCBF;
-
-        private PlotModel GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP { get => _pi_I_PlotModel; set => _pi_I_PlotModel = value; }
-        private PlotModel IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF { get => piPosPlotModel; set => piPosPlotModel = value; }
-        private PlotModel KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE { get => _pi_S_PlotModel; set => _pi_S_PlotModel = value; }
-        private PlotModel OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC { get => _pi_M_PlotModel; set => _pi_M_PlotModel = value; }
+        private Timer _redrawTimer;
 
         private PlotModel CurrGraphModel => OxyPlotPI_I_Model;
         private PlotModel PosGraphModel => OxyPlotPI_Pos_Model;
         private PlotModel SpeedGraphModel => OxyPlotPI_S_Model;
         private PlotModel MomentGraphModel => OxyPlotPI_M_Model;
 
-        private ICommand MBLOIDKGLBFDDBAJFKEABKGIAAIJHOIJGINH;
-        private ICommand FDADFPGMPIKNMGJHFBILCGLJOJMBEPAEAGAM;
-        private ICommand IALDCMKJEBKDLOPLDLKKKDJLAPKEPBFGMBDF;
+        private ICommand _clearGraphCommand;
+        private ICommand _changeSerieColorCommand;
+        private ICommand _resetAllAxisCommand;
 
         /// <summary>
         /// While true, a colour change leaves the axes as they are.
@@ -48,16 +38,13 @@ namespace PldConfigurator.ViewModels
 
         #endregion
 
-        #region handlers and methods under their other names
+        #region axis limits
 
-        private double FFINBPAEEECEBELNCHBNBCFHDMPIOHGLLBKN(List<DataPoint> points) => ShiftPoints(points);
-
-        // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.8.cs).
+        // Axis limits and point cap from ConstantTable (PiGraphDataViewModel.StaticHelpers.cs).
         private static double XAxisMinimum => GetDoubleD();
         private static double XAxisMaximum => GetDoubleE();
         private static double YAxisMinimum => GetDoubleF();
         private static double YAxisMaximum => GetDoubleG();
-        private static int ih() => GetMaxPointCount();
 
         /// <summary>
         /// X distance between two samples of a series: one unit per received sample.
@@ -72,7 +59,8 @@ namespace PldConfigurator.ViewModels
         private static double GetMaximumAxisValue() => XAxisAbsoluteMaximum;
 
         #endregion
-        #region members the partials and the view call
+
+        #region visibility and the members the view and other parts call
 
         private bool _piGraphsVisible;
 

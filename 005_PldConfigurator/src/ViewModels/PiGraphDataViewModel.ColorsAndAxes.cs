@@ -21,7 +21,7 @@ namespace PldConfigurator.ViewModels
         /// These three methods clear the torque series of the same index under the chart's
         /// SyncRoot, so that rendering does not read the list while it is being changed.
         /// </summary>
-        void ResetMomentRefPoints()
+        void ClearBuffer_PI_M_Ref()
         {
             lock (MomentGraphModel.SyncRoot)
             {
@@ -29,7 +29,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        void ResetMomentFbkPoints()
+        void ClearBuffer_PI_M_Fbk()
         {
             lock (MomentGraphModel.SyncRoot)
             {
@@ -37,7 +37,7 @@ namespace PldConfigurator.ViewModels
             }
         }
 
-        void ResetMomentOutPoints()
+        void ClearBuffer_PI_M_Out()
         {
             lock (MomentGraphModel.SyncRoot)
             {
@@ -140,51 +140,43 @@ namespace PldConfigurator.ViewModels
             // by its key, and a chart without that key is left as it is.
             lock (CurrGraphModel.SyncRoot)
             {
+                var axismax = CurrGraphModel.GetAxisOrDefault("Current max value", null);
+                if (axismax != null)
                 {
-                    var axismax = CurrGraphModel.GetAxisOrDefault("Current max value", null);
-                    if (axismax != null)
-                    {
-                        // Maximum and AbsoluteMaximum get the same value, so the view starts at
-                        // the limit and cannot be panned or zoomed past it.
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    // Maximum and AbsoluteMaximum get the same value, so the view starts at
+                    // the limit and cannot be panned or zoomed past it.
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (PosGraphModel.SyncRoot)
             {
+                var axismax = PosGraphModel.GetAxisOrDefault("Position max value", null);
+                if (axismax != null)
                 {
-                    var axismax = PosGraphModel.GetAxisOrDefault("Position max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (SpeedGraphModel.SyncRoot)
             {
+                var axismax = SpeedGraphModel.GetAxisOrDefault("Speed max value", null);
+                if (axismax != null)
                 {
-                    var axismax = SpeedGraphModel.GetAxisOrDefault("Speed max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 
             lock (MomentGraphModel.SyncRoot)
             {
+                var axismax = MomentGraphModel.GetAxisOrDefault("Torque max value", null);
+                if (axismax != null)
                 {
-                    var axismax = MomentGraphModel.GetAxisOrDefault("Torque max value", null);
-                    if (axismax != null)
-                    {
-                        axismax.Maximum = newmax;
-                        axismax.AbsoluteMaximum = newmax;
-                    }
+                    axismax.Maximum = newmax;
+                    axismax.AbsoluteMaximum = newmax;
                 }
             }
 

@@ -16,15 +16,15 @@ namespace PldConfigurator.ViewModels
 {
     public partial class PiGraphDataViewModel : ViewModelBase, IGraphsUpdatedEventSubscriber, IControlUpdatedEventSubscriber
     {
-        #region X18_0 Era Graph #2
+        #region Position graph
 
         /// <summary>
-        /// Builds the second chart: a themed background and grid, two linear axes and three line
+        /// Builds the position chart: a themed background and grid, two linear axes and three line
         /// series. Each theme entry is optional and falls back to a hard-coded colour. The resolved
         /// channel colours are also stored in three fields for use elsewhere on the screen.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel BuildGraphTwoPlotModel()
+        private PlotModel OxyPlotPIController_Pos_GetModel()
         {
             // Fallback colours used when a theme key is absent or its cast fails. For example,
             // with no PD_X0_700 entry the second series is drawn in blue.
@@ -35,11 +35,11 @@ namespace PldConfigurator.ViewModels
             OxyColor piColor = OxyColors.Yellow;
 
             // Absent keys are expected here, since each value is null-checked below before use.
-            var backgroundValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
-            var gridValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.GRID_COLOR];
-            var pmtX18 = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0];
-            var pd = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700];
-            var pi = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096];
+            var backgroundValue = _translationResourceDictionary[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
+            var gridValue = _translationResourceDictionary[ResourceDictionaryKeyNames.GRID_COLOR];
+            var pmtX18 = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0];
+            var pd = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700];
+            var pi = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096];
 
             // The casts share one try block, so a single bad entry stops the remaining colours
             // from being read. The exception is logged and the chart is still built with whatever
@@ -69,21 +69,21 @@ namespace PldConfigurator.ViewModels
                     pmt = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
                     // This value is replaced after the series are built. The later write is the
                     // one that remains.
-                    LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = tmpColor;
+                    _pi_POS_Ref_SerieColor = tmpColor;
                 }
 
                 if (pd != null)
                 {
                     var tmp = (Color) pd;
                     pdTmp = OxyColor.FromArgb(tmp.A, tmp.R, tmp.G, tmp.B);
-                    NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = tmp;
+                    _pi_POS_Fbk_SerieColor = tmp;
                 }
 
                 if (pi != null)
                 {
                     var mf = (Color)pi;
                     piColor = OxyColor.FromArgb(mf.A, mf.R, mf.G, mf.B);
-                    LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = mf;
+                    _pi_POS_Out_SerieColor = mf;
                 }
             }
             catch (Exception e)
@@ -96,7 +96,7 @@ namespace PldConfigurator.ViewModels
             // the tracker.
             var plotModel = new PlotModel
             {
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
                 TitlePadding = 15,
                 TitleColor = gridColor,
                 IsLegendVisible = false,
@@ -113,7 +113,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainXAxis",
                 Position = AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -145,7 +145,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainYAxis",
                 Position = AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -176,8 +176,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -185,8 +185,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -194,8 +194,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });
@@ -203,27 +203,27 @@ namespace PldConfigurator.ViewModels
             // Overwrites the field set at the PMT colour step, so the field always ends up
             // matching the series colour. Only RGB is passed, so the stored colour loses the theme
             // alpha.
-            LLPHCGPBGGEDDGNKFEHKFMPELNNIHCCBIEDG = ColorFromRGB(pmt.R, pmt.G, pmt.B);
+            _pi_POS_Ref_SerieColor = ColorFromRGB(pmt.R, pmt.G, pmt.B);
 
-            NPLOCFAOMPHAOOPNOHCAEIAEEOKGEOFNKEPL = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
+            _pi_POS_Fbk_SerieColor = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
 
-            LBINGFKFAPOCMMCHGMJNENBMIFHGHOGNMMJE = ColorFromRGB(piColor.R, piColor.G, piColor.B);
+            _pi_POS_Out_SerieColor = ColorFromRGB(piColor.R, piColor.G, piColor.B);
 
             return plotModel;
         }
         #endregion
 
-        #region X18_0 Era Graph #1
+        #region Speed graph
 
         /// <summary>
-        /// Builds the first chart in the same way as BuildGraphTwoPlotModel; the only difference is
-        /// that the resolved channel colours go to a different set of three fields. NoInlining
+        /// Builds the speed chart in the same way as OxyPlotPIController_Pos_GetModel; the only
+        /// difference is that the resolved channel colours go to a different set of three fields. NoInlining
         /// keeps the method as its own frame in stack traces.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private PlotModel BuildGraphOnePlotModel()
+        private PlotModel OxyPlotPIController_S_GetModel()
         {
-            // Same fallback colours as graph two, so both charts look alike when the theme omits a
+            // Same fallback colours as the position graph, so both charts look alike when the theme omits a
             // key.
             OxyColor backDefault = OxyColors.Black;
             OxyColor gridColor = OxyColors.Gray;
@@ -231,11 +231,11 @@ namespace PldConfigurator.ViewModels
             OxyColor pdTmp = OxyColors.Blue;
             OxyColor piColor = OxyColors.Yellow;
 
-            var backgroundValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
-            var gridValue = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.GRID_COLOR];
-            var pmtX18 = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0];
-            var pd = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700];
-            var pi = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096];
+            var backgroundValue = _translationResourceDictionary[ResourceDictionaryKeyNames.BACKGROUND_COLOR];
+            var gridValue = _translationResourceDictionary[ResourceDictionaryKeyNames.GRID_COLOR];
+            var pmtX18 = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0];
+            var pd = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700];
+            var pi = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096];
 
             try
             {
@@ -260,14 +260,14 @@ namespace PldConfigurator.ViewModels
                     var tmpColor = (Color)pmtX18;
 
                     pmt = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
-                    GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = tmpColor;
+                    _pi_SPEED_Ref_SerieColor = tmpColor;
                 }
 
                 if (pd != null)
                 {
                     var tmp = (Color) pd;
                     pdTmp = OxyColor.FromArgb(tmp.A, tmp.R, tmp.G, tmp.B);
-                    AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = tmp;
+                    _pi_SPEED_Fbk_SerieColor = tmp;
                 }
 
                 if (pi != null)
@@ -277,7 +277,7 @@ namespace PldConfigurator.ViewModels
                     // that point are kept, and every later one stays at its default.
                     var mf = (Color)pi;
                     piColor = OxyColor.FromArgb(mf.A, mf.R, mf.G, mf.B);
-                    GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = mf;
+                    _pi_SPEED_Out_SerieColor = mf;
                 }
             }
             catch (Exception e)
@@ -291,7 +291,7 @@ namespace PldConfigurator.ViewModels
             // recolours all of the chart text.
             var plotModel = new PlotModel
             {
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MODEL_TITLE] as string,
                 TitlePadding = 15,
                 TitleColor = gridColor,
                 IsLegendVisible = false,
@@ -307,7 +307,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainXAxis",
                 Position = AxisPosition.Bottom,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_X_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -339,7 +339,7 @@ namespace PldConfigurator.ViewModels
                 Key = "MainYAxis",
                 Position = AxisPosition.Left,
                 AxisTitleDistance = 15,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.MAIN_Y_AXIS_TITLE] as string,
                 AxislineColor = gridColor,
                 AxislineStyle = LineStyle.Solid,
                 AxislineThickness = 2,
@@ -362,12 +362,12 @@ namespace PldConfigurator.ViewModels
             plotModel.Axes.Add(xAxis);
             plotModel.Axes.Add(yAxis);
 
-            // Channel order matches graph two: PMT, PD, then PI.
+            // Channel order matches the position graph: PMT, PD, then PI.
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PMT_X18_0] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PMT_X18_0] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pmt
             });
@@ -375,8 +375,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PD_X0_700] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PD_X0_700] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = pdTmp
             });
@@ -384,8 +384,8 @@ namespace PldConfigurator.ViewModels
             plotModel.Series.Add(new LineSeries
             {
                 StrokeThickness = 2,
-                Title = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.PI_X250_4096] as string,
-                ToolTip = GEMPIMKHNHGHNLHIDJEADJDPGNEPBDFNMGPC[ResourceDictionaryKeyNames.TOOL_TIP] as string,
+                Title = _translationResourceDictionary[ResourceDictionaryKeyNames.PI_X250_4096] as string,
+                ToolTip = _translationResourceDictionary[ResourceDictionaryKeyNames.TOOL_TIP] as string,
                 CanTrackerInterpolatePoints = false,
                 Color = piColor
             });
@@ -394,11 +394,11 @@ namespace PldConfigurator.ViewModels
             // are therefore always set, even when a resource is missing or a cast failed, and they
             // then hold the default colour. Only R, G and B are passed, so any alpha from the
             // theme is not carried over.
-            GPGKMKDJGBPJOMDPLHDIKEHDPAOLFJALAMGO = ColorFromRGB(pmt.R, pmt.G, pmt.B);
+            _pi_SPEED_Ref_SerieColor = ColorFromRGB(pmt.R, pmt.G, pmt.B);
 
-            AJNKHIEHPCGPLNHOJJEGGKDAIOHGFEJLCMKD = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
+            _pi_SPEED_Fbk_SerieColor = ColorFromRGB(pdTmp.R, pdTmp.G, pdTmp.B);
 
-            GBEPCPPADDAHJEDIAKOIFFDOJNPIENFBEEMM = ColorFromRGB(piColor.R, piColor.G, piColor.B);
+            _pi_SPEED_Out_SerieColor = ColorFromRGB(piColor.R, piColor.G, piColor.B);
 
             return plotModel;
         }

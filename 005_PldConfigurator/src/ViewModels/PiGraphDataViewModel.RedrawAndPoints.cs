@@ -14,31 +14,31 @@ namespace PldConfigurator.ViewModels
         /// Timer Elapsed handler. Only charts whose flag is set are redrawn. InvalidatePlot(true)
         /// makes OxyPlot re-read the series data, not just repaint.
         /// </summary>
-        private void UpdateCurrentDataGraph(object sender, ElapsedEventArgs e)
+        private void UpdateTimerEventHandler(object sender, ElapsedEventArgs e)
         {
             if (_pi_i_IsExpanded)
             {
-                GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.InvalidatePlot(true);
+                _pi_I_PlotModel.InvalidatePlot(true);
             }
             if (_pi_pos_IsExpanded)
             {
-                IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.InvalidatePlot(true);
+                _pi_Pos_PlotModel.InvalidatePlot(true);
             }
             if (_pi_S_IsExpanded)
             {
-                KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.InvalidatePlot(true);
+                _pi_S_PlotModel.InvalidatePlot(true);
             }
             if (_pi_M_IsExpanded)
             {
-                OGDOFJPCONKEJNJHJNGLLBHPCOFKLOFOBPNC.InvalidatePlot(true);
+                _pi_M_PlotModel.InvalidatePlot(true);
             }
         }
 
-        private void LinePlotOneAddPoint()
+        private void UpdatePI_I_RefData()
         {
             // The series index fixes which reading this chart shows. The plot model must hold at
             // least three series in this order.
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[0];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[0];
             // AbsoluteMaximum on the axis is read below, so a series with no X axis assigned yet
             // is skipped for this tick.
             if (lineSeries.XAxis == null)
@@ -48,7 +48,7 @@ namespace PldConfigurator.ViewModels
 
             // Read before the count so the value stored is the same whether the point is appended
             // or written over the last slot.
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             // When the series already holds the maximum number of points, no new X is computed and
@@ -77,15 +77,15 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotTwoAddPoint()
+        private void UpdatePI_I_FbkData()
         {
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[1];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Fbk);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -104,15 +104,15 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotThreeAddPoint()
+        private void UpdatePI_I_OutData()
         {
-            var lineSeries = (LineSeries)GGNJAEMDEPALCCLOFABCOACBICANEJFMLKCP.Series[2];
+            var lineSeries = (LineSeries)_pi_I_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_I_Out);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_I_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -131,17 +131,17 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotFourAddPoint()
+        private void UpdatePI_POS_RefData()
         {
-            // The series index selects a series on the second plot model, so that model needs at
+            // The series index selects a series on the position plot model, so that model needs at
             // least three series as well.
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[0];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[0];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -160,15 +160,15 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotFiveAddPoint()
+        private void UpdatePI_POS_FbkData()
         {
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[1];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[1];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Fbk);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Fbk);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -187,15 +187,15 @@ namespace PldConfigurator.ViewModels
             lineSeries.Points[pointCount - 1] = new DataPoint(xValue, yValue);
         }
 
-        private void LinePlotSixAddPoint()
+        private void UpdatePI_POS_OutData()
         {
-            var lineSeries = (LineSeries)IOLNMDKJHMGNOAMAFKBOANPKMBLDLCMPAIIF.Series[2];
+            var lineSeries = (LineSeries)_pi_Pos_PlotModel.Series[2];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_POS_Out);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_POS_Out);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
@@ -215,18 +215,18 @@ namespace PldConfigurator.ViewModels
         }
 
         /// <summary>
-        /// Same add-or-shift steps as the numbered line plots, applied to the single series of the
-        /// third plot model.
+        /// Same add-or-shift steps as the current and position series, applied to series 0 of the
+        /// speed plot model.
         /// </summary>
-        private void UpdateDipsonutPressureDataGraph()
+        private void UpdatePI_SPEED_RefData()
         {
-            var lineSeries = (LineSeries)KGEPDANJAMNCOOMKDOAFECOMLKOBCEHIOEPE.Series[0];
+            var lineSeries = (LineSeries)_pi_S_PlotModel.Series[0];
             if (lineSeries.XAxis == null)
             {
                 return;
             }
 
-            double yValue = BIFNGOMIHEDHMEDDDLMAPEHLEJFFGFANIEHN.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Ref);
+            double yValue = _pldControls.GetGraphDataValue(PLDGraphDataType.PI_SPEED_Ref);
             int pointCount = GetPointCount(lineSeries.Points);
             double xValue;
             if (pointCount < GetMaxPointCount())
