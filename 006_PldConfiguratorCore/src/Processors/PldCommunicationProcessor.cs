@@ -478,7 +478,7 @@ namespace PldConfigurator.Core.Processors
                     ProcessCommandGetAllVarNames(package);
                     break;
                 case PLDCommands.CMD_GET_ALL_VAR_INT_NAMES:
-                    ProcessCommandGearAllVarIntNames(package);
+                    ProcessCommandGetAllVarIntNames(package);
                     break;
                 case PLDCommands.CMD_SAVE_MOTOR_PROFILE:
                     ProcessCommandSaveMotorProfile(package);
@@ -675,7 +675,7 @@ namespace PldConfigurator.Core.Processors
             OnLogRelevantDataReceived(d);
         }
 
-        private void ProcessCommandGearAllVarIntNames(byte[] package)
+        private void ProcessCommandGetAllVarIntNames(byte[] package)
         {
             var d = new DriverData(UpdatedData.DriverVariableNames);
 
