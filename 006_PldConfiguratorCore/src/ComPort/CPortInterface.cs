@@ -30,11 +30,11 @@ namespace PldConfigurator.Core.ComPort
         public event EventHandler<TEventArgs<byte[]>> DataReceived;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected void OnDataReceived(byte[] d)
+        protected void OnDataReceived(byte[] data)
         {
             if (this.DataReceived != null)
             {
-                this.DataReceived(this, new TEventArgs<byte[]>(d));
+                this.DataReceived(this, new TEventArgs<byte[]>(data));
             }
         }
 
@@ -44,19 +44,19 @@ namespace PldConfigurator.Core.ComPort
         /// Open is needed. Attaching again to a port that is already read only swaps the sink.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AttachDataSink(IDeviceDataSink d)
+        public void AttachDataSink(IDeviceDataSink sink)
         {
             if (this.port == null)
             {
                 LogMessage(GetString(4528), PldExceptionHandler.Level.Error, this.logSource);
                 return;
             }
-            if (d == null)
+            if (sink == null)
             {
                 LogMessage(GetString(4620), PldExceptionHandler.Level.Error, this.logSource);
                 return;
             }
-            this.dataSink = d;
+            this.dataSink = sink;
             if (IsPortOpen(this.port) && this.readPort != this.port)
             {
                 this.readPort = this.port;
@@ -75,13 +75,13 @@ namespace PldConfigurator.Core.ComPort
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public PortStatus Open(DevDescr d)
+        public PortStatus Open(DevDescr descriptor)
         {
             PortStatus status = new PortStatus();
-            UARTDevDescr descr = d as UARTDevDescr;
-            // d is checked after the cast. A non-UART descriptor is not an error; it only sets
+            UARTDevDescr descr = descriptor as UARTDevDescr;
+            // descriptor is checked after the cast. A non-UART descriptor is not an error; it only sets
             // Unsupported.
-            if (d == null)
+            if (descriptor == null)
             {
                 throw new ArgumentNullException((string) GetString(3504));
             }
@@ -127,11 +127,11 @@ namespace PldConfigurator.Core.ComPort
         }
 
         /// <summary>
-        /// d is ignored, and IOException on close is swallowed, so Close can be called more than
+        /// descriptor is ignored, and IOException on close is swallowed, so Close can be called more than
         /// once.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Close(DevDescr d)
+        public void Close(DevDescr descriptor)
         {
             if (this.port != null)
             {
@@ -149,7 +149,7 @@ namespace PldConfigurator.Core.ComPort
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Write(string d)
+        public void Write(string text)
         {
             throw new NotSupportedException((string) GetString(4896));
         }
@@ -159,27 +159,27 @@ namespace PldConfigurator.Core.ComPort
         /// missing or closed, and ArgumentNullException on null data.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Write(byte[] d)
+        public void Write(byte[] data)
         {
             if (this.port == null)
             {
                 LogMessage(GetString(4992), PldExceptionHandler.Level.Error, this.logSource);
                 throw new IOException((string) GetString(4992));
             }
-            if (d == null)
+            if (data == null)
             {
                 LogMessage(GetString(5076), PldExceptionHandler.Level.Warn, this.logSource);
                 throw new ArgumentNullException((string) GetString(5160));
             }
             if (!IsPortOpen(this.port))
             {
-                LogMessage(Concat(GetString(5198), d.Length, GetString(5246)), PldExceptionHandler.Level.Warn, this.logSource);
+                LogMessage(Concat(GetString(5198), data.Length, GetString(5246)), PldExceptionHandler.Level.Warn, this.logSource);
                 throw new IOException((string) GetString(5288));
             }
             try
             {
-                WritePort(this.port, d, 0, d.Length);
-                LogMessage(Concat(d.Length, GetString(5172)), PldExceptionHandler.Level.Trace, this.logSource);
+                WritePort(this.port, data, 0, data.Length);
+                LogMessage(Concat(data.Length, GetString(5172)), PldExceptionHandler.Level.Trace, this.logSource);
             }
             catch (IOException exception)
             {
@@ -212,9 +212,9 @@ namespace PldConfigurator.Core.ComPort
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnReadCompleted(IAsyncResult d)
+        private void OnReadCompleted(IAsyncResult result)
         {
-            ReadState state = GetAsyncState(d) as ReadState;
+            ReadState state = GetAsyncState(result) as ReadState;
             if (state == null)
             {
                 return;
@@ -231,7 +231,7 @@ namespace PldConfigurator.Core.ComPort
                     {
                         return;
                     }
-                    int count = EndRead(GetBaseStream(state.Port), d);
+                    int count = EndRead(GetBaseStream(state.Port), result);
                     FlushStream(GetBaseStream(state.Port));
                     int offset = 0;
                     while (count > 0)

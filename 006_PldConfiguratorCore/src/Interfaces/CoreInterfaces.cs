@@ -13,10 +13,10 @@ namespace PldConfigurator.Core
     /// <summary>One serial link to a device: CPortInterface (binary) or UartDeviceLink (text).</summary>
     internal interface ICommunicationClient
     {
-        ConnectionResult Connect(DevDescr d);
-        void Disconnect(DevDescr d);
-        void Send(string d);
-        void Send(byte[] d);
+        ConnectionResult Connect(DevDescr descriptor);
+        void Disconnect(DevDescr descriptor);
+        void Send(string text);
+        void Send(byte[] data);
         void StartReceiving(Interfaces.IDeviceDataSink sink);
         void StopReceiving();
     }

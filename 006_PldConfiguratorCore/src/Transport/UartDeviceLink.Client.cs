@@ -19,10 +19,10 @@ namespace PldConfigurator.Core.Transport
       UnsupportedHeader = DiscoveryUART.FramePreamble;
     }
 
-    public ConnectionResult Connect(DevDescr d) => (ConnectionResult)Open(d);
-    public void Disconnect(DevDescr d) => Close(d);
-    public void Send(string d) => Write(d);
-    public void Send(byte[] d) => Write(d);
+    public ConnectionResult Connect(DevDescr descriptor) => (ConnectionResult)Open(descriptor);
+    public void Disconnect(DevDescr descriptor) => Close(descriptor);
+    public void Send(string text) => Write(text);
+    public void Send(byte[] data) => Write(data);
     public void StartReceiving(IDeviceDataSink sink) => StartReceiving(new Links.DeviceSession(sink));
   }
 }

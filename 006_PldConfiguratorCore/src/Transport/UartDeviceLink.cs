@@ -29,12 +29,12 @@ namespace PldConfigurator.Core.Transport
     /// Copies the delegate before the null check so a handler removed on another thread between
     /// check and call cannot cause a null dereference.
     /// </summary>
-    protected void OnDataReceived(byte[] d)
+    protected void OnDataReceived(byte[] data)
     {
       EventHandler<TEventArgs<byte[]>> eventHandler = this.DataReceived;
       if (eventHandler != null)
       {
-        eventHandler(this, new TEventArgs<byte[]>(d));
+        eventHandler(this, new TEventArgs<byte[]>(data));
       }
     }
 
@@ -43,19 +43,19 @@ namespace PldConfigurator.Core.Transport
     /// an open port, once per opened port; calling this again on a port already read only swaps the
     /// session.
     /// </summary>
-    public void StartReceiving(Links.DeviceSession d)
+    public void StartReceiving(Links.DeviceSession session)
     {
       if (port == null)
       {
         PldExceptionHandler.LogMessage(Text(4528), PldExceptionHandler.Level.Error, "kaba");
         return;
       }
-      if (d == null)
+      if (session == null)
       {
         PldExceptionHandler.LogMessage(Text(4620), PldExceptionHandler.Level.Error, "kaba");
         return;
       }
-      this.session = d;
+      this.session = session;
       if (!port.IsOpen || readPort == port)
       {
         return;
@@ -78,14 +78,14 @@ namespace PldConfigurator.Core.Transport
     /// Returns flags rather than throwing for port failures; a non-UART descriptor gives
     /// InvalidDescriptor without touching the current port.
     /// </summary>
-    public Results.OpenResult Open(DevDescr d)
+    public Results.OpenResult Open(DevDescr descriptor)
     {
-      if (d == null)
+      if (descriptor == null)
       {
         throw new ArgumentNullException("dev");
       }
       Results.OpenResult result = Results.OpenResult.None;
-      UARTDevDescr uartDevDescr = d as UARTDevDescr;
+      UARTDevDescr uartDevDescr = descriptor as UARTDevDescr;
       try
       {
         if (uartDevDescr != null)
@@ -126,9 +126,9 @@ namespace PldConfigurator.Core.Transport
     /// A null descriptor throws only after the null check; the descriptor is otherwise not used to
     /// pick the port.
     /// </summary>
-    public void Close(DevDescr d)
+    public void Close(DevDescr descriptor)
     {
-      if (d != null)
+      if (descriptor != null)
       {
         if (port == null)
         {
@@ -150,28 +150,28 @@ namespace PldConfigurator.Core.Transport
       throw new ArgumentNullException("dev");
     }
 
-    public void Write(string d)
+    public void Write(string text)
     {
       if (port == null)
       {
         PldExceptionHandler.LogMessage(Text(4992), PldExceptionHandler.Level.Error, "kaba");
         return;
       }
-      if (d == null)
+      if (text == null)
       {
         PldExceptionHandler.LogMessage(Text(5076), PldExceptionHandler.Level.Warn, "kaba");
         return;
       }
       if (!port.IsOpen)
       {
-        PldExceptionHandler.LogMessage(Text(5600) + d + Text(5246), PldExceptionHandler.Level.Warn, "kaba");
+        PldExceptionHandler.LogMessage(Text(5600) + text + Text(5246), PldExceptionHandler.Level.Warn, "kaba");
         return;
       }
-      port.Write(d);
-      PldExceptionHandler.LogMessage(Text(5564) + d + Text(5584), PldExceptionHandler.Level.Debug, "kaba");
+      port.Write(text);
+      PldExceptionHandler.LogMessage(Text(5564) + text + Text(5584), PldExceptionHandler.Level.Debug, "kaba");
     }
 
-    public void Write(byte[] d)
+    public void Write(byte[] data)
     {
       throw new NotSupportedException("DMGRDCMNDIAGMJAFDLKAHLIFHJCDFEHCDFAD");
     }
@@ -185,13 +185,13 @@ namespace PldConfigurator.Core.Transport
     {
       try
       {
-        Receiving.ReceiveState d = new Receiving.ReceiveState()
+        Receiving.ReceiveState state = new Receiving.ReceiveState()
         {
           Port = port
         };
         // The receive state carries the port so the callback keeps working with the port this read
         // was started on.
-        port.BaseStream.BeginRead(d.Buffer, 0, d.Buffer.Length, new AsyncCallback(this.OnDataRead), d);
+        port.BaseStream.BeginRead(state.Buffer, 0, state.Buffer.Length, new AsyncCallback(this.OnDataRead), state);
       }
       catch (IOException ex)
       {
@@ -203,13 +203,13 @@ namespace PldConfigurator.Core.Transport
       }
     }
 
-    private void OnDataRead(IAsyncResult d)
+    private void OnDataRead(IAsyncResult result)
     {
       try
       {
         // Runs on a thread-pool thread; any exception ends the read loop because the next
         // BeginRead at the bottom is skipped.
-        Receiving.ReceiveState state = d.AsyncState as Receiving.ReceiveState;
+        Receiving.ReceiveState state = result.AsyncState as Receiving.ReceiveState;
         if (state != null)
         {
           SerialPort serialPort = (SerialPort)state.Port;
@@ -218,7 +218,7 @@ namespace PldConfigurator.Core.Transport
             int count = 0;
             int offset = 0;
             // A read that times out ends with 0 bytes, as on Windows; Mono's serial stream throws.
-            try { count = serialPort.BaseStream.EndRead(d); } catch (TimeoutException) { count = 0; }
+            try { count = serialPort.BaseStream.EndRead(result); } catch (TimeoutException) { count = 0; }
             while (count > 0)
             {
               if (state.CurrentStage == Receiving.ReceiveState.Stage.Header)
