@@ -22,9 +22,9 @@ namespace PldConfigurator.Core.Interfaces
 
 		bool IsScanning { get; }
 
-		void SetDevice(DevDescr p0);
+		void SetDevice(DevDescr device);
 
-		void SetFamily(DevFamily p0);
+		void SetFamily(DevFamily family);
 
 		/// <summary>
 		/// The optional flag defaults to false; its meaning is left to the implementation.
@@ -45,19 +45,19 @@ namespace PldConfigurator.Core.Interfaces
 
 		event EventHandler<TEventArgs<byte[]>> OperationFinished;
 
-		ConnectResult Connect(DevDescr p0);
+		ConnectResult Connect(DevDescr descriptor);
 
-		void Disconnect(DevDescr p0);
+		void Disconnect(DevDescr descriptor);
 
-		void Send(byte[] p0);
+		void Send(byte[] data);
 
-		void Send(string p0);
+		void Send(string text);
 
 		/// <summary>
 		/// The protocol set here is the one used to build commands and interpret data for this
 		/// connection.
 		/// </summary>
-		void SetProtocol(IDeviceProtocol p0);
+		void SetProtocol(IDeviceProtocol protocol);
 
 		void Stop();
 	}
@@ -77,34 +77,34 @@ namespace PldConfigurator.Core.Interfaces
 
 		DeviceDataFormat DataFormat { get; set; }
 
-		byte[] BuildCommand(PLDCommands p0);
+		byte[] BuildCommand(PLDCommands command);
 
-		byte[] BuildCommand(PLDCommands p0, byte p1);
+		byte[] BuildCommand(PLDCommands command, byte param1);
 
-		byte[] BuildCommand(PLDCommands p0, int p1);
+		byte[] BuildCommand(PLDCommands command, int param1);
 
-		byte[] BuildCommand(PLDCommands p0, int p1, int p2);
+		byte[] BuildCommand(PLDCommands command, int param1, int param2);
 
-		byte[] BuildCommand(PLDCommands p0, int p1, double p2, byte p3);
+		byte[] BuildCommand(PLDCommands command, int param1, double param2, byte param3);
 
-		byte[] BuildCommand(PLDCommands p0, int p1, string p2);
+		byte[] BuildCommand(PLDCommands command, int param1, string param2);
 
-		string BuildCommandText(PLDCommands p0);
+		string BuildCommandText(PLDCommands command);
 
-		string BuildCommandText(PLDCommands p0, byte p1);
+		string BuildCommandText(PLDCommands command, byte param1);
 
-		string BuildCommandText(PLDCommands p0, int p1);
+		string BuildCommandText(PLDCommands command, int param1);
 
-		string BuildCommandText(PLDCommands p0, int p1, int p2);
+		string BuildCommandText(PLDCommands command, int param1, int param2);
 
-		string BuildCommandText(PLDCommands p0, int p1, double p2);
+		string BuildCommandText(PLDCommands command, int param1, double param2);
 
-		string BuildCommandText(PLDCommands p0, int p1, string p2);
+		string BuildCommandText(PLDCommands command, int param1, string param2);
 
 		/// <summary>
 		/// The format is passed per call and may differ from the DataFormat property.
 		/// </summary>
-		void ParseData(byte[] p0, DeviceDataFormat p1);
+		void ParseData(byte[] data, DeviceDataFormat format);
 	}
 }
 
@@ -134,9 +134,9 @@ namespace PldConfigurator.Core.Interfaces
 
 		void Disconnect();
 
-		void Execute(ControlAction p0);
+		void Execute(ControlAction action);
 
-		void ApplySettings(object p0);
+		void ApplySettings(object settings);
 
 		void RequestParams();
 
