@@ -51,9 +51,7 @@ namespace PldConfigurator.Core
             // otherwise the firmware version, mirroring how ToDevice split the single VerInt.
             uint version = GetIsBootloaderMode(device) ? GetBootloaderVersion(device) : GetFirmwareVersion(device);
             ZennoRix.Tools.FlashVer flashVer = new ZennoRix.Tools.FlashVer(version);
-            // The port name comes back typed as object and is cast to string here, so the
-            // ConnectionPortName value must be a string or null.
-            return new ZennoRix.Devices.UARTDevDescr(GetDisplayName(device), GetConnectionType(device), flashVer, GetSerialNumber(device), GetIsBootloaderMode(device), (string)GetConnectionPortName(device), GetIsBinaryProto(device));
+            return new ZennoRix.Devices.UARTDevDescr(GetDisplayName(device), GetConnectionType(device), flashVer, GetSerialNumber(device), GetIsBootloaderMode(device), GetConnectionPortName(device), GetIsBinaryProto(device));
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void SetBootloaderVersion(object d, uint o)
@@ -121,7 +119,7 @@ namespace PldConfigurator.Core
             return ((PldConfigurator.Shared.Models.Device)d).SerialNumber;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static object GetConnectionPortName(object d)
+        internal static string GetConnectionPortName(object d)
         {
             return ((PldConfigurator.Shared.Models.Device)d).ConnectionPortName;
         }

@@ -17,7 +17,7 @@ namespace PldConfigurator.Core.ComPort
     internal partial class CPortInterface : IPortInterface
     {
         private readonly object logSource;
-        private static readonly object SyncMarker;
+        private static readonly byte[] SyncMarker;
         private static readonly int SyncMarkerLength;
         private static readonly byte HeaderLength;
         private SerialPort port;
@@ -199,7 +199,7 @@ namespace PldConfigurator.Core.ComPort
                 // Each BeginReceive makes a fresh ReadState, so the parse stage starts at
                 // WaitingForSync. AttachDataSink calls it once per opened port, so one parse chain
                 // reads each port.
-                BeginRead(GetBaseStream(this.port), state.Buffer, 0, ((byte[]) state.Buffer).Length, new AsyncCallback(this.OnReadCompleted), state);
+                BeginRead(GetBaseStream(this.port), state.Buffer, 0, state.Buffer.Length, new AsyncCallback(this.OnReadCompleted), state);
             }
             catch (IOException exception)
             {
@@ -285,7 +285,7 @@ namespace PldConfigurator.Core.ComPort
                             byte[] buffer = (byte[]) GetStreamBuffer(state.FrameStream);
                             for (int i = 0; i < SyncMarkerLength; i++)
                             {
-                                if (buffer[i] != ((byte[]) SyncMarker)[i])
+                                if (buffer[i] != SyncMarker[i])
                                 {
                                     this.syncFound = false;
                                     break;
@@ -356,8 +356,8 @@ namespace PldConfigurator.Core.ComPort
                                     // The first header byte is the frame length. The header bytes
                                     // are written into FrameStream, so FrameLength counts the
                                     // header plus the payload.
-                                    state.FrameLength = ((byte[]) state.Buffer)[offset];
-                                    WriteStream(state.FrameStream, state.Buffer, offset, (int) HeaderLength);
+                                    state.FrameLength = state.Buffer[offset];
+                                    WriteStream(state.FrameStream, state.Buffer, offset, HeaderLength);
                                     state.HeaderReceived = true;
                                     offset += HeaderLength;
                                     count -= HeaderLength;
@@ -440,7 +440,7 @@ namespace PldConfigurator.Core.ComPort
                     }
                     // The next read is always started from inside the callback. This keeps exactly
                     // one read pending for each port until the port closes or an error occurs.
-                    BeginRead(GetBaseStream(state.Port), state.Buffer, 0, ((byte[]) state.Buffer).Length, new AsyncCallback(this.OnReadCompleted), state);
+                    BeginRead(GetBaseStream(state.Port), state.Buffer, 0, state.Buffer.Length, new AsyncCallback(this.OnReadCompleted), state);
                 }
                 catch (Exception exception)
                 {

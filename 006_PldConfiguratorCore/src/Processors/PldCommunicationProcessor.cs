@@ -592,7 +592,7 @@ namespace PldConfigurator.Core.Processors
 
             d.DriverVariables.Add(
                 new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                new DriverVariableData((double)value));
+                new DriverVariableData(value));
 
             PldExceptionHandler.LogMessage(
                 "Received command GetVarInt: " + d.DriverVariables.Count,
@@ -636,7 +636,7 @@ namespace PldConfigurator.Core.Processors
 
             d.DriverVariables.Add(
                 new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                new DriverVariableData((double)value));
+                new DriverVariableData(value));
 
             PldExceptionHandler.LogMessage(
                 PldConstants.LogCommandSetVarInt + d.DriverVariables.Count,
@@ -901,7 +901,7 @@ namespace PldConfigurator.Core.Processors
 
                 d.DriverVariables.Add(
                     new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                    new DriverVariableData((double)value)
+                    new DriverVariableData(value)
                     {
                         MinValue = minValue,
                         MaxValue = maxValue,

@@ -9,9 +9,9 @@ namespace PldConfigurator.Core.Properties;
 [DebuggerNonUserCode]
 internal class Resources
 {
-    private static object _resourceManager;
+    private static System.Resources.ResourceManager _resourceManager;
 
-    private static object _resourceCulture;
+    private static CultureInfo _resourceCulture;
 
     internal Resources()
     {
@@ -26,7 +26,7 @@ internal class Resources
             {
                 _resourceManager = new System.Resources.ResourceManager("PldConfigurator.Core.Properties.Resources", typeof(Resources).Assembly);
             }
-            return (System.Resources.ResourceManager)_resourceManager;
+            return _resourceManager;
         }
     }
 
@@ -35,7 +35,7 @@ internal class Resources
     {
         get
         {
-            return (CultureInfo)_resourceCulture;
+            return _resourceCulture;
         }
         set
         {
@@ -47,7 +47,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("RamFlasherBinary", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("RamFlasherBinary", _resourceCulture);
         }
     }
 
@@ -55,7 +55,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("RamEnabler", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("RamEnabler", _resourceCulture);
         }
     }
 
@@ -63,7 +63,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("NorFlasherBinary", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("NorFlasherBinary", _resourceCulture);
         }
     }
 
@@ -71,7 +71,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("70Eflasher", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("70Eflasher", _resourceCulture);
         }
     }
 
@@ -79,7 +79,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("UpdaterProg", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("UpdaterProg", _resourceCulture);
         }
     }
 
@@ -87,7 +87,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("UpdaterTimer", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("UpdaterTimer", _resourceCulture);
         }
     }
 
@@ -95,7 +95,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("UpdateBootinfoProg", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("UpdateBootinfoProg", _resourceCulture);
         }
     }
 
@@ -103,7 +103,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("UpdateBootinfoTimer", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("UpdateBootinfoTimer", _resourceCulture);
         }
     }
 
@@ -111,7 +111,7 @@ internal class Resources
     {
         get
         {
-            return (byte[])ResourceManager.GetObject("BootMaster", (CultureInfo)_resourceCulture);
+            return (byte[])ResourceManager.GetObject("BootMaster", _resourceCulture);
         }
     }
 }

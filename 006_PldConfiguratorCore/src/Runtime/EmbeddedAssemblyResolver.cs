@@ -22,8 +22,7 @@ namespace PldConfigurator.Core.Runtime
 			if (!EmbeddedAssemblyResolver.registered)
 			{
 				EmbeddedAssemblyResolver.registered = true;
-				AppDomain d = (AppDomain)EmbeddedAssemblyResolver.GetCurrentDomain();
-				EmbeddedAssemblyResolver.AddAssemblyResolve(d, new ResolveEventHandler(EmbeddedAssemblyResolver.OnAssemblyResolve));
+				EmbeddedAssemblyResolver.AddAssemblyResolve(EmbeddedAssemblyResolver.GetCurrentDomain(), new ResolveEventHandler(EmbeddedAssemblyResolver.OnAssemblyResolve));
 			}
 		}
 

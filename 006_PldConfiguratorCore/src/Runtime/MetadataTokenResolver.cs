@@ -25,7 +25,7 @@ namespace PldConfigurator.Core.Runtime
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public MetadataTokenResolver()
 		{
-			MetadataTokenResolver.InitializeInstance((object)this);
+			MetadataTokenResolver.InitializeInstance(this);
 		}
 
 		/// <summary>

@@ -3,7 +3,7 @@ namespace PldConfigurator.Core.ComPort.Parsing
 	internal class ReadState
 	{
 		public enum ParseStage { WaitingForSync, ReadingFrame }
-		public object Buffer;
+		public byte[] Buffer;
 		public object SyncCarry;
 		public int FrameLength;
 		public bool HeaderReceived;
