@@ -217,8 +217,7 @@ namespace PldConfigurator.Core.Constants
         /// </summary>
         public static int GraphDataQSize
         {
-            // Capacity of each chart queue. With 24 points, the 25th sample pushes out the oldest
-            // if the queue is trimmed to this size.
+            // Q size of the stream samples: the processor divides each raw sample by 2^24.
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => 24;
         }
@@ -229,8 +228,8 @@ namespace PldConfigurator.Core.Constants
         /// </summary>
         public static int DataPositionTXVqSize
         {
-            // Capacity of the queue that holds device DataPosition values. It is separate from the
-            // chart queue size and can be changed on its own.
+            // Q size of the position X, T and V stream samples, which differ from the other
+            // channels' GraphDataQSize.
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => 14;
         }
