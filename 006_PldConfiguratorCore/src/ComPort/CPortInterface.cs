@@ -92,11 +92,11 @@ namespace PldConfigurator.Core.ComPort
                     // Fixed link settings: 921600 baud, 8N1, no handshake. The short 50 ms read
                     // timeout and 1000 ms write timeout only affect synchronous calls; receiving
                     // uses BaseStream BeginRead.
-                    this.port = new SerialPort(descr.PortName, 0x0e1000, Parity.None, 8, StopBits.One) {
+                    this.port = new SerialPort(descr.PortName, 921600, Parity.None, 8, StopBits.One) {
                         Handshake = Handshake.None,
                         ReadTimeout = 50,
-                        WriteTimeout = 0x3e8,
-                        ReadBufferSize = 0x74
+                        WriteTimeout = 1000,
+                        ReadBufferSize = 116
                     };
                     this.port.Open();
                     // PortStatus is a flag set, so failures combine Error with a reason.
