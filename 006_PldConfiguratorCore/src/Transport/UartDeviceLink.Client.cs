@@ -7,7 +7,7 @@ namespace PldConfigurator.Core.Transport
   /// <summary>
   /// UartDeviceLink as the text ICommunicationClient, and its framing values: a console line ends
   /// with CR LF (Terminator); LF CR, the reversed line end some consoles send, is the fallback
-  /// (LongTerminator, searched only when no CR LF is found). A reply starting with the binary
+  /// (FallbackTerminator, searched only when no CR LF is found). A reply starting with the binary
   /// frame preamble comes from a device in binary mode (UnsupportedHeader).
   /// </summary>
   internal partial class UartDeviceLink
@@ -15,7 +15,7 @@ namespace PldConfigurator.Core.Transport
     static UartDeviceLink()
     {
       Terminator = Encoding.ASCII.GetBytes("\r\n");
-      LongTerminator = Encoding.ASCII.GetBytes("\n\r");
+      FallbackTerminator = Encoding.ASCII.GetBytes("\n\r");
       UnsupportedHeader = DiscoveryUART.FramePreamble;
     }
 

@@ -17,7 +17,7 @@ namespace PldConfigurator.Core.Transport
   internal partial class UartDeviceLink : Links.IDeviceLink
   {
     private static readonly byte[] Terminator;
-    private static readonly byte[] LongTerminator;
+    private static readonly byte[] FallbackTerminator;
     private static readonly byte[] UnsupportedHeader;
     private SerialPort port;
     private SerialPort readPort;
@@ -276,7 +276,7 @@ namespace PldConfigurator.Core.Transport
               {
                 // This read's bytes join the accumulated ones before the search, so a terminator
                 // split over two reads is found and bytes an earlier read left in the buffer are
-                // never searched. The short terminator is searched first, then the long one.
+                // never searched. Terminator is searched first, then FallbackTerminator.
                 state.Packet.Write(state.Buffer, offset, count);
                 offset += count;
                 byte[] accumulated = state.Packet.ToArray();
@@ -284,8 +284,8 @@ namespace PldConfigurator.Core.Transport
                 int index = UtilityMethods.IndexOfByteSequence(accumulated, 0, Terminator, 0);
                 if (index == -1)
                 {
-                  markerLength = LongTerminator.Length;
-                  index = UtilityMethods.IndexOfByteSequence(accumulated, 0, LongTerminator, 0);
+                  markerLength = FallbackTerminator.Length;
+                  index = UtilityMethods.IndexOfByteSequence(accumulated, 0, FallbackTerminator, 0);
                 }
                 if (index >= 0)
                 {
