@@ -27,9 +27,3 @@ namespace PldConfigurator.Core.Strings
 		internal static object Transform(object d) => d;
 	}
 }
-
-namespace PldConfigurator.Core.Logged
-{
-	/// <summary>Base of the logged models; the processor uses no member of it.</summary>
-	public abstract class LoggedModel { }
-}

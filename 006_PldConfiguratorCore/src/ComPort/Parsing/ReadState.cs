@@ -16,7 +16,7 @@ namespace PldConfigurator.Core.ComPort.Parsing
 			// InitializeRuntime runs before any field is assigned, so the runtime setup is in
 			// place before the buffers and stream exist.
 			InitializeRuntime();
-			// The data buffer is fixed at 116 bytes and the header buffer at 4 bytes.
+			// Buffer is fixed at 116 bytes and SyncCarry at 4 bytes.
 			Buffer = new byte[116];
 			SyncCarry = new byte[4];
 			FrameStream = new System.IO.MemoryStream();
