@@ -58,7 +58,7 @@ public sealed class PldControls
         _graphDataValues.Clear();
         _graphDataValuesLocker.ExitWriteLock();
     }
-    public void AddOrUpdateGetGraphDataValue(PLDGraphDataType key, double value)
+    public void AddOrUpdateGraphDataValue(PLDGraphDataType key, double value)
     {
         double data;
 

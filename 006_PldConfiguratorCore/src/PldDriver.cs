@@ -82,7 +82,7 @@ namespace PldConfigurator.Core
             if (updatedFlags.HasFlag(UpdatedData.GraphData))
             {
                 foreach (KeyValuePair<PLDGraphDataType, double> graphData in driverData.DriverGraphData)
-                    _pldControls.AddOrUpdateGetGraphDataValue(graphData.Key, graphData.Value);
+                    _pldControls.AddOrUpdateGraphDataValue(graphData.Key, graphData.Value);
             }
             if (updatedFlags.HasFlag(UpdatedData.VariableValues))
             {

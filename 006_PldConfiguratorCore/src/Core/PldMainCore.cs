@@ -74,7 +74,7 @@ namespace PldConfigurator.Core.Core
         public event EventHandler<TEventArgs<HashSet<PLDGraphDataType>>> GraphsUpdated;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void ControlActionEventHandlerHandler(object sender, TEventArgs<ControlAction> e)
+        private void ControlActionHandler(object sender, TEventArgs<ControlAction> e)
         {
             if (e == null)
                 return;
@@ -152,7 +152,7 @@ namespace PldConfigurator.Core.Core
                 // The handlers are exposed as properties only after Start, so before that
                 // ControlActionEventHandler and UiRequestEventHandler are null and registering a
                 // publisher attaches nothing.
-                ControlActionEventHandler = ControlActionEventHandlerHandler;
+                ControlActionEventHandler = ControlActionHandler;
 
                 UiRequestEventHandler = UiRequestHandler;
 
@@ -295,7 +295,7 @@ namespace PldConfigurator.Core.Core
             {
                 _currentDevice = dev;
 
-                _pldDevice.DriversUpdated += ControlsWindow_DriversUpdated;
+                _pldDevice.DriversUpdated += PldDevice_DriversUpdated;
 
                 _pldDevice.StartPolling();
             }
@@ -324,7 +324,7 @@ namespace PldConfigurator.Core.Core
 
             // Unsubscribing before Disconnect stops updates raised during disconnection from
             // reaching UI subscribers.
-            _pldDevice.DriversUpdated -= ControlsWindow_DriversUpdated;
+            _pldDevice.DriversUpdated -= PldDevice_DriversUpdated;
 
             _pldDevice.Disconnect();
 
@@ -425,7 +425,7 @@ namespace PldConfigurator.Core.Core
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void ControlsWindow_DriversUpdated(object sender, TEventArgs<DriverData> e)
+        private void PldDevice_DriversUpdated(object sender, TEventArgs<DriverData> e)
         {
             if (e == null)
                 return;
