@@ -379,7 +379,7 @@ namespace PldConfigurator.Core.Processors
 
                     // Update individual values
                     var varDefs = _driverNamesAndData.Matches(answer);
-                    var intDefs = _motorProfileNames.Matches(answer);
+                    var profileDefs = _motorProfileNames.Matches(answer);
 
                     if (varDefs.Count > 0)
                     {
@@ -404,9 +404,9 @@ namespace PldConfigurator.Core.Processors
                         }
                     }
 
-                    if (intDefs.Count > 0)
+                    if (profileDefs.Count > 0)
                     {
-                        foreach (Match item in intDefs)
+                        foreach (Match item in profileDefs)
                         {
                             var t = DriverVariableType.CurrentVariable;
                             if (!Enum.TryParse(item.Groups[1].Value, out t))
