@@ -13,10 +13,10 @@ namespace PldConfigurator.Core
     /// <summary>One serial link to a device: CPortInterface (binary) or UartDeviceLink (text).</summary>
     internal interface ICommunicationClient
     {
-        ConnectionResult Connect(DevDescr d);
-        void Disconnect(DevDescr d);
-        void Send(string d);
-        void Send(byte[] d);
+        ConnectionResult Connect(DevDescr descriptor);
+        void Disconnect(DevDescr descriptor);
+        void Send(string text);
+        void Send(byte[] data);
         void StartReceiving(Interfaces.IDeviceDataSink sink);
         void StopReceiving();
     }
@@ -99,21 +99,5 @@ namespace PldConfigurator.Core.Transport.Links
         private readonly Interfaces.IDeviceDataSink _sink;
         public DeviceSession(Interfaces.IDeviceDataSink sink) { _sink = sink; }
         public void HandleData(byte[] data, DeviceDataFormat format) => _sink.ProcessData(data, format);
-    }
-}
-
-namespace PldConfigurator.Core.Transport.Receiving
-{
-    /// <summary>Parse state of one pending read of the text link.</summary>
-    internal sealed class ReceiveState
-    {
-        public enum Stage { Header, Body, Unsupported }
-
-        public object Port;
-        public byte[] Buffer = new byte[116];
-        public System.IO.MemoryStream Packet = new System.IO.MemoryStream();
-        public Stage CurrentStage;
-        public bool LengthKnown;
-        public int ExpectedLength;
     }
 }

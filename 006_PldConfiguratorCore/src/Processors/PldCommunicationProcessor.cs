@@ -379,7 +379,7 @@ namespace PldConfigurator.Core.Processors
 
                     // Update individual values
                     var varDefs = _driverNamesAndData.Matches(answer);
-                    var intDefs = _motorProfileNames.Matches(answer);
+                    var profileDefs = _motorProfileNames.Matches(answer);
 
                     if (varDefs.Count > 0)
                     {
@@ -404,9 +404,9 @@ namespace PldConfigurator.Core.Processors
                         }
                     }
 
-                    if (intDefs.Count > 0)
+                    if (profileDefs.Count > 0)
                     {
-                        foreach (Match item in intDefs)
+                        foreach (Match item in profileDefs)
                         {
                             var t = DriverVariableType.CurrentVariable;
                             if (!Enum.TryParse(item.Groups[1].Value, out t))
@@ -478,7 +478,7 @@ namespace PldConfigurator.Core.Processors
                     ProcessCommandGetAllVarNames(package);
                     break;
                 case PLDCommands.CMD_GET_ALL_VAR_INT_NAMES:
-                    ProcessCommandGearAllVarIntNames(package);
+                    ProcessCommandGetAllVarIntNames(package);
                     break;
                 case PLDCommands.CMD_SAVE_MOTOR_PROFILE:
                     ProcessCommandSaveMotorProfile(package);
@@ -592,7 +592,7 @@ namespace PldConfigurator.Core.Processors
 
             d.DriverVariables.Add(
                 new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                new DriverVariableData((double)value));
+                new DriverVariableData(value));
 
             PldExceptionHandler.LogMessage(
                 "Received command GetVarInt: " + d.DriverVariables.Count,
@@ -636,7 +636,7 @@ namespace PldConfigurator.Core.Processors
 
             d.DriverVariables.Add(
                 new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                new DriverVariableData((double)value));
+                new DriverVariableData(value));
 
             PldExceptionHandler.LogMessage(
                 PldConstants.LogCommandSetVarInt + d.DriverVariables.Count,
@@ -675,7 +675,7 @@ namespace PldConfigurator.Core.Processors
             OnLogRelevantDataReceived(d);
         }
 
-        private void ProcessCommandGearAllVarIntNames(byte[] package)
+        private void ProcessCommandGetAllVarIntNames(byte[] package)
         {
             var d = new DriverData(UpdatedData.DriverVariableNames);
 
@@ -901,7 +901,7 @@ namespace PldConfigurator.Core.Processors
 
                 d.DriverVariables.Add(
                     new DriverVariableKey(DriverVariableType.CurrentInteger, id),
-                    new DriverVariableData((double)value)
+                    new DriverVariableData(value)
                     {
                         MinValue = minValue,
                         MaxValue = maxValue,

@@ -7,7 +7,7 @@ namespace PldConfigurator.Core.Transport
   /// <summary>
   /// UartDeviceLink as the text ICommunicationClient, and its framing values: a console line ends
   /// with CR LF (Terminator); LF CR, the reversed line end some consoles send, is the fallback
-  /// (LongTerminator, searched only when no CR LF is found). A reply starting with the binary
+  /// (FallbackTerminator, searched only when no CR LF is found). A reply starting with the binary
   /// frame preamble comes from a device in binary mode (UnsupportedHeader).
   /// </summary>
   internal partial class UartDeviceLink
@@ -15,14 +15,14 @@ namespace PldConfigurator.Core.Transport
     static UartDeviceLink()
     {
       Terminator = Encoding.ASCII.GetBytes("\r\n");
-      LongTerminator = Encoding.ASCII.GetBytes("\n\r");
+      FallbackTerminator = Encoding.ASCII.GetBytes("\n\r");
       UnsupportedHeader = DiscoveryUART.FramePreamble;
     }
 
-    public ConnectionResult Connect(DevDescr d) => (ConnectionResult)Open(d);
-    public void Disconnect(DevDescr d) => Close(d);
-    public void Send(string d) => Write(d);
-    public void Send(byte[] d) => Write(d);
+    public ConnectionResult Connect(DevDescr descriptor) => (ConnectionResult)Open(descriptor);
+    public void Disconnect(DevDescr descriptor) => Close(descriptor);
+    public void Send(string text) => Write(text);
+    public void Send(byte[] data) => Write(data);
     public void StartReceiving(IDeviceDataSink sink) => StartReceiving(new Links.DeviceSession(sink));
   }
 }
