@@ -17,46 +17,46 @@ namespace PldConfigurator.Shared.Helpers
             textBox.SetValue(SelectAllTextOnFocusProperty, value);
         }
 
-        private static void SelectAllTextOnFocusChanged(object e, DependencyPropertyChangedEventArgs o)
+        private static void SelectAllTextOnFocusChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var r = e as TextBox;
+            var textBox = sender as TextBox;
             // Non-TextBox targets are silently ignored. The callback fires only when the value
             // changes, so handlers are never attached twice.
-            if (r != null && o.NewValue is bool)
-                if ((bool)o.NewValue)
+            if (textBox != null && e.NewValue is bool)
+                if ((bool)e.NewValue)
                 {
                     // The handlers are static, so attaching them holds no extra instance.
-                    r.GotFocus += DetectFocusGotFocus;
-                    r.PreviewMouseDown += DetectFocusMouseDown;
+                    textBox.GotFocus += DetectFocusGotFocus;
+                    textBox.PreviewMouseDown += DetectFocusMouseDown;
                 }
                 else
                 {
-                    r.GotFocus -= DetectFocusGotFocus;
-                    r.PreviewMouseDown -= DetectFocusMouseDown;
+                    textBox.GotFocus -= DetectFocusGotFocus;
+                    textBox.PreviewMouseDown -= DetectFocusMouseDown;
                 }
         }
 
-        private static void DetectFocusGotFocus(object e, object o)
+        private static void DetectFocusGotFocus(object sender, object e)
         {
             // OriginalSource is the element that actually gained focus. Focus arriving from a
             // child that is not a TextBox selects nothing.
-            var r = ((RoutedEventArgs)o).OriginalSource as TextBox;
-            if (r != null) r.SelectAll();
+            var textBox = ((RoutedEventArgs)e).OriginalSource as TextBox;
+            if (textBox != null) textBox.SelectAll();
         }
 
-        private static void DetectFocusMouseDown(object e, object o)
+        private static void DetectFocusMouseDown(object sender, object e)
         {
-            var r = e as TextBox;
+            var textBox = sender as TextBox;
             // Only a click on a box that does not yet have focus is swallowed, so the click cannot
             // place the caret and undo the selection. Once the box has focus, clicks behave
             // normally.
-            if (r != null && !r.IsKeyboardFocusWithin)
+            if (textBox != null && !textBox.IsKeyboardFocusWithin)
             {
-                var s = (RoutedEventArgs)o;
-                s.Handled = true;
+                var args = (RoutedEventArgs)e;
+                args.Handled = true;
 
                 // Focus raises GotFocus, which selects all the text.
-                r.Focus();
+                textBox.Focus();
             }
         }
 
@@ -72,28 +72,28 @@ namespace PldConfigurator.Shared.Helpers
             textBox.SetValue(FocusableToFalseOnLostFocusProperty, value);
         }
 
-        private static void FocusableToFalseOnLostFocusChanged(object e, DependencyPropertyChangedEventArgs o)
+        private static void FocusableToFalseOnLostFocusChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var r = e as TextBox;
-            if (r != null && o.NewValue is bool)
+            var textBox = sender as TextBox;
+            if (textBox != null && e.NewValue is bool)
             {
-                if ((bool)o.NewValue)
+                if ((bool)e.NewValue)
                 {
-                    r.PreviewLostKeyboardFocus += TextBox_PreviewLostKeyboardFocus;
+                    textBox.PreviewLostKeyboardFocus += TextBox_PreviewLostKeyboardFocus;
                 }
                 else
                 {
-                    r.PreviewLostKeyboardFocus -= TextBox_PreviewLostKeyboardFocus;
+                    textBox.PreviewLostKeyboardFocus -= TextBox_PreviewLostKeyboardFocus;
                 }
             }
         }
 
-        private static void TextBox_PreviewLostKeyboardFocus(object e, object o)
+        private static void TextBox_PreviewLostKeyboardFocus(object sender, object e)
         {
-            var r = ((RoutedEventArgs)o).OriginalSource as TextBox;
+            var textBox = ((RoutedEventArgs)e).OriginalSource as TextBox;
             // The box is made unfocusable before it loses focus. Nothing here sets Focusable back,
             // so it stays out of keyboard and click focus until other code does.
-            if (r != null) r.Focusable = false;
+            if (textBox != null) textBox.Focusable = false;
         }
     }
 }
