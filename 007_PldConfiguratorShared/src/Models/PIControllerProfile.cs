@@ -20,27 +20,27 @@ namespace PldConfigurator.Shared.Models
             // list in between.
             add
             {
-                PropertyChangedEventHandler propertyChangedEventHandler = _propertyChanged;
-                PropertyChangedEventHandler propertyChangedEventHandler2;
+                PropertyChangedEventHandler handler = _propertyChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    propertyChangedEventHandler2 = propertyChangedEventHandler;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Combine(propertyChangedEventHandler2, value);
-                    propertyChangedEventHandler = Interlocked.CompareExchange(ref _propertyChanged, value2, propertyChangedEventHandler2);
+                    expected = handler;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+                    handler = Interlocked.CompareExchange(ref _propertyChanged, updated, expected);
                 }
-                while (propertyChangedEventHandler != propertyChangedEventHandler2);
+                while (handler != expected);
             }
             remove
             {
-                PropertyChangedEventHandler propertyChangedEventHandler = _propertyChanged;
-                PropertyChangedEventHandler propertyChangedEventHandler2;
+                PropertyChangedEventHandler handler = _propertyChanged;
+                PropertyChangedEventHandler expected;
                 do
                 {
-                    propertyChangedEventHandler2 = propertyChangedEventHandler;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Remove(propertyChangedEventHandler2, value);
-                    propertyChangedEventHandler = Interlocked.CompareExchange(ref _propertyChanged, value2, propertyChangedEventHandler2);
+                    expected = handler;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+                    handler = Interlocked.CompareExchange(ref _propertyChanged, updated, expected);
                 }
-                while (propertyChangedEventHandler != propertyChangedEventHandler2);
+                while (handler != expected);
             }
         }
 
@@ -64,7 +64,7 @@ namespace PldConfigurator.Shared.Models
 			{
 				// Reference comparison, so assigning the same instance raises nothing, even if its
 				// contents changed.
-				if ((object)_preset != (object)value)
+				if (_preset != value)
 				{
 					_preset = value;
 					RaisePropertyChanged(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(958));
