@@ -88,7 +88,7 @@ namespace PldConfigurator.ViewModels
             }
             catch (Exception e)
             {
-                PldExceptionHandler.New(e, PldExceptionHandler.Level.Error, "x18.0MakePlotModel()");
+                PldExceptionHandler.LogException(e, PldExceptionHandler.Level.Error, "x18.0MakePlotModel()");
             }
 
             // A missing or non-string title resource gives null through "as", and the chart is
@@ -284,7 +284,7 @@ namespace PldConfigurator.ViewModels
             {
                 // The failure is logged at error level and then suppressed, so chart construction
                 // continues with partly themed colours.
-                PldExceptionHandler.New(e, PldExceptionHandler.Level.Error, "x18.0MakePlotModel()");
+                PldExceptionHandler.LogException(e, PldExceptionHandler.Level.Error, "x18.0MakePlotModel()");
             }
 
             // Title, axis lines, ticks and labels all use gridColor, so a single theme entry

@@ -134,7 +134,7 @@ namespace PldConfigurator.ViewModels
             if (newmax <= 0d || newmax > GetMaximumAxisValue())
                 newmax = GetMaximumAxisValue();
 
-            PldExceptionHandler.Handle(string.Format("Current max position higher than {0} DAC! ({1} > {2})", discreteTime, GetMaximumAxisValue(), newmax), PldExceptionHandler.Level.Debug, "");
+            PldExceptionHandler.LogMessage(string.Format("Current max position higher than {0} DAC! ({1} > {2})", discreteTime, GetMaximumAxisValue(), newmax), PldExceptionHandler.Level.Debug, "");
 
             // Each chart is changed under its own SyncRoot, one chart at a time. An axis is found
             // by its key, and a chart without that key is left as it is.

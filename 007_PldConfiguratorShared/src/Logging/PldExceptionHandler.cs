@@ -124,16 +124,6 @@ namespace PldConfigurator.Shared.Logging
             }
             _logger.Log(logLevel, message);
         }
-
-        /// <summary>
-        /// Same as LogException.
-        /// </summary>
-        public static void New(Exception ex, Level level, string label = "") => LogException(ex, level, label);
-
-        /// <summary>
-        /// Same as LogMessage.
-        /// </summary>
-        public static void Handle(string message, Level level, string label = "") => LogMessage(message, level, label);
         #endregion
         #region Private Common Methods
         /// <summary>
