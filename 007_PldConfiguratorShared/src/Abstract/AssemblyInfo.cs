@@ -71,13 +71,6 @@ namespace PldConfigurator.Shared.Annotations
 namespace PldConfigurator.Shared.Enums
 {
     using System;
-    using System.Resources;
-    using System.Reflection;
-    using System.Runtime.CompilerServices;
-    using System.Runtime.InteropServices;
-    using System.CodeDom.Compiler;
-    using System.Collections.Generic;
-    using System.Diagnostics.CodeAnalysis;
 
 	/// <summary>
 	///     Identifiers of commands supported by the Pld device.
