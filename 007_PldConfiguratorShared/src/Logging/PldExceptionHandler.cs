@@ -27,7 +27,7 @@ namespace PldConfigurator.Shared.Logging
             _lock = new object();
         }
 
-        #region Private Methods
+        #region Configuration
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreateLoggingConfiguration()
