@@ -106,7 +106,7 @@ namespace PldConfigurator.Shared.Logging
             LogLevel logLevel = GetLogLevel(level);
             // ex must not be null, since its members are read directly. A null StackTrace, as on
             // an exception that was never thrown, is written as an empty string.
-            string exceptionMessage = String.Concat(new object[] { "Target site: ", ex.TargetSite, Environment.NewLine, "Message: ", ex.Message, Environment.NewLine, "\r\n", ex.StackTrace, Environment.NewLine });
+            string exceptionMessage = String.Concat("Target site: ", ex.TargetSite, Environment.NewLine, "Message: ", ex.Message, Environment.NewLine, "\r\n", ex.StackTrace, Environment.NewLine);
             // Only the first inner exception is included; deeper ones are not walked.
             if (ex.InnerException != null)
             {
