@@ -84,7 +84,6 @@ namespace PldConfigurator.Shared.Models
                     this.PropertyChanged.Raise(this, nameof(FirmwareVersion));
                     this.PropertyChanged.Raise(this, nameof(DisplayFirmwareVersion));
                 }
-                return;
             }
         }
 
